@@ -1,0 +1,13 @@
+namespace Garvavel.Core.Dwg
+{
+    /// <summary>Which converter handles a DWG.</summary>
+    public enum DwgConverterKind
+    {
+        /// <summary>
+        /// None is the default value, so an unset converter field reads as no converter chosen.
+        /// </summary>
+        None,
+        Accore,
+        Engine,
+    }
+}
