@@ -3,17 +3,6 @@ using System.Collections.Generic;
 namespace Garvavel.Core.Fonts
 {
     /// <summary>
-    /// Per-entry outcome of applying one font recommendation.
-    /// </summary>
-    public enum ApplyEntryStatus
-    {
-        Applied,
-        AlreadyCurrent,
-        NotPresent,
-        DependencyOnlyExcluded
-    }
-
-    /// <summary>
     /// An immutable record of one entry from an apply pass.
     /// </summary>
     public sealed class ApplyEntryResult

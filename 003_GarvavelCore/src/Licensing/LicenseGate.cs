@@ -1,18 +1,5 @@
 namespace Garvavel.Core.Licensing
 {
-  // The gate outcomes a command can get. The command => policy mapping is
-  // CommandCatalog; Decide is the whole gate decision and deliberately knows
-  // nothing about reporting, localisation, blocked-state marking, or the
-  // trial store.
-  public enum GateOutcome
-  {
-    Allow,                // activated (no charge) OR a non-use command
-    AllowConsumed,        // trial used and one was left: consume-first
-    AllowDeferred,        // trial used and one was left, commits post-save
-    TrialExhausted,        // no counted use left (when deferred this is reported at the commit edge)
-    SubscriptionProblem,  // the server said a subscription/seat problem
-  }
-
   public static class LicenseGate
   {
     // counts-as-use + deferred commit + gating as a pure function. The two

@@ -180,7 +180,7 @@ namespace Garvavel.Core.Licensing
             try { return Environment.UserDomainName ?? "?"; } catch { return "?"; }
         }
 
-        private static string Sha256Hex(string s)
+        internal static string Sha256Hex(string s)
         {
             using (var sha = SHA256.Create())
             {

@@ -143,3 +143,23 @@ namespace Garvavel.Core.Mcp {
         }
     }
 }
+
+namespace Garvavel.Core.Mcp {
+    /// <summary>The trial picture of one metered request: its files by kind, the licence snapshot
+    /// and whether the DWG engine is deployed (which decides the planned cost).</summary>
+    public sealed class BridgeTrialPlan
+    {
+        public BridgeTrialPlan(int dwgFiles, int otherFiles, Garvavel.Core.Solrivel.SolrivelLicenseSnapshot snapshot, bool engineDeployed)
+        {
+            DwgFiles = dwgFiles;
+            OtherFiles = otherFiles;
+            Snapshot = snapshot;
+            EngineDeployed = engineDeployed;
+        }
+
+        public int DwgFiles { get; }
+        public int OtherFiles { get; }
+        public Garvavel.Core.Solrivel.SolrivelLicenseSnapshot Snapshot { get; }
+        public bool EngineDeployed { get; }
+    }
+}

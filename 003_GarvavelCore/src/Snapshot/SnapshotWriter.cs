@@ -7,8 +7,6 @@ using System.Threading;
 
 namespace Garvavel.Core.Snapshot
 {
-    public enum SnapshotWriteStatus { Written, Skipped, Failed }
-
     public sealed class SnapshotWriteResult
     {
         public SnapshotWriteStatus Status { get; set; }

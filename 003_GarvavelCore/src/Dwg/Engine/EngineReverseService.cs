@@ -234,7 +234,7 @@ namespace Garvavel.Core.Dwg.Engine
                 Done(Checked(Safe(() => _host.DxfOut(dwgPath, dxfPath)), dxfPath), out error);
 
             public bool ApplyEdits(string dwgPath, string planPath, string outDwgPath, out string error) =>
-                Done(CheckedDwg(Safe(() => _host.Apply(dwgPath, planPath, outDwgPath, apiFast: false)), dwgPath, outDwgPath), out error);
+                Done(CheckedDwg(Safe(() => _host.Apply(dwgPath, planPath, outDwgPath, forceRebuild: false)), dwgPath, outDwgPath), out error);
 
             // FIX G PX-2: twice the whole fleet stopped - a protocol/IO exception on the
             // PIPE thread killed the process at finalisation (.NET's unobserved-exception

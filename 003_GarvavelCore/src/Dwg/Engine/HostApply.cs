@@ -7,13 +7,6 @@ using Garvavel.Core.Verify;
 
 namespace Garvavel.Core.Dwg.Engine
 {
-    /// <summary>FIX G PX-1: the pipeline stages PX-1 needs from the host that PX-2 then swaps.</summary>
-    public interface IDwgPipelineHost
-    {
-        bool DwgToDxf(string dwgPath, string dxfPath, out string error);
-        bool ApplyEdits(string dwgPath, string planPath, string outDwgPath, out string error);
-    }
-
     /// <summary>
     /// FIX G PX-1: the reverse pipeline with its AutoCAD stages replaced by one
     /// apply_edits session on the host. Mirrors <see cref="DwgReverseService"/> stage for

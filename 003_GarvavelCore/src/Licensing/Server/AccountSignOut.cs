@@ -4,16 +4,6 @@ using Garvavel.Core.State;
 
 namespace Garvavel.Core.Licensing.Server
 {
-    /// <summary>
-    /// Released means the server freed the seat; LocalOnly means only local state was cleared.
-    /// </summary>
-    public enum SignOutResult
-    {
-        Released,
-        LocalOnly,
-        NotSignedIn,
-    }
-
     public static class AccountSignOut
     {
         public static bool HasSomethingToSignOut()

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Garvavel.Core.Diagnostics;
+using Garvavel.Core.State;
 
 namespace Garvavel.Core.Licensing.Server
 {

@@ -29,6 +29,7 @@ namespace Garvavel.Core.Licensing.Server
         /// <summary>
         /// DeviceLimit means the device count on the key is full.
         /// </summary>
-        DeviceLimit          // this machine is already counted on the key's maximum of devices
+        DeviceLimit,         // this machine is already counted on the key's maximum of devices
+        LeaseLost            // renew refused (410) with no reason given — the lease is gone
     }
 }

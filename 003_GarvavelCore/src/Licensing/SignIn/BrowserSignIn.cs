@@ -88,7 +88,7 @@ namespace Garvavel.Core.Licensing.SignIn
                 catch (Exception ex)
                 {
                     Log("revit_signin_listen_failed", ex.GetType().Name);
-                    Garvavel.Core.Diagnostics.LicDiag.Err("sign_in", "listen",
+                    LicDiag.Err("sign_in", "listen",
                         Garvavel.Core.Diagnostics.DiagReason.listen_failed, ex);
                 }
             }
@@ -97,7 +97,7 @@ namespace Garvavel.Core.Licensing.SignIn
             if (cb == null)
             {
                 Log("revit_signin_port_fail", result.Attempts.ToString());
-                Garvavel.Core.Diagnostics.LicDiag.Err("sign_in", "listen",
+                LicDiag.Err("sign_in", "listen",
                     Garvavel.Core.Diagnostics.DiagReason.port_fail, null);
                 result.Outcome = BrowserSignInOutcome.PortFail;
                 result.Message = Garvavel.Core.I18n.L.T("license.signin.portFail");
@@ -117,7 +117,7 @@ namespace Garvavel.Core.Licensing.SignIn
                 catch (Exception ex)
                 {
                     Log("revit_signin_browser_failed", ex.GetType().Name);
-                    Garvavel.Core.Diagnostics.LicDiag.Err("sign_in", "browser",
+                    LicDiag.Err("sign_in", "browser",
                         Garvavel.Core.Diagnostics.DiagReason.browser_open_failed, ex);
                 }
 
@@ -155,7 +155,7 @@ namespace Garvavel.Core.Licensing.SignIn
                         if (refused == SignInResult.ClockSkew)
                         {
                             Log("revit_signin_clock_skew", "");
-                            Garvavel.Core.Diagnostics.LicDiag.Err("sign_in", "outcome",
+                            LicDiag.Err("sign_in", "outcome",
                                 Garvavel.Core.Diagnostics.DiagReason.clock_skew, null);
                             result.Outcome = BrowserSignInOutcome.ClockSkew;
                             result.Message = Garvavel.Core.I18n.L.T("license.signin.clockSkew");
@@ -165,7 +165,7 @@ namespace Garvavel.Core.Licensing.SignIn
                             // exchange_failed means the code came back but the server exchange
                             // failed; any other code came from the provider or the callback.
                             result.Outcome = r.ErrorCode == "exchange_failed"
-                                           ? BrowserSignInOutcome.Failed
+                                           ? BrowserSignInOutcome.ExchangeFailed
                                            : BrowserSignInOutcome.ProviderError;
                             result.Message = Garvavel.Core.I18n.L.T("license.signin.failed");
                         }
