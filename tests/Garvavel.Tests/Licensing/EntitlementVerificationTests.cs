@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using Garvavel.Core.Licensing.Server;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
+using Xunit;
+
+namespace Garvavel.Tests.Licensing
+{
+    [Collection("licensing")]
+    public sealed class EntitlementVerificationTests
+    {
+        private const long Now = 1_800_000_000;
+
+        private static (byte[] pub, Ed25519PrivateKeyParameters priv) NewKey()
+        {
+            var priv = new Ed25519PrivateKeyParameters(new SecureRandom());
+            return (priv.GeneratePublicKey().GetEncoded(), priv);
+        }
+
+        // Signs the record's canonical bytes and adds "sig", the way the server answers.
+        private static string Signed(string unsignedJson, byte[] canonical, Ed25519PrivateKeyParameters priv)
+        {
+            var s = new Ed25519Signer();
+            s.Init(true, priv);
+            s.BlockUpdate(canonical, 0, canonical.Length);
+            return unsignedJson.TrimEnd('}') + ",\"sig\":\"" + Convert.ToBase64String(s.GenerateSignature()) + "\"}";
+        }
+
+        private const string AccountJson = "{\"iat\":1800000000,\"exp\":1800086400,\"fingerprint\":\"fp\",\"install_id\":\"inst\",\"nonce\":\"n1\","
+            + "\"status\":\"active\",\"plan\":\"pro\",\"device_id\":\"d1\",\"sub\":\"user-1\",\"tools\":[\"dwg_editor\"]}";
+
+        [Fact]
+        public void Account_entitlement_is_accepted_only_with_an_intact_signature_from_a_configured_key()
+        {
+            var (pub, priv) = NewKey();
+            var (_, otherPriv) = NewKey();
+            byte[] canonical = SignedEntitlementV2.FromJson(AccountJson).CanonicalBytes();
+            string good = Signed(AccountJson, canonical, priv);
+
+            var ok = ServerLicenseSource.AcceptLiveV2(good, "n1", "inst", "fp", null, Now, new[] { pub });
+            Assert.True(ok.Accepted);
+
+            string tampered = good.Replace("\"plan\":\"pro\"", "\"plan\":\"max\"");
+            Assert.Equal("sig_invalid", ServerLicenseSource.AcceptLiveV2(tampered, "n1", "inst", "fp", null, Now, new[] { pub }).Reason);
+            Assert.Equal("sig_invalid", ServerLicenseSource.AcceptLiveV2(Signed(AccountJson, canonical, otherPriv), "n1", "inst", "fp", null, Now, new[] { pub }).Reason);
+            Assert.Equal("malformed", ServerLicenseSource.AcceptLiveV2("{\"error\":\"invalid_key\"}", "n1", "inst", "fp", null, Now, new[] { pub }).Reason);
+
+            var check = ServerLicenseSource.CheckV2(SignedEntitlementV2.FromJson(tampered), new[] { pub }, "inst", fp => fp == "fp", Now);
+            Assert.False(check.Activated);
+            Assert.Equal("sig_invalid", check.Reason);
+        }
+
+        [Fact]
+        public void Stored_key_entitlement_with_a_foreign_signature_checks_as_sig_invalid()
+        {
+            using (var box = new LicensingSandbox())
+            {
+                var (pub, _) = NewKey();
+                var (_, otherPriv) = NewKey();
+                box.Configure("http://127.0.0.1:9", pub);
+                AccountRefreshHooks.Fingerprint = () => "fp";
+                AccountRefreshHooks.InstallId = () => "inst";
+                const string keyJson = "{\"iat\":1800000000,\"exp\":1800086400,\"fingerprint\":\"fp\",\"install_id\":\"inst\",\"nonce\":\"n1\","
+                    + "\"status\":\"active\",\"key_id\":3,\"key_hash\":\"abc\"}";
+                // The record as activation would have stored it, but signed by a key the setting does not name.
+                var parsed = SignedEntitlement.FromJson(keyJson);
+                File.WriteAllText(EntitlementStore.PathOverride, "{\"v\":1,\"entitlement\":" + Signed(keyJson, parsed.CanonicalBytes(), otherPriv) + "}");
+
+                var result = ServerLicenseSource.CheckCached();
+                Assert.False(result.Activated);
+                Assert.Equal("sig_invalid", result.Reason);
+            }
+        }
+    }
+}

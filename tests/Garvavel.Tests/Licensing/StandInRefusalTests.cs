@@ -1,0 +1,56 @@
+using System;
+using System.Threading.Tasks;
+using Garvavel.Core.Licensing;
+using Garvavel.Core.Licensing.Server;
+using Garvavel.LicenseServer.StandIn;
+using Xunit;
+
+namespace Garvavel.Tests.Licensing
+{
+    [Collection("licensing")]
+    public sealed class StandInRefusalTests
+    {
+        [Fact]
+        public void Activation_is_refused_by_the_stand_in_and_unconfigured_without_the_setting()
+        {
+            using (var box = new LicensingSandbox())
+            {
+                var unconfigured = Assert.Throws<LicenseActivationException>(() => LicenseManager.Activate("VIT-AB12-CD34-EF56", "Office", "Architect", "a@b.example"));
+                Assert.Equal(ActivationFailure.Unconfigured, unconfigured.Reason);
+
+                int port = LicensingSandbox.FreePort();
+                using (var server = new RefusingLicenseServer(port))
+                {
+                    server.Start();
+                    box.Configure("http://127.0.0.1:" + port, new byte[32]);
+                    var refused = Assert.Throws<LicenseActivationException>(() => LicenseManager.Activate("VIT-AB12-CD34-EF56", "Office", "Architect", "a@b.example"));
+                    Assert.Equal(ActivationFailure.UnknownKey, refused.Reason);
+                    Assert.Equal("invalid_key", refused.Message);
+                    Assert.False(EntitlementStore.FileExists);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task Sign_in_exchange_with_the_stand_in_fails_and_stores_nothing()
+        {
+            using (var box = new LicensingSandbox())
+            {
+                int port = LicensingSandbox.FreePort();
+                using (var server = new RefusingLicenseServer(port))
+                {
+                    server.Start();
+                    box.Configure("http://127.0.0.1:" + port, new byte[32]);
+                    AccountRefreshHooks.InstallId = () => "install-1";
+                    AccountRefreshHooks.Fingerprint = () => "fp-1";
+                    SignInResult? seen = null;
+                    var ex = await Assert.ThrowsAsync<SignInNotCompletedException>(() => ServerLicenseSource.SignInExchange("verifier", r => seen = r)("code"));
+                    Assert.Equal(SignInResult.Failed, ex.Result);
+                    Assert.Equal(SignInResult.Failed, seen);
+                    Assert.False(DeviceStore.FileExists);
+                    Assert.False(EntitlementStore.FileExists);
+                }
+            }
+        }
+    }
+}
