@@ -59,7 +59,7 @@ internal static class HandleMapCodec
     /// the size-2 chunk.  A single modular-char delta is at most 10 bytes, so the chunk
     /// limit is always respected.
     /// </summary>
-    public static byte[] Encode(IReadOnlyList<ulong> handles, IReadOnlyList<int> locs)
+    public static byte[] Encode(IReadOnlyList<ulong> handles, IReadOnlyList<int> locs, int chunkLimit = ChunkLimit)
     {
         var ms = new MemoryStream(handles.Count * 4 + 64);
         var body = new MemoryStream(16);
@@ -77,7 +77,7 @@ internal static class HandleMapCodec
             Ac18Util.WriteSMC(body, locs[i] - prevL);
             // The size includes the two size bytes, and the two CRC bytes come on top of it,
             // outside the limit.
-            if (ms.Position - szPos + body.Length > ChunkLimit)
+            if (ms.Position - szPos + body.Length > chunkLimit)
             {
                 CloseChunk(ms, szPos);
                 szPos = ms.Position; ms.WriteByte(0); ms.WriteByte(0);

@@ -125,7 +125,9 @@ internal static class Lz77
         {
             _ms.SetLength(0);
             _ms.Position = 0;
-            _c.Compress(src, off, len, _ms);
+            // The ACadSharp stand-in refuses (NotSupportedException): the file cannot be written here.
+            try { _c.Compress(src, off, len, _ms); }
+            catch (NotSupportedException ex) { throw new DwgUnsupportedException("LZ77: " + ex.Message); }
             var comp = _ms.ToArray();
             // Decompress the result and compare it with the input.
             { var out2 = new byte[len]; Decompress(comp, 0, comp.Length, out2, 0, len);

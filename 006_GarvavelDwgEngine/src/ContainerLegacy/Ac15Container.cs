@@ -306,7 +306,7 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
         {
             var ps = src.Seg1(Kind.Preview); var os = outc.Seg1(Kind.Preview);
             LegacySelfCheck.Preview("AC1015 self-check", _src, ps.Start, ps.Len, outBytes, os.Start, os.Len,
-                outc._imageSeeker - src._imageSeeker, requireHandleFields: false);
+                outc._imageSeeker - src._imageSeeker, ac21: false);
         }
 
         // The second header may differ only in its location field, the record

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Garvavel.Core;
-using Garvavel.Core.Errors;
 
 namespace Garvavel.DwgEngine.ContainerLegacy;
 

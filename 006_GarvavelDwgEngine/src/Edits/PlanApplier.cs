@@ -205,6 +205,8 @@ namespace Garvavel.DwgEngine.Edits
                 // Returns the names of what was rebuilt; forceRebuild is passed through to Save.
                 try { r.Rebuilt = c.Save(tmp, forceRebuild); }
                 catch (DwgUnsupportedException ex) { return Fail(r, Unsupported, ex.Message); }
+                // Pages are compressed in parallel, which wraps the refusal.
+                catch (AggregateException ex) when (ex.InnerException is DwgUnsupportedException) { return Fail(r, Unsupported, ex.InnerException.Message); }
                 catch (Exception ex) { return Fail(r, WriteFailed, ex.GetType().Name + ": " + ex.Message); }
             }
             return null;

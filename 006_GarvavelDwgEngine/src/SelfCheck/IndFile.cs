@@ -429,18 +429,3 @@ internal sealed class IndFile
         return Read(s);
     }
 }
-
-internal sealed class IndSection
-{
-    public int Index, MaxPage, Unk, Comp, Id;
-    public ulong Size;
-    public uint Enc;
-    public string Name = "";
-    public System.Collections.Generic.List<IndPage> Pages = new();
-}
-
-internal sealed class IndPage
-{
-    public int Number, PageSize, DataSize;
-    public long Addr, Start;
-}

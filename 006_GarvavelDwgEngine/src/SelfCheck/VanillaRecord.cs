@@ -213,11 +213,11 @@ namespace Garvavel.DwgEngine.SelfCheck
         }
 
         // ---- MS/MC size prefixes ----
-        static void WriteMS(Stream s, int v) { do { var lo = v & 0x7FFF; v >>= 15; int w = lo | (v != 0 ? 0x8000 : 0); s.WriteByte((byte)w); s.WriteByte((byte)(w >> 8)); } while (v != 0); }
+        internal static void WriteMS(Stream s, int v) { do { var lo = v & 0x7FFF; v >>= 15; int w = lo | (v != 0 ? 0x8000 : 0); s.WriteByte((byte)w); s.WriteByte((byte)(w >> 8)); } while (v != 0); }
         /// <summary>
         /// MC writes 7-bit groups, low group first, with 0x80 set when more follow. For 300 the
         /// output is AC 02.
         /// </summary>
-        static void WriteMC(Stream s, ulong v) { do { byte b = (byte)(v & 0x7F); v >>= 7; if (v != 0) b |= 0x80; s.WriteByte(b); } while (v != 0); }
+        internal static void WriteMC(Stream s, ulong v) { do { byte b = (byte)(v & 0x7F); v >>= 7; if (v != 0) b |= 0x80; s.WriteByte(b); } while (v != 0); }
     }
 }

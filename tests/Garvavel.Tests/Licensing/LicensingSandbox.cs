@@ -42,6 +42,25 @@ namespace Garvavel.Tests.Licensing
             return port;
         }
 
+        /// <summary>Runs the stand-in server as its own process, the way a user starts it.</summary>
+        public static IDisposable RunStandIn(int port)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Garvavel.LicenseServer.StandIn.exe");
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            var psi = new System.Diagnostics.ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + port)
+            { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+            var p = System.Diagnostics.Process.Start(psi);
+            p.StandardOutput.ReadLine();   // "licence server stand-in on ..." once it listens
+            return new Stopper(p);
+        }
+
+        private sealed class Stopper : IDisposable
+        {
+            private readonly System.Diagnostics.Process _p;
+            public Stopper(System.Diagnostics.Process p) { _p = p; }
+            public void Dispose() { try { _p.Kill(); _p.WaitForExit(5000); } catch { } _p.Dispose(); }
+        }
+
         public void Dispose()
         {
             EntitlementStore.PathOverride = DeviceStore.PathOverride = LicenseServerConfig.PathOverride = null;

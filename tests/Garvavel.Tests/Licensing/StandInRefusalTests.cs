@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Garvavel.Core.Licensing;
 using Garvavel.Core.Licensing.Server;
-using Garvavel.LicenseServer.StandIn;
 using Xunit;
 
 namespace Garvavel.Tests.Licensing
@@ -19,9 +18,8 @@ namespace Garvavel.Tests.Licensing
                 Assert.Equal(ActivationFailure.Unconfigured, unconfigured.Reason);
 
                 int port = LicensingSandbox.FreePort();
-                using (var server = new RefusingLicenseServer(port))
+                using (LicensingSandbox.RunStandIn(port))
                 {
-                    server.Start();
                     box.Configure("http://127.0.0.1:" + port, new byte[32]);
                     var refused = Assert.Throws<LicenseActivationException>(() => LicenseManager.Activate("VIT-AB12-CD34-EF56", "Office", "Architect", "a@b.example"));
                     Assert.Equal(ActivationFailure.UnknownKey, refused.Reason);
@@ -37,9 +35,8 @@ namespace Garvavel.Tests.Licensing
             using (var box = new LicensingSandbox())
             {
                 int port = LicensingSandbox.FreePort();
-                using (var server = new RefusingLicenseServer(port))
+                using (LicensingSandbox.RunStandIn(port))
                 {
-                    server.Start();
                     box.Configure("http://127.0.0.1:" + port, new byte[32]);
                     AccountRefreshHooks.InstallId = () => "install-1";
                     AccountRefreshHooks.Fingerprint = () => "fp-1";
