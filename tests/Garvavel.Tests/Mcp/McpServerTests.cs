@@ -176,7 +176,7 @@ namespace Garvavel.Tests.Mcp
                     .With("pid", Process.GetCurrentProcess().Id)
                     .With("requests", requests).With("responses", Responses), false));
 
-                _loop = Task.Run(() =>
+                _loop = Task.Factory.StartNew(() =>
                 {
                     while (!_stop.IsCancellationRequested)
                     {
@@ -191,7 +191,7 @@ namespace Garvavel.Tests.Mcp
                         }
                         Thread.Sleep(20);
                     }
-                });
+                }, TaskCreationOptions.LongRunning);   // its own thread: a busy pool must not starve the bridge
             }
 
             public List<JsonObject> Seen { get { lock (_seen) return _seen.ToList(); } }
