@@ -406,7 +406,7 @@ namespace Garvavel.SetupUi
                     GarvavelLog.Write("setup_signin_failed", ex.GetType().Name);
                     result = new BrowserSignInResult
                     {
-                        Outcome = BrowserSignInOutcome.Unknown,
+                        Outcome = BrowserSignInOutcome.ExchangeFailed,
                         Message = "הכניסה לא הושלמה."
                     };
                 }
@@ -463,11 +463,11 @@ namespace Garvavel.SetupUi
                 return;
             }
 
-            if (r.Outcome == BrowserSignInOutcome.Done)
+            if (r.Outcome == BrowserSignInOutcome.Completed)
             {
-                // stored may be null if the exchange never reported. Only InTransit gets the
+                // stored may be null if the exchange never reported. Only HeldElsewhere gets the
                 // "active on another computer" text.
-                if (stored == SignInResult.InTransit)
+                if (stored == SignInResult.HeldElsewhere)
                     Reset("נכנסת לחשבון",
                         "החשבון פעיל כרגע במחשב אחר. כשתפתח את Revit, Garvavel יציע להעביר אותו לכאן.");
                 else

@@ -79,6 +79,7 @@ namespace Garvavel.Core.Licensing.SignIn
                                                         string provider = null)
         {
             var result = new BrowserSignInResult();
+            if (!Garvavel.Core.Licensing.Server.LicenseServerConfig.IsConfigured) { result.Outcome = BrowserSignInOutcome.NotConfigured; return result; }
 
             LoopbackCallback cb = null;
             while (cb == null && result.Attempts < ListenAttempts)

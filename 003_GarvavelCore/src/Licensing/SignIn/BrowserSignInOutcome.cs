@@ -15,6 +15,7 @@ namespace Garvavel.Core.Licensing.SignIn
         PortFail,
         ProviderError,
         ExchangeFailed,
-        ClockSkew
+        ClockSkew,
+        NotConfigured
     }
 }
