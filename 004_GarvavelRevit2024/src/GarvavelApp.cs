@@ -60,18 +60,18 @@ public class GarvavelApp : IExternalApplication
         // Diagnostics first, so a startup crash is itself reportable.
         try { DiagnosticsHost.Install(application, startupSw); } catch { /* never fail startup */ }
 
-        try { TelemetryService.Reload(); } catch (Exception ex) { StartupFail("telemetry", DiagReason.ModuleInit, ex); }
-        try { GarvavelEncodings.EnsureRegistered(); } catch (Exception ex) { StartupFail("encoding", DiagReason.Encoding, ex); }
+        try { TelemetryService.Reload(); } catch (Exception ex) { StartupFail("telemetry", DiagReason.telemetry_init_failed, ex); }
+        try { GarvavelEncodings.EnsureRegistered(); } catch (Exception ex) { StartupFail("encoding", DiagReason.encoding_register_failed, ex); }
 
         try { InstallChannelDetector.DetectAndCache(typeof(GarvavelApp).Assembly.Location); }
-        catch (Exception ex) { StartupFail("channel", DiagReason.InstallChannel, ex); }
+        catch (Exception ex) { StartupFail("channel", DiagReason.channel_detect_failed, ex); }
 
         try { ShxFontMapWriter.HostRevitVersion = application.ControlledApplication.VersionNumber; }
-        catch (Exception ex) { StartupFail("host_version", DiagReason.Config, ex); }
+        catch (Exception ex) { StartupFail("host_version", DiagReason.host_version_failed, ex); }
 
         // Ribbon text must reflect the saved language before the panel is created below.
         try { L.Set(GarvavelConfig.Load().Language); }
-        catch (Exception ex) { StartupFail("language", DiagReason.Language, ex); }
+        catch (Exception ex) { StartupFail("language", DiagReason.language_failed, ex); }
 
         var assemblyPath = Assembly.GetExecutingAssembly().Location;
         var assemblyDir = Path.GetDirectoryName(assemblyPath) ?? "";
@@ -117,9 +117,9 @@ public class GarvavelApp : IExternalApplication
             // In the fallback, _account stays null, so RefreshAccountButton updates only the
             // separate sign-in and sign-out buttons.
             try { _signInButton = (PushButton)brandPanel.AddItem(signIn); }
-            catch (Exception ex) { GarvavelLog.Exception("startup.signInButton", ex); StartupFail("signin_button", DiagReason.Tab, ex); }
+            catch (Exception ex) { GarvavelLog.Exception("startup.signInButton", ex); StartupFail("signin_button", DiagReason.ribbon_button_failed, ex); }
             try { brandPanel.AddItem(activate); }
-            catch (Exception ex) { GarvavelLog.Exception("startup.offlineButton", ex); StartupFail("offline_button", DiagReason.Tab, ex); }
+            catch (Exception ex) { GarvavelLog.Exception("startup.offlineButton", ex); StartupFail("offline_button", DiagReason.ribbon_button_failed, ex); }
             try { _signOutButton = (PushButton)brandPanel.AddItem(signOutBtn); }
             catch (Exception ex) { GarvavelLog.Exception("startup.signOutButton", ex); }
         }
@@ -142,15 +142,15 @@ public class GarvavelApp : IExternalApplication
                 brandPanel.AddItem(aboutBrand);
                 brandPanel.AddItem(reportIssue);
             }
-            catch (Exception ex) { StartupFail("brand_stack_fallback", DiagReason.Stack, ex); }
+            catch (Exception ex) { StartupFail("brand_stack_fallback", DiagReason.ribbon_stack_failed, ex); }
             // The stacking failure is counted even when the fallback adds every button.
-            StartupFail("brand_stack", DiagReason.Stack, exBrandStack);
+            StartupFail("brand_stack", DiagReason.ribbon_stack_failed, exBrandStack);
         }
         }
         catch (Exception exBrand)
         {
             GarvavelLog.Exception("startup.brandPanel", exBrand);
-            StartupFail("brand_panel", DiagReason.Panel, exBrand);
+            StartupFail("brand_panel", DiagReason.ribbon_panel_failed, exBrand);
         }
 
         try
@@ -175,7 +175,7 @@ public class GarvavelApp : IExternalApplication
         catch (Exception exTools)
         {
             GarvavelLog.Exception("startup.toolsPanel", exTools);
-            StartupFail("tools_panel", DiagReason.Panel, exTools);
+            StartupFail("tools_panel", DiagReason.ribbon_panel_failed, exTools);
         }
 
         try
@@ -186,7 +186,7 @@ public class GarvavelApp : IExternalApplication
         catch (Exception exSolrivel)
         {
             GarvavelLog.Exception("startup.solrivelPanel", exSolrivel);
-            StartupFail("solrivel_panel", DiagReason.Panel, exSolrivel);
+            StartupFail("solrivel_panel", DiagReason.ribbon_panel_failed, exSolrivel);
         }
 
         try
@@ -197,7 +197,7 @@ public class GarvavelApp : IExternalApplication
         catch (Exception exOffice)
         {
             GarvavelLog.Exception("startup.officePanel", exOffice);
-            StartupFail("office_panel", DiagReason.Panel, exOffice);
+            StartupFail("office_panel", DiagReason.ribbon_panel_failed, exOffice);
         }
 
         // Icons are reloaded whenever Revit switches between light and dark theme.
@@ -230,7 +230,7 @@ public class GarvavelApp : IExternalApplication
         }
         catch (Exception ex)
         {
-            StartupFail("reload_handler", DiagReason.EventHook, ex);
+            StartupFail("reload_handler", DiagReason.subscribe_failed, ex);
             // Unlike the other stages, a failure to hook the reload handler is rethrown, so
             // startup fails instead of returning Succeeded.
             throw;
@@ -244,14 +244,14 @@ public class GarvavelApp : IExternalApplication
         catch (Exception ex)
         {
             GarvavelLog.Exception("startup.updateNotifier", ex);
-            StartupFail("update_notifier", DiagReason.UpdateCheck, ex);
+            StartupFail("update_notifier", DiagReason.updater_start_failed, ex);
         }
 
         try { LicenseManager.BeginBackgroundRefresh(); }
-        catch (Exception ex) { GarvavelLog.Exception("startup.licenseRefresh", ex); StartupFail("license_refresh", DiagReason.LicenseCheck, ex); }
+        catch (Exception ex) { GarvavelLog.Exception("startup.licenseRefresh", ex); StartupFail("license_refresh", DiagReason.license_refresh_failed, ex); }
 
         try { Garvavel.Core.Licensing.Server.ServerLicenseSource.BeginLeaseRenewal(); }
-        catch (Exception ex) { GarvavelLog.Exception("startup.leaseRenewal", ex); StartupFail("lease_renewal", DiagReason.LicenseLease, ex); }
+        catch (Exception ex) { GarvavelLog.Exception("startup.leaseRenewal", ex); StartupFail("lease_renewal", DiagReason.lease_start_failed, ex); }
 
         try
         {
@@ -263,7 +263,7 @@ public class GarvavelApp : IExternalApplication
             // A user who has switched it on gets the server as part of startup.
             if (GarvavelConfig.Load().McpBridgeEnabled) _mcpBridge.Start();
         }
-        catch (Exception ex) { GarvavelLog.Exception("startup.mcpBridge", ex); StartupFail("mcp_bridge", DiagReason.McpInit, ex); }
+        catch (Exception ex) { GarvavelLog.Exception("startup.mcpBridge", ex); StartupFail("mcp_bridge", DiagReason.mcp_start_failed, ex); }
 
         try
         {
@@ -306,12 +306,12 @@ public class GarvavelApp : IExternalApplication
             _telemetryNotifier = new TelemetryNotifier();
             _telemetryNotifier.Start(application);
         }
-        catch (Exception ex) { GarvavelLog.Exception("startup.telemetry", ex); StartupFail("telemetry", DiagReason.ModuleInit, ex); }
+        catch (Exception ex) { GarvavelLog.Exception("startup.telemetry", ex); StartupFail("telemetry", DiagReason.telemetry_init_failed, ex); }
 
         // Startup still returns Succeeded; partial failure is reported as a single diagnostic,
         // counted by StartupFail.
         if (_startupFailed > 0)
-            Diag.Error("startup", "partial", DiagReason.StartupPartial, null);
+            Diag.Error("startup", "partial", DiagReason.startup_partial, null);
 
         return Result.Succeeded;
     }
@@ -449,8 +449,8 @@ public class GarvavelApp : IExternalApplication
             GarvavelLog.Exception("startup.toolSplit." + splitId, ex);
             // If the split cannot be created, both buttons are added separately and each failure
             // is counted.
-            try { panel.AddItem(action); } catch (Exception ex2) { StartupFail("tool_" + action.Name, DiagReason.Tab, ex2); }
-            try { panel.AddItem(restore); } catch (Exception ex2) { StartupFail("tool_" + restore.Name, DiagReason.Tab, ex2); }
+            try { panel.AddItem(action); } catch (Exception ex2) { StartupFail("tool_" + action.Name, DiagReason.ribbon_button_failed, ex2); }
+            try { panel.AddItem(restore); } catch (Exception ex2) { StartupFail("tool_" + restore.Name, DiagReason.ribbon_button_failed, ex2); }
         }
     }
 
@@ -575,8 +575,8 @@ public class GarvavelApp : IExternalApplication
         // "fix-text-dark-16.png" and "fix-text.png" becomes "fix-text-dark.png". The file name is
         // expected to end in ".png".
         var themed = file.EndsWith("-16.png")
-            ? file[..^"-16.png".Length] + "-" + theme + "-16.png"
-            : file[..^".png".Length] + "-" + theme + ".png";
+            ? file.Substring(0, file.Length - "-16.png".Length) + "-" + theme + "-16.png"
+            : file.Substring(0, file.Length - ".png".Length) + "-" + theme + ".png";
         // When the themed file is missing or fails to load, the plain file is used; null means
         // neither could be loaded and the button shows no image.
         return LoadImage(dir, themed) ?? LoadImage(dir, file);

@@ -45,7 +45,7 @@ namespace Garvavel.Revit2024.Commands
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            if (!LicenseGuard.Ensure(commandData)) { Diag.Error("apply_ctb", "gate", DiagReason.LicenseDenied); return Result.Cancelled; }
+            if (!LicenseGuard.Ensure(commandData)) { Diag.Error("apply_ctb", "gate", DiagReason.license_denied); return Result.Cancelled; }
             UIDocument uidoc = commandData.Application.ActiveUIDocument;
             if (uidoc == null) { message = L.T("common.noActiveDoc"); return Result.Failed; }
             Document doc = uidoc.Document;
@@ -151,7 +151,7 @@ namespace Garvavel.Revit2024.Commands
             }
             catch (Exception ex)
             {
-                Diag.Error("apply_ctb", "resolve", DiagReason.CadPathUnresolvable, ex);
+                Diag.Error("apply_ctb", "resolve", DiagReason.path_resolve_failed, ex);
                 return null;
             }
         }
@@ -173,7 +173,7 @@ namespace Garvavel.Revit2024.Commands
             }
             catch (Exception ex)
             {
-                Diag.Error("apply_ctb", "discover", DiagReason.CadNoSource, ex);
+                Diag.Error("apply_ctb", "discover", DiagReason.ctb_discover_failed, ex);
             }
             return hits;
         }
@@ -182,13 +182,13 @@ namespace Garvavel.Revit2024.Commands
         private static IEnumerable<string> SafeEnumerateCtb(string dir)
         {
             try { return Directory.EnumerateFiles(dir, "*.ctb", SearchOption.TopDirectoryOnly); }
-            catch (Exception ex) { Diag.Error("apply_ctb", "discover", DiagReason.CadNoSource, ex); return Array.Empty<string>(); }
+            catch (Exception ex) { Diag.Error("apply_ctb", "discover", DiagReason.ctb_discover_failed, ex); return Array.Empty<string>(); }
         }
 
         private static IEnumerable<string> SafeEnumerateDirectories(string dir)
         {
             try { return Directory.EnumerateDirectories(dir); }
-            catch (Exception ex) { Diag.Error("apply_ctb", "discover", DiagReason.CadNoSource, ex); return Array.Empty<string>(); }
+            catch (Exception ex) { Diag.Error("apply_ctb", "discover", DiagReason.ctb_discover_failed, ex); return Array.Empty<string>(); }
         }
 
         // ---- Apply ------------------------------------------------------
@@ -203,7 +203,7 @@ namespace Garvavel.Revit2024.Commands
             var import = doc.GetElement(new ElementId(choice.SelectedElementIdValue)) as ImportInstance;
             if (import == null)
             {
-                Diag.Error("apply_ctb", "resolve", DiagReason.ViewElementNotFound);
+                Diag.Error("apply_ctb", "resolve", DiagReason.link_missing);
                 VitDialog.Info(handle, "Garvavel — " + L.T("ctb.title.short"),
                     L.T("ctb.err.linkNotFound"), null, L.T("common.close"));
                 return Result.Cancelled;
@@ -214,7 +214,7 @@ namespace Garvavel.Revit2024.Commands
             catch (Exception ex)
             {
                 GarvavelLog.Exception("ctb.apply.parse", ex);
-                Diag.Error("apply_ctb", "parse", DiagReason.CtbParseFailed, ex);
+                Diag.Error("apply_ctb", "parse", DiagReason.ctb_parse_failed, ex);
                 VitDialog.Info(handle, "Garvavel — " + L.T("ctb.title.short"),
                     L.T("ctb.err.parse"), null, L.T("common.close"));
                 return Result.Failed;
@@ -225,7 +225,7 @@ namespace Garvavel.Revit2024.Commands
             // explanation.
             if (scan.Layers.Count == 0)
             {
-                Diag.Error("apply_ctb", "read", DiagReason.CtbNoLayers);
+                Diag.Error("apply_ctb", "read", DiagReason.no_layers);
                 VitDialog.Info(handle, "Garvavel — " + L.T("ribbon.applyCtb").Replace("\n", " "),
                     L.T("ctb.error.noLayers.title"),
                     L.T(readKey ?? "ctb.error.noLayers.body"),
@@ -268,7 +268,7 @@ namespace Garvavel.Revit2024.Commands
                 // A failed commit is only logged. The snapshots and the success toast below still
                 // go ahead.
                 if (tx.Commit() != TransactionStatus.Committed)
-                    Diag.Error("apply_ctb", "apply", DiagReason.TxCommitFailed);
+                    Diag.Error("apply_ctb", "apply", DiagReason.commit_not_committed);
             }
 
             // -1 is the project-wide key. It is the same sentinel that CollectLinksInView,
@@ -325,7 +325,7 @@ namespace Garvavel.Revit2024.Commands
             var import = doc.GetElement(new ElementId(choice.SelectedElementIdValue)) as ImportInstance;
             if (import == null)
             {
-                Diag.Error("apply_ctb", "restore", DiagReason.ViewElementNotFound);
+                Diag.Error("apply_ctb", "restore", DiagReason.link_missing);
                 VitDialog.Info(handle, "Garvavel — " + L.T("ctb.restoreTitle.short"),
                     L.T("ctb.restore.linkNotFound"), null, L.T("common.close"));
                 return Result.Cancelled;
@@ -338,7 +338,7 @@ namespace Garvavel.Revit2024.Commands
                                ?? cache.Get(import.Id.Value, -1L);
             if (entry == null)
             {
-                Diag.Error("apply_ctb", "restore", DiagReason.CtbNoRestoreRecord);
+                Diag.Error("apply_ctb", "restore", DiagReason.no_record);
                 VitDialog.Info(handle, "Garvavel — " + L.T("ctb.restoreTitle.short"),
                     L.T("ctb.restore.noRecord"), null, L.T("common.close"));
                 return Result.Cancelled;
@@ -373,7 +373,7 @@ namespace Garvavel.Revit2024.Commands
                         catch (Exception ex)
                         {
                             GarvavelLog.Exception("ctb.restore.override", ex);
-                            Diag.Error("apply_ctb", "restore", DiagReason.RestoreFailed, ex);
+                            Diag.Error("apply_ctb", "restore", DiagReason.restore_entry_failed, ex);
                             continue;
                         }
                     }
@@ -392,14 +392,14 @@ namespace Garvavel.Revit2024.Commands
                         catch (Exception ex)
                         {
                             GarvavelLog.Exception("ctb.restore.global", ex);
-                            Diag.Error("apply_ctb", "restore", DiagReason.RestoreFailed, ex);
+                            Diag.Error("apply_ctb", "restore", DiagReason.restore_entry_failed, ex);
                             continue;
                         }
                     }
                     restored++;
                 }
                 if (tx.Commit() != TransactionStatus.Committed)
-                    Diag.Error("apply_ctb", "restore", DiagReason.TxCommitFailed);
+                    Diag.Error("apply_ctb", "restore", DiagReason.commit_not_committed);
             }
 
             // The record is removed even when some layers failed or the commit failed, so a second
@@ -468,7 +468,7 @@ namespace Garvavel.Revit2024.Commands
                 if (exporter == null)
                 {
                     failureKey = "ctb.error.noEngine.body";
-                    Diag.Error("apply_ctb", "dwg", DiagReason.EngineUnavailable);
+                    Diag.Error("apply_ctb", "dwg", DiagReason.autocad_missing);
                     GarvavelLog.Write("ctb.apply.dwg_no_accore", "source=" + GarvavelLog.Tok(sourcePath));
                     return new DwgLayerColorScan(Array.Empty<DwgLayerColor>());
                 }
@@ -483,7 +483,7 @@ namespace Garvavel.Revit2024.Commands
                     // The export error is turned into a message key. DoApply shows that key in
                     // place of the generic no-layers body.
                     failureKey = FixFailureText.CtbBodyKey(exportError);
-                    Diag.Error("apply_ctb", "dwg", DiagReason.DxfExportFailed);
+                    Diag.Error("apply_ctb", "dwg", DiagReason.dwg_export_failed);
                     GarvavelLog.Write("ctb.apply.dwg_export_fail",
                         "source=" + GarvavelLog.Tok(sourcePath) + " err=" + exportError);
                     return new DwgLayerColorScan(Array.Empty<DwgLayerColor>());
@@ -518,9 +518,9 @@ namespace Garvavel.Revit2024.Commands
         /// reason codes. Anything else maps to a generic read failure.
         /// </summary>
         private static Garvavel.Core.Diagnostics.DiagReason ReadReason(string reason)
-            => reason.StartsWith("io", StringComparison.Ordinal) ? Garvavel.Core.Diagnostics.DiagReason.CtbFileMissing
-             : reason.StartsWith("access", StringComparison.Ordinal) ? Garvavel.Core.Diagnostics.DiagReason.CtbFileLocked
-             : Garvavel.Core.Diagnostics.DiagReason.LayerReadFailed;
+            => reason.StartsWith("io", StringComparison.Ordinal) ? Garvavel.Core.Diagnostics.DiagReason.read_io
+             : reason.StartsWith("access", StringComparison.Ordinal) ? Garvavel.Core.Diagnostics.DiagReason.read_access
+             : Garvavel.Core.Diagnostics.DiagReason.read_parse;
 
         private static Category FindSubCategory(ImportInstance import, string layerName)
         {
@@ -551,7 +551,7 @@ namespace Garvavel.Revit2024.Commands
             }
             catch (Exception ex)
             {
-                Diag.Error("apply_ctb", "state", DiagReason.ApiNull, ex);
+                Diag.Error("apply_ctb", "state", DiagReason.snapshot_failed, ex);
             }
 
             int weight = -1;
@@ -562,7 +562,7 @@ namespace Garvavel.Revit2024.Commands
             }
             catch (Exception ex)
             {
-                Diag.Error("apply_ctb", "state", DiagReason.ApiNull, ex);
+                Diag.Error("apply_ctb", "state", DiagReason.snapshot_failed, ex);
             }
 
             // Restore finds the layer again by this name, so an empty name will match no
@@ -601,7 +601,7 @@ namespace Garvavel.Revit2024.Commands
             catch (Exception ex)
             {
                 GarvavelLog.Exception("ctb.apply.perview", ex);
-                Diag.Error("apply_ctb", "apply", DiagReason.SetOverrideFailed, ex);
+                Diag.Error("apply_ctb", "apply", DiagReason.apply_perview_failed, ex);
             }
         }
 
@@ -625,7 +625,7 @@ namespace Garvavel.Revit2024.Commands
             catch (Exception ex)
             {
                 GarvavelLog.Exception("ctb.apply.global", ex);
-                Diag.Error("apply_ctb", "apply", DiagReason.AciLookupFailed, ex);
+                Diag.Error("apply_ctb", "apply", DiagReason.apply_global_failed, ex);
             }
         }
 

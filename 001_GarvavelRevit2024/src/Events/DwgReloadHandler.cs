@@ -122,7 +122,7 @@ namespace Garvavel.Revit2024.Events
             {
                 GarvavelLog.Exception("reload.event", ex);
                 Garvavel.Core.Diagnostics.Diag.Error(DiagCategory.Startup, "reload_event",
-                    Garvavel.Core.Diagnostics.DiagReason.IronPythonLoadFailed, ex);
+                    Garvavel.Core.Diagnostics.DiagReason.auto_fix_failed, ex);
             }
         }
 
@@ -166,21 +166,21 @@ namespace Garvavel.Revit2024.Events
             FixOutcome outcome = null;
             try
             {
-                // The fix runs under the gate; commitTrial is passed separately so a trial use is
+                // The fix runs under the gate; commit is passed separately so a trial use is
                 // recorded through SilentRun rather than here.
                 SilentRun.Execute(gate,
-                    execute: () =>
+                    fix: () =>
                     {
                         outcome = FixGibberishCommand.RunSilently(uiDoc, snapshot);
                         return outcome.FixedCount;
                     },
-                    commitTrial: () => LicenseGuard.CommitTrialUse("reload.refix"));
+                    commit: () => LicenseGuard.CommitTrialUse("reload.refix"));
             }
             catch (Exception ex)
             {
                 GarvavelLog.Exception("reload.exec", ex);
                 Garvavel.Core.Diagnostics.Diag.Error(DiagCategory.Startup, "reload_exec",
-                    Garvavel.Core.Diagnostics.DiagReason.IronPythonLoadFailed, ex);
+                    Garvavel.Core.Diagnostics.DiagReason.auto_fix_failed, ex);
                 GarvavelToast.Show(Garvavel.Core.I18n.L.T("auto.failed"), true, toastHandle, 6000);
                 return;
             }
@@ -191,7 +191,7 @@ namespace Garvavel.Revit2024.Events
             else if (outcome.FailCount > 0)
             {
                 Garvavel.Core.Diagnostics.Diag.Error(DiagCategory.Startup, "reload_partial",
-                    DiagReason.IronPythonLoadFailed);
+                    DiagReason.fix_partial_failure);
                 GarvavelToast.Show(Garvavel.Core.I18n.L.T("auto.partial.prefix") + outcome.FailCount + Garvavel.Core.I18n.L.T("auto.partial.mid") + snapshot.Count + Garvavel.Core.I18n.L.T("auto.partial.suffix"), true, toastHandle, 6000);
             }
         }
@@ -211,7 +211,7 @@ namespace Garvavel.Revit2024.Events
             catch (Exception ex)
             {
                 Garvavel.Core.Diagnostics.Diag.Error(DiagCategory.Startup, "resolve_path",
-                    Garvavel.Core.Diagnostics.DiagReason.DwgGibberishRegexFailed, ex);
+                    Garvavel.Core.Diagnostics.DiagReason.path_resolve_failed, ex);
                 return null;
             }
         }

@@ -74,7 +74,7 @@ namespace Garvavel.Revit2024.Telemetry
                 cfg.Save();
                 GarvavelLog.Write("telemetry.notice", "shown kind=" + kind);
 
-                bool preseeded = kind == TelemetryNoticeKind.Preseeded;
+                bool preseeded = kind == TelemetryNoticeKind.On;
                 var hwnd = Process.GetCurrentProcess().MainWindowHandle;
                 var dlg = new VitDialog(L.T("telemetry.notice.title"))
                     .Head(L.T(preseeded ? "telemetry.notice.head.on" : "telemetry.notice.head.off"))

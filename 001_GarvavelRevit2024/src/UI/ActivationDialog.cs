@@ -166,7 +166,7 @@ namespace Garvavel.Revit2024.UI
                 }
                 catch (Exception ex)
                 {
-                    LicDiag.Err("activate", "activate_dialog", DiagReason.activation_unknown, ex);
+                    LicDiag.Err("activate", "activate_dialog", DiagReason.activate_failed, ex);
                     error.Text = L.T("activate.err.invalid");
                     error.Visibility = Visibility.Visible;
                     return;

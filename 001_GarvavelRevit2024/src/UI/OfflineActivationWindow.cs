@@ -43,7 +43,7 @@ namespace Garvavel.Revit2024.UI
             string code;
             // A failed machine-code read is logged and leaves the box empty rather than stopping
             // the window from opening, so the member can still paste a key.
-            try { code = OfflineKey.MachineCodeHere(); } catch (Exception ex) { LicDiag.Err("sign_in", "offline_window", DiagReason.OfflineMonitorRead, ex); code = ""; }
+            try { code = OfflineKey.MachineCodeHere(); } catch (Exception ex) { LicDiag.Err("sign_in", "offline_window", DiagReason.machine_code_failed, ex); code = ""; }
             var panel = new StackPanel { Margin = new Thickness(20) };
 
             panel.Children.Add(new TextBlock { Text = L.T("license.offline.title"), FontSize = 17, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 10) });
@@ -104,7 +104,7 @@ namespace Garvavel.Revit2024.UI
         {
             OfflineKeyResult r;
             try { r = OfflineKey.ActivateHere(_paste.Text); }
-            catch (Exception ex) { LicDiag.Err("sign_in", "offline_window", DiagReason.OfflineActivationMalformed, ex); r = new OfflineKeyResult { Ok = false, Reason = "malformed" }; }
+            catch (Exception ex) { LicDiag.Err("sign_in", "offline_window", DiagReason.offline_activation_failed, ex); r = new OfflineKeyResult { Ok = false, Reason = "malformed" }; }
             // Only success closes the window; a failure leaves the pasted text in place so it can
             // be corrected and submitted again.
             if (r.Ok) { Activated = true; Close(); }

@@ -58,7 +58,7 @@ namespace Garvavel.Revit2024.UI
             }
             catch (Exception ex)
             {
-                Diag.Error("layer_edit", "read", DiagReason.ReadFailed, ex);
+                Diag.Error("layer_edit", "read", DiagReason.template_read_failed, ex);
                 return null;
             }
         }

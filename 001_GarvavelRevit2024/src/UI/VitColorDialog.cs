@@ -171,7 +171,7 @@ namespace Garvavel.Revit2024.UI
                 if (!fromField)
                 {
                     double h = 0, s = 0, v = 0;
-                    ColorHsv.FromRgb(rr, gg, bb, ref h, ref s, ref v);
+                    ColorHsv.FromRgb(rr, gg, bb, out h, out s, out v);
                     // Greys and black report no usable hue, so the last hue is kept rather than
                     // snapping the strip to red.
                     if (s > 0 && v > 0) hue = h;

@@ -44,7 +44,7 @@ namespace Garvavel.Revit2024.Updater
             catch (Exception ex)
             {
                 GarvavelLog.Exception("update.subscribe", ex);
-                LicDiag.Err("update_check", "subscribe", DiagReason.hook_failed, ex);
+                LicDiag.Err("update_check", "subscribe", DiagReason.subscribe_failed, ex);
                 return;
             }
 
@@ -84,7 +84,7 @@ namespace Garvavel.Revit2024.Updater
                 catch (Exception ex)
                 {
                     GarvavelLog.Exception("update.task", ex);
-                    LicDiag.Err("update_check", "task", DiagReason.update_failed, ex);
+                    LicDiag.Err("update_check", "task", DiagReason.task_failed, ex);
                     _result = UpdateCheckResult.Failed("0.6.1", "unexpected error");
                 }
             });
@@ -137,7 +137,7 @@ namespace Garvavel.Revit2024.Updater
             catch (Exception ex)
             {
                 GarvavelLog.Exception("update.show", ex);
-                LicDiag.Err("update_check", "show", DiagReason.ui_failed, ex);
+                LicDiag.Err("update_check", "show", DiagReason.show_failed, ex);
             }
             finally { UnsubscribeOnce(); }
         }
@@ -147,7 +147,7 @@ namespace Garvavel.Revit2024.Updater
             if (_subscribed && _app != null)
             {
                 try { _app.Idling -= OnIdling; }
-                catch (Exception ex) { LicDiag.Err("update_check", "unsubscribe", DiagReason.timer_stopped, ex); }
+                catch (Exception ex) { LicDiag.Err("update_check", "unsubscribe", DiagReason.subscribe_failed, ex); }
                 _subscribed = false;
             }
         }
@@ -163,7 +163,7 @@ namespace Garvavel.Revit2024.Updater
             bool hasNotes = !string.IsNullOrEmpty(info.ReleaseNotesUrl);
             bool canSkip = !res.IsMandatory;
             InstallChannel installChannel = InstallChannelDetector.DetectAndCache(typeof(UpdateNotifier).Assembly.Location);
-            bool isStoreChannel = installChannel == InstallChannel.RevitStore;
+            bool isStoreChannel = installChannel == InstallChannel.AutodeskAppStore;
             bool hasStoreLink = isStoreChannel && !string.IsNullOrEmpty(info.StoreUrl);
 
             string body = L.T("update.currentPrefix") + res.CurrentVersion + ".\n"
@@ -246,7 +246,7 @@ namespace Garvavel.Revit2024.Updater
             catch (Exception ex)
             {
                 GarvavelLog.Exception("update.skip", ex);
-                LicDiag.Err("update_check", "skip", DiagReason.write_failed, ex);
+                LicDiag.Err("update_check", "skip", DiagReason.config_save_failed, ex);
             }
         }
     }

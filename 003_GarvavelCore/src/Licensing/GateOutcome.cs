@@ -37,5 +37,10 @@ namespace Garvavel.Core.Licensing
         /// is never consumed.
         /// </summary>
         TrialExhausted,
+        /// <summary>
+        /// The check itself failed: this one request is denied without claiming the trial is
+        /// exhausted or the subscription blocked.
+        /// </summary>
+        TransientlyUnknown,
     }
 }

@@ -67,6 +67,12 @@ namespace Garvavel.Core.State
                 return true;
             });
 
+        /// <summary>The saved layer originals of a document, keyed by layer name.</summary>
+        public IReadOnlyList<KeyValuePair<string, LayerOriginalEntry>> LayersFor(string docKey)
+            => _layers.TryGetValue(docKey ?? "", out var doc) ? doc.ToList() : new List<KeyValuePair<string, LayerOriginalEntry>>();
+
+        public void RemoveLayer(string docKey, string layerName) => Change(() => LayersOf(docKey).Remove(layerName));
+
         /// <summary>The saved xref entries of a document, keyed by raw layer name (one per view).</summary>
         public IReadOnlyList<KeyValuePair<string, XrefOriginalEntry>> XrefsFor(string docKey)
             => _xrefs.TryGetValue(docKey ?? "", out var list) ? list.ToList() : new List<KeyValuePair<string, XrefOriginalEntry>>();

@@ -10,6 +10,8 @@ namespace Garvavel.Core.Telemetry
         ValidationFailed,
         NotConfigured,
         NetworkError,
-        Cancelled
+        Cancelled,
+        Busy,
+        RateLimited
     }
 }

@@ -161,7 +161,7 @@ public class ApplyFontMapCommand : IExternalCommand
             switch (entry.Status)
             {
                 case ApplyEntryStatus.Added: added++; break;
-                case ApplyEntryStatus.Updated: updated++; break;
+                case ApplyEntryStatus.UpdatedManaged: updated++; break;
                 default: skipped++; break;
             }
         }

@@ -75,7 +75,7 @@ public class ArchiveShxCommand : IExternalCommand
             switch (e.Status)
             {
                 case ShxArchiveStatus.Moved: moved++; break;
-                case ShxArchiveStatus.Failed:
+                case ShxArchiveStatus.Error:
                     failed++;
                     failureLog.AppendLine($"  {e.SourcePath}: {e.Error}");
                     break;

@@ -24,6 +24,6 @@ internal static class DisplayEditKeys
         }
         catch { }
         try { return doc?.Title ?? string.Empty; }
-        catch (Exception ex) { Diag.Error("layer_edit","state",DiagReason.StateInvalid,ex); return string.Empty; }
+        catch (Exception ex) { Diag.Error("layer_edit","state",DiagReason.doc_key_failed,ex); return string.Empty; }
     }
 }

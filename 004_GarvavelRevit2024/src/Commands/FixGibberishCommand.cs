@@ -63,7 +63,7 @@ namespace Garvavel.Revit2024.Commands
             {
                 Telemetry.TelemetryService.Track("command_invoked",
                     "command", "fix_text", "success", false, "duration_ms", sw.ElapsedMilliseconds);
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "gate", Garvavel.Core.Diagnostics.DiagReason.LicenseBlocked);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "gate", Garvavel.Core.Diagnostics.DiagReason.license_denied);
                 return Result.Cancelled;
             }
 
@@ -121,7 +121,7 @@ namespace Garvavel.Revit2024.Commands
             // them stop the run before any file is changed.
             int dwgNeedingAutoCad = engineAvailable
                 ? 0
-                : selectedScans.Count(x => x.Format == DwgFileFormat.DWG);
+                : selectedScans.Count(x => x.Format == DwgFileFormat.Dwg);
             GarvavelLog.Write("fix", "precheck: engine=" + (engineAvailable ? "ok" : "missing")
                 + " dwgNeedingAutoCAD=" + dwgNeedingAutoCad);
             // Resolving the console here also fills DwgReverseService.LastResolution, which the
@@ -139,7 +139,7 @@ namespace Garvavel.Revit2024.Commands
                     "stage", "accore_missing",
                     "reason_code", "autocad_missing",
                     "session_id", Garvavel.Core.Diagnostics.DiagSession.Id);
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "precheck", Garvavel.Core.Diagnostics.DiagReason.AutocadMissing);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "precheck", Garvavel.Core.Diagnostics.DiagReason.autocad_missing);
                 if (new VitDialog(title).Head(missing.Text)
                         .Link("לפרטים באתר").Primary("סגור").Show(hwnd) == VitResult.Link1)
                 {
@@ -193,7 +193,7 @@ namespace Garvavel.Revit2024.Commands
                 }
                 catch { /* context is enrichment only */ }
                 Telemetry.TelemetryService.Track("fix_failed", failProps.ToArray());
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "precheck", Garvavel.Core.Diagnostics.DiagReason.EngineAccoreFailed);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "precheck", Garvavel.Core.Diagnostics.DiagReason.acad_alert);
                 return Result.Cancelled;
             }
 
@@ -231,7 +231,7 @@ namespace Garvavel.Revit2024.Commands
             if (outcome.FixedCount == 0 && outcome.FailCount > 0
                 && FixErrorClassifier.ReasonCode(outcome.FirstFailureReason) == "acad_alert")
             {
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "summary", Garvavel.Core.Diagnostics.DiagReason.EngineAccoreFailed);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "summary", Garvavel.Core.Diagnostics.DiagReason.acad_alert);
                 ShowAcadAlertDialog(title, hwnd, uiApp.Application);
                 return Result.Failed;
             }
@@ -257,7 +257,7 @@ namespace Garvavel.Revit2024.Commands
             // failure as the first failure. Without a path there is nothing to show.
             bool showRequirementsLink = outcome.FailCount > 0
                 && resolutionShown?.Path != null
-                && FixErrorClassifier.Classify(outcome.FirstFailureReason) == FixErrorCategory.AccoreFailure;
+                && FixErrorClassifier.Classify(outcome.FirstFailureReason) == FixErrorCategory.DwgConvertFailed;
             if (showRequirementsLink)
                 body += "\n\n" + Garvavel.Core.I18n.L.T("fix.err.accoreFailed") + "\n" + resolutionShown.Path;
 
@@ -276,7 +276,7 @@ namespace Garvavel.Revit2024.Commands
             var result = resultDialog.Primary(Garvavel.Core.I18n.L.T("common.close")).Show(hwnd);
 
             if (outcome.FailCount > 0)
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "summary", Garvavel.Core.Diagnostics.DiagReason.SummaryReportSignaled);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "summary", Garvavel.Core.Diagnostics.DiagReason.fix_partial_failure);
 
             // FailCount is checked again because, with no failures, the only link present is the
             // requirements link, and it would then be Link1.
@@ -424,11 +424,11 @@ namespace Garvavel.Revit2024.Commands
                 .Where(s => s.Link.SourcePath != null
                             && requested.Contains(s.Link.SourcePath)
                             && s.IsReadable
-                            && (s.Format == DwgFileFormat.DXF || s.Format == DwgFileFormat.DWG))
+                            && (s.Format == DwgFileFormat.Dxf || s.Format == DwgFileFormat.Dwg))
                 .ToList();
             GarvavelLog.Write("fix.silent", $"resolved {matched.Count}/{paths.Count} requested paths to readable scans");
             if (matched.Count == 0)
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "precheck", Garvavel.Core.Diagnostics.DiagReason.UserCancelled);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "precheck", Garvavel.Core.Diagnostics.DiagReason.no_readable_source);
 
             // Same "already fixed" gate as RunPipeline and the dialog.
             var silentCache = new GarvavelStateCache(configDir: null);
@@ -487,7 +487,7 @@ namespace Garvavel.Revit2024.Commands
             int archiveFailed = 0;
             foreach (var entry in archiveResults)
             {
-                if (entry.Status == ShxArchiveStatus.Failed)
+                if (entry.Status == ShxArchiveStatus.Error)
                 {
                     archiveFailed++;
                     GarvavelLog.Write("fix.shx.archive.fail",
@@ -527,7 +527,7 @@ namespace Garvavel.Revit2024.Commands
                 if (path == null) continue;
 
                 // Any format other than DXF or DWG is ignored without being counted.
-                if (scan.Format == DwgFileFormat.DXF)
+                if (scan.Format == DwgFileFormat.Dxf)
                 {
                     GarvavelLog.Write("fix.dxf.start", "path=" + GarvavelLog.Tok(path));
                     var res = dxfReverser.Reverse(path);
@@ -548,10 +548,10 @@ namespace Garvavel.Revit2024.Commands
                         outcome.FailCount++;
                         outcome.NoteFailure(res.Error);
                         outcome.Errors.AppendLine("  ✗ " + Path.GetFileName(path) + FailureSuffix(res.Error));
-                        Garvavel.Core.Diagnostics.Diag.Error("fix_text", "dxf", Garvavel.Core.Diagnostics.DiagReason.DxfReverseFailed);
+                        Garvavel.Core.Diagnostics.Diag.Error("fix_text", "dxf", Garvavel.Core.Diagnostics.DiagReason.reverse_failed);
                     }
                 }
-                else if (scan.Format == DwgFileFormat.DWG)
+                else if (scan.Format == DwgFileFormat.Dwg)
                 {
                     if (dwgService == null)
                     {
@@ -565,7 +565,7 @@ namespace Garvavel.Revit2024.Commands
                         continue;
                     }
                     GarvavelLog.Write("fix.dwg.start", "path=" + GarvavelLog.Tok(path));
-                    var res = dwgService.Reverse(path, backupDirectory: null);
+                    var res = dwgService.Reverse(path, tempDir: null);
                     var logEv = "fix.dwg.result";
                     GarvavelLog.Write(logEv, $"success={res.Success} reversed={res.Reversed} backup={GarvavelLog.Tok(res.BackupPath)} dataLoss={res.DataLossDetected} err={res.Error ?? "(none)"}");
                     if (res.Success)
@@ -721,7 +721,7 @@ namespace Garvavel.Revit2024.Commands
                 {
                     // The null-forgiving operator relies on the check above: this branch is
                     // reached only when the file is not DXF and dwgService is not null.
-                    var r = dwgService!.Reverse(xref, backupDirectory: null);
+                    var r = dwgService!.Reverse(xref, tempDir: null);
                     ok = r.Success; reversed = r.Reversed; backup = r.BackupPath; err = r.Error;
                     foreach (var n in r.ShxFonts) detectedFonts.Add(n);
                     foreach (var s in r.HebrewEvidenceFontStems) evidenceFontStems.Add(s);
@@ -751,7 +751,7 @@ namespace Garvavel.Revit2024.Commands
                     // call NoteFailure, so a run where only xrefs failed can still count as clean,
                     // and the first failure reason is never taken from an xref.
                     outcome.Errors.AppendLine("  ⚠ xref " + Path.GetFileName(xref) + Garvavel.Core.I18n.L.T("fix.err.fileGeneric"));
-                    Garvavel.Core.Diagnostics.Diag.Error("fix_text", "xref", Garvavel.Core.Diagnostics.DiagReason.FixXrefFailed);
+                    Garvavel.Core.Diagnostics.Diag.Error("fix_text", "xref", Garvavel.Core.Diagnostics.DiagReason.xref_fix_failed);
                 }
             }
         }
@@ -773,9 +773,9 @@ namespace Garvavel.Revit2024.Commands
                 // Anything unknown, or a parse error, gives the generic failure.
                 return Garvavel.Core.Diagnostics.DiagReasonExt.IsKnown(code)
                     ? (Garvavel.Core.Diagnostics.DiagReason)System.Enum.Parse(typeof(Garvavel.Core.Diagnostics.DiagReason), code)
-                    : Garvavel.Core.Diagnostics.DiagReason.FixGenericFailure;
+                    : Garvavel.Core.Diagnostics.DiagReason.unknown;
             }
-            catch { return Garvavel.Core.Diagnostics.DiagReason.FixGenericFailure; }
+            catch { return Garvavel.Core.Diagnostics.DiagReason.unknown; }
         }
 
         /// <summary>Why the ACCORE runtime could not run for a file: the resolution
@@ -786,10 +786,10 @@ namespace Garvavel.Revit2024.Commands
             // Any code not listed here, including null, is treated as AutoCAD missing.
             switch (resolutionCode)
             {
-                case "trueview_only": return Garvavel.Core.Diagnostics.DiagReason.EngineAccoreTrueviewOnly;
-                case "stale_registry": return Garvavel.Core.Diagnostics.DiagReason.EngineAccoreStaleRegistry;
-                case "override_invalid": return Garvavel.Core.Diagnostics.DiagReason.EngineOverrideInvalid;
-                default: return Garvavel.Core.Diagnostics.DiagReason.EngineAccoreMissing;
+                case "trueview_only": return Garvavel.Core.Diagnostics.DiagReason.accore_trueview_only;
+                case "stale_registry": return Garvavel.Core.Diagnostics.DiagReason.accore_stale_registry;
+                case "override_invalid": return Garvavel.Core.Diagnostics.DiagReason.accore_override_invalid;
+                default: return Garvavel.Core.Diagnostics.DiagReason.accore_none;
             }
         }
 
@@ -812,7 +812,7 @@ namespace Garvavel.Revit2024.Commands
                 // The exception message is passed on to the user-facing warning, and null is
                 // returned so the caller can go on.
                 error = ex.Message;
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "fontmap", Garvavel.Core.Diagnostics.DiagReason.FontmapRefreshFailed, ex);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "fontmap", Garvavel.Core.Diagnostics.DiagReason.fontmap_apply_failed, ex);
                 return null;
             }
         }
@@ -859,7 +859,7 @@ namespace Garvavel.Revit2024.Commands
             catch (Exception ex)
             {
                 GarvavelLog.Exception("fix.fontmap.detected", ex);
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "fontmap", Garvavel.Core.Diagnostics.DiagReason.FontmapDetectedFailed, ex);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "fontmap", Garvavel.Core.Diagnostics.DiagReason.fontmap_detect_failed, ex);
             }
         }
 
@@ -888,7 +888,7 @@ namespace Garvavel.Revit2024.Commands
             catch (Exception ex)
             {
                 GarvavelLog.Exception("fix.fontmap.visualMapped", ex);
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "fontmap", Garvavel.Core.Diagnostics.DiagReason.FontmapVisualReadFailed, ex);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "fontmap", Garvavel.Core.Diagnostics.DiagReason.fontmap_read_failed, ex);
                 return Array.Empty<string>();
             }
         }
@@ -902,7 +902,7 @@ namespace Garvavel.Revit2024.Commands
         /// Paths are resolved with ModelPathUtils.ConvertModelPathToUserVisiblePath
         /// and matched through the target set's comparer.
         /// </summary>
-        private static void ReloadCadLinks(Document doc, HashSet<string> targetPaths, out int ok, out int fail)
+        internal static void ReloadCadLinks(Document doc, HashSet<string> targetPaths, out int ok, out int fail)
         {
             ok = 0; fail = 0;
             GarvavelLog.Write("reload.begin", $"targets: {targetPaths.Count}");
@@ -940,7 +940,7 @@ namespace Garvavel.Revit2024.Commands
                 if (doc.GetElement(typeId) is not CADLinkType cadType)
                 {
                     GarvavelLog.Write("reload.skip.gone", $"typeId={typeId.Value} no longer resolves to CADLinkType");
-                    Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.ReloadSweepUnattempted);
+                    Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.reload_type_gone);
                     continue;
                 }
                 // One transaction per link type: if one reload fails or rolls back, the other
@@ -955,7 +955,7 @@ namespace Garvavel.Revit2024.Commands
                     {
                         GarvavelLog.Write("reload.tx.start.fail",
                             $"typeId={typeId.Value} could not start transaction");
-                        Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.ReloadCommitFailed);
+                        Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.reload_tx_start_failed);
                         fail++;
                         continue;
                     }
@@ -969,7 +969,7 @@ namespace Garvavel.Revit2024.Commands
                     else
                     {
                         GarvavelLog.Write("reload.commit.fail", $"typeId={typeId.Value} status={commitStatus}");
-                        Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.ReloadSweepFailed);
+                        Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.reload_commit_failed);
                         fail++;
                     }
                 }
@@ -977,7 +977,7 @@ namespace Garvavel.Revit2024.Commands
                 {
                     GarvavelLog.Write("reload.fail",
                         $"typeId={typeId.Value} name={GarvavelLog.Tok(cadType.Name)} {ex.GetType().Name}: {ex.Message}");
-                    Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.ReloadReloadFailed, ex);
+                    Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.reload_failed, ex);
                     // A rollback is tried only when the transaction is still open. If the
                     // exception came after Commit ended it, there is nothing left to roll back.
                     if (trans.HasStarted() && !trans.HasEnded())
@@ -985,7 +985,7 @@ namespace Garvavel.Revit2024.Commands
                         try { trans.RollBack(); }
                         catch (Exception rbEx) {
                             // a failed rollback need not be fatal but must be visible.
-                            Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.ReloadRollbackFailed, rbEx);
+                            Garvavel.Core.Diagnostics.Diag.Error("fix_text", "reload", Garvavel.Core.Diagnostics.DiagReason.reload_rollback_failed, rbEx);
                         }
                     }
                     // Every path through the loop body, apart from a type that no longer resolves,
@@ -1009,7 +1009,7 @@ namespace Garvavel.Revit2024.Commands
             }
             catch (Exception ex)
             {
-                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "scan", Garvavel.Core.Diagnostics.DiagReason.ProbeReadFailed, ex);
+                Garvavel.Core.Diagnostics.Diag.Error("fix_text", "scan", Garvavel.Core.Diagnostics.DiagReason.path_resolve_failed, ex);
                 return null;
             }
         }

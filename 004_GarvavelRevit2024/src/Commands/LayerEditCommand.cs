@@ -187,7 +187,7 @@ namespace Garvavel.Revit2024.Commands
         {
             if (!Licensing.LicenseGuard.Ensure(commandData, true, true, "Execute"))
             {
-                Core.Diagnostics.Diag.Error("layer_edit", "gate", Core.Diagnostics.DiagReason.LicenseDenied);
+                Core.Diagnostics.Diag.Error("layer_edit", "gate", Core.Diagnostics.DiagReason.license_denied);
                 return Result.Cancelled;
             }
             var uidoc = commandData.Application.ActiveUIDocument;
@@ -274,7 +274,7 @@ namespace Garvavel.Revit2024.Commands
                     catch (Exception e)
                     {
                         escTimer.Stop();
-                        Core.Diagnostics.Diag.Error("layer_edit", "esc_timer", Core.Diagnostics.DiagReason.UpdaterTimeout, e);
+                        Core.Diagnostics.Diag.Error("layer_edit", "esc_timer", Core.Diagnostics.DiagReason.ui_handler_failed, e);
                         // Rethrowing from a dispatcher tick lets the exception reach the
                         // dispatcher instead of being swallowed here.
                         throw;
@@ -395,7 +395,7 @@ namespace Garvavel.Revit2024.Commands
                     {
                         // An exception here leaves addedThisPick null, so the tint call below only
                         // processes pending removals.
-                        Core.State.GarvavelLog.Exception("layeredit.resolve", resolveEx);                 Core.Diagnostics.Diag.Error("layer_edit", "pick", Core.Diagnostics.DiagReason.UnexpectedSelection, resolveEx);
+                        Core.State.GarvavelLog.Exception("layeredit.resolve", resolveEx);                 Core.Diagnostics.Diag.Error("layer_edit", "pick", Core.Diagnostics.DiagReason.resolve_failed, resolveEx);
                     }
 
                     // Tint whatever was picked; skipped under an override-controlling
@@ -528,7 +528,7 @@ namespace Garvavel.Revit2024.Commands
                 // a doc already mid-transaction); proceed without the group so
                 // the edit still applies.
                 Core.State.GarvavelLog.Exception("layeredit.apply.group", gEx);
-                Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.TransactionRejected, gEx);
+                Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.apply_group_failed, gEx);
                 byEditingGroup = null;
             }
 
@@ -560,7 +560,7 @@ namespace Garvavel.Revit2024.Commands
                         catch (Exception visEx)
                         {
                             Core.State.GarvavelLog.Exception("layeredit.apply.visibility", visEx);
-                            Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.StrategyFailed, visEx);
+                            Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.apply_visibility_failed, visEx);
                         }
                     }
 
@@ -576,7 +576,7 @@ namespace Garvavel.Revit2024.Commands
                         catch (Exception colorEx)
                         {
                             Core.State.GarvavelLog.Exception("layeredit.apply.color", colorEx);
-                            Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.LedgerAppendFailed, colorEx);
+                            Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.apply_color_failed, colorEx);
                         }
                     }
 
@@ -591,7 +591,7 @@ namespace Garvavel.Revit2024.Commands
                         catch (Exception weightEx)
                         {
                             Core.State.GarvavelLog.Exception("layeredit.apply.lineweight", weightEx);
-                            Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.LedgerTrimFailed, weightEx);
+                            Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.apply_lineweight_failed, weightEx);
                         }
                     }
 
@@ -641,7 +641,7 @@ namespace Garvavel.Revit2024.Commands
                         catch (Exception ovEx)
                         {
                             Core.State.GarvavelLog.Exception("layeredit.apply.viewOverride", ovEx);
-                            Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.LedgerAppendFailed, ovEx);
+                            Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.apply_perview_failed, ovEx);
                         }
                     }
 
@@ -670,7 +670,7 @@ namespace Garvavel.Revit2024.Commands
                     catch (Exception regenEx)
                     {
                         Core.State.GarvavelLog.Exception("layeredit.apply.regen", regenEx);
-                        Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.ProbeFailed, regenEx);
+                        Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.regen_failed, regenEx);
                     }
                 }
 
@@ -697,7 +697,7 @@ namespace Garvavel.Revit2024.Commands
                     // If Assimilate fails, the inner transaction has already
                     // committed so the edit is applied — just not as one undo unit.
                     Core.State.GarvavelLog.Exception("layeredit.apply.assimilate", gaEx);
-                    Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.AssimilateFailed, gaEx);
+                    Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.assimilate_failed, gaEx);
                     // A second Assimilate is tried only if the first left the group still Started.
                     try { if (byEditingGroup.GetStatus() == TransactionStatus.Started) byEditingGroup.Assimilate(); } catch { }
                 }
@@ -705,7 +705,7 @@ namespace Garvavel.Revit2024.Commands
             }
             catch (Exception rethrowEx)
             {
-                Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.SaveFailed, rethrowEx);
+                Core.Diagnostics.Diag.Error("layer_edit", "apply", Core.Diagnostics.DiagReason.unhandled_layer_edit, rethrowEx);
                 // Collapse any still-open group on the exceptional path so a
                 // partial edit doesn't survive as the doc's pending unit.
                 try
@@ -767,7 +767,7 @@ namespace Garvavel.Revit2024.Commands
             {
                 // The command ran but changed nothing — record it so the trend
                 // line isn't silently missing points.
-                Core.Diagnostics.Diag.Error("layer_edit", "telemetry", Core.Diagnostics.DiagReason.NoProgress);
+                Core.Diagnostics.Diag.Error("layer_edit", "telemetry", Core.Diagnostics.DiagReason.zero_applied);
             }
 
             // Lightweight telemetry: no pick names, no layer names — enum + bool only

@@ -42,7 +42,7 @@ public class RestoreShxCommand : IExternalCommand
             switch (e.Status)
             {
                 case ShxArchiveStatus.Restored: restored++; break;
-                case ShxArchiveStatus.Failed:
+                case ShxArchiveStatus.Error:
                     failed++;
                     failureLog.AppendLine($"  {e.SourcePath}: {e.Error}");
                     break;

@@ -35,7 +35,7 @@ public class RestoreXrefEditsCommand : IExternalCommand
     {
         if (!LicenseGuard.Ensure(commandData, false, false))
         {
-            Diag.Error("xref_edit", "gate", DiagReason.Unknown);
+            Diag.Error("xref_edit", "gate", DiagReason.unknown);
             return Result.Cancelled;
         }
         UIDocument? uidoc = commandData.Application.ActiveUIDocument;
@@ -92,7 +92,7 @@ public class RestoreXrefEditsCommand : IExternalCommand
                     if (view == null) { skipped++; continue; }
                     // Prefer matching by SubCategory id; fall back to raw name.
                     Category? subcat = FindSubCategoryById(doc, e.SubcatIdValue) ?? FindSubCategoryByRawName(doc, rawName);
-                    if (subcat == null) { skipped++; Diag.Error("xref_edit", "restore", DiagReason.LinkNotFound); continue; }
+                    if (subcat == null) { skipped++; Diag.Error("xref_edit", "restore", DiagReason.layer_missing); continue; }
                     // Some sub-categories cannot be hidden in a given view. Calling
                     // SetCategoryHidden on them would throw, so they are skipped here instead.
                     if (!view.CanCategoryBeHidden(subcat.Id)) { skipped++; continue; }
@@ -107,14 +107,14 @@ public class RestoreXrefEditsCommand : IExternalCommand
                     // One bad entry must not abort the whole transaction, so the failure is logged
                     // and the loop continues.
                     GarvavelLog.Exception("xref.restore.entry", ex);
-                    Diag.Error("xref_edit", "restore", DiagReason.SaveFailed, ex);
+                    Diag.Error("xref_edit", "restore", DiagReason.restore_entry_failed, ex);
                     skipped++;
                 }
             }
             // A failed commit is only logged. The cache removal below still runs for the keys
             // collected inside the transaction.
             if (t.Commit() != TransactionStatus.Committed)
-                Diag.Error("xref_edit", "restore", DiagReason.TransactionCommitFailed);
+                Diag.Error("xref_edit", "restore", DiagReason.commit_not_committed);
         }
         // Remove only the entries we actually restored; keep skipped ones for safety.
         foreach (var pair in keysToRemove)

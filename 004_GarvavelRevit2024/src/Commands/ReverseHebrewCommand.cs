@@ -42,8 +42,7 @@ public class ReverseHebrewCommand : IExternalCommand
         var provider = new Garvavel.Revit2024.Dwg.RevitDwgLinkProvider(doc);
         var scanner = new DwgLinkScanner(provider);
         var reverser = new DxfTextReverser(
-            anchorPreservingFix: GarvavelConfig.Load().AnchorPreservingFix,
-            preserveInlineFormatting: true);
+            anchorPreservingFix: GarvavelConfig.Load().AnchorPreservingFix);
         IReadOnlyList<DwgScanResult> scanResults = scanner.Scan();
         var supportedDxf = new List<DwgScanResult>();
         var unsupportedDwg = new List<DwgScanResult>();
@@ -88,17 +87,17 @@ public class ReverseHebrewCommand : IExternalCommand
         tempStringVar.AppendLine("DXF: היפוך תווים ישיר ב-TEXT/MTEXT.");
         if (dwgSupport && unsupportedDwg.Count > 0)
         {
-            // Only the GarvavelHost converter can take DWGs without AutoCAD. With any other kind,
+            // Only the Engine converter can take DWGs without AutoCAD. With any other kind,
             // every DWG counts as going through AutoCAD. For example, 4 DWGs with 3
             // engine-readable gives needRevit=3 and viaAcad=1.
-            int needRevit = chosen.Kind == DwgConverterKind.GarvavelHost
-                ? EngineCoverage.CountNeedingNoAutocad(unsupportedDwg.Select(t => t.Link.SourcePath), EngineUse.Reverse)
+            int needRevit = chosen.Kind == DwgConverterKind.Engine
+                ? EngineCoverage.CountNeedingNoAutocad(unsupportedDwg.Select(t => t.Link.SourcePath), EngineUse.Fix)
                 : 0;
             int viaAcad = unsupportedDwg.Count - needRevit;
             if (needRevit > 0)
                 tempStringVar.AppendLine($"DWG: מנוע Garvavel קורא את הטקסט ומתקן אותו בקובץ המקורי, בלי AutoCAD ({needRevit} קישורים).");
             if (viaAcad > 0 && accoreModal != null)
-                tempStringVar.AppendLine($"DWG: {viaAcad} קישורים ({(chosen.Kind == DwgConverterKind.GarvavelHost ? "גרסה או גודל שהמנוע לא תומך בהם" : "בלי המנוע")}) יטופלו דרך AutoCAD: המרה ל-DXF, היפוך וחזרה ל-DWG. דקה-שתיים לכל קובץ.");
+                tempStringVar.AppendLine($"DWG: {viaAcad} קישורים ({(chosen.Kind == DwgConverterKind.Engine ? "גרסה או גודל שהמנוע לא תומך בהם" : "בלי המנוע")}) יטופלו דרך AutoCAD: המרה ל-DXF, היפוך וחזרה ל-DWG. דקה-שתיים לכל קובץ.");
             else if (viaAcad > 0)
                 tempStringVar.AppendLine($"DWG: {viaAcad} קישורים (גרסה או גודל שהמנוע לא תומך בהם) דורשים AutoCAD, שלא נמצא במחשב. הם יידחו והקבצים לא ישונו.");
         }

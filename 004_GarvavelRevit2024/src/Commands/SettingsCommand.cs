@@ -23,7 +23,7 @@ public class SettingsCommand : IExternalCommand
         // A gate refusal is logged with an Unknown reason and returns Cancelled, not Failed.
         if (!LicenseGuard.Ensure(commandData, false, false))
         {
-            Diag.Error("settings", "gate", DiagReason.Unknown);
+            Diag.Error("settings", "gate", DiagReason.unknown);
             return Result.Cancelled;
         }
         SettingsWindow.Show(Process.GetCurrentProcess().MainWindowHandle);

@@ -51,7 +51,7 @@ public class SignOutCommand : IExternalCommand
                 GarvavelApp.RefreshAccountButton();
                 // Result values other than ServerReleased and LocalOnly produce no message, though
                 // the account button is still refreshed.
-                if (result == SignOutResult.ServerReleased)
+                if (result == SignOutResult.Released)
                     GarvavelToast.ShowSuccess(L.T("signout.done"), owner);
                 else if (result == SignOutResult.LocalOnly)
                     VitDialog.Info(owner, "Garvavel", L.T("signout.done"), L.T("signout.localOnly"),

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Garvavel.Core.I18n;
 using Garvavel.Core.State;
 using Garvavel.Revit2024.UI;
 

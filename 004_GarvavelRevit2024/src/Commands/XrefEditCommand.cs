@@ -59,7 +59,7 @@ namespace Garvavel.Revit2024.Commands
             // Without a valid license, stop before touching the document.
             if (!LicenseGuard.Ensure(commandData, true, true))
             {
-                Diag.Error("xref_edit", "gate", DiagReason.AuthMissing, null, null);
+                Diag.Error("xref_edit", "gate", DiagReason.license_denied, null, null);
                 return Result.Cancelled;
             }
 
@@ -155,7 +155,7 @@ namespace Garvavel.Revit2024.Commands
             catch (Exception ex)
             {
                 GarvavelLog.Exception("xref.collect", ex);
-                Diag.Error("xref_edit", "collect", DiagReason.HostFailed, ex, null);
+                Diag.Error("xref_edit", "collect", DiagReason.xref_collect_failed, ex, null);
             }
 
             GarvavelLog.Write("xref.scan", $"link={GarvavelLog.Tok(xrefName)} xrefs={groups.Count} subcats={totalSubcats}");
@@ -238,7 +238,7 @@ namespace Garvavel.Revit2024.Commands
                         catch (Exception ex)
                         {
                             GarvavelLog.Exception("xref.apply.toggle", ex);
-                            Diag.Error("xref_edit", "apply", DiagReason.ToggleFailed, ex, null);
+                            Diag.Error("xref_edit", "apply", DiagReason.xref_toggle_failed, ex, null);
                             errors++;
                         }
                     }
@@ -260,7 +260,7 @@ namespace Garvavel.Revit2024.Commands
                 // trial-use count still follow.
                 if (tx.Commit() != TransactionStatus.Committed)
                 {
-                    Diag.Error("xref_edit", "apply", DiagReason.CommitFailed, null, null);
+                    Diag.Error("xref_edit", "apply", DiagReason.commit_not_committed, null, null);
                 }
             }
 

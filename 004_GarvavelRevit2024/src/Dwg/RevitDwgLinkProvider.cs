@@ -35,11 +35,11 @@ public sealed class RevitDwgLinkProvider : IDwgLinkProvider
                 if (!IsCadDwg(resolvedPath, name)) continue;
 
                 links.Add(new DwgLink(
-                    ElementId: inst.Id.Value,
-                    Name: name,
-                    Kind: inst.IsLinked ? DwgLinkKind.Linked : DwgLinkKind.Imported,
-                    SourcePath: resolvedPath,
-                    IsLoaded: isLoaded));
+                    elementId: inst.Id.Value,
+                    name: name,
+                    kind: inst.IsLinked ? DwgLinkKind.Link : DwgLinkKind.Import,
+                    sourcePath: resolvedPath,
+                    isLoaded: isLoaded));
             }
             catch (Exception ex)
             {
@@ -48,7 +48,7 @@ public sealed class RevitDwgLinkProvider : IDwgLinkProvider
                 GarvavelLog.Write(
                     "scan.import.skip",
                     $"id={inst.Id.Value} {ex.GetType().Name}: {ex.Message}");
-                Garvavel.Core.Diagnostics.Diag.Error(Garvavel.Core.Diagnostics.DiagFeature.FixText, "scan", Garvavel.Core.Diagnostics.DiagReason.NotDwg, ex);
+                Garvavel.Core.Diagnostics.Diag.Error(Garvavel.Core.Diagnostics.DiagCategory.FixText, "scan", Garvavel.Core.Diagnostics.DiagReason.link_scan_item_failed, ex);
             }
         }
 

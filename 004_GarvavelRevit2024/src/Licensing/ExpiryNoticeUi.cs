@@ -25,7 +25,7 @@ namespace Garvavel.Revit2024.Licensing
                 var forced = ForcedDialog.Current();
                 // Only the two forced grace states bypass the once-per-day rule; any other forced
                 // state follows the normal path.
-                var forcing = forced == ForcedDialogState.InGrace29 || forced == ForcedDialogState.InGrace30;
+                var forcing = forced == ForcedDialogState.NearExpiry || forced == ForcedDialogState.NearExpiryCode;
                 if (forcing)
                 {
                     if (_forcedShown) return;

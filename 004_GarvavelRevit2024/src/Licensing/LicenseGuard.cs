@@ -36,7 +36,7 @@ namespace Garvavel.Revit2024.Licensing
             var f0 = ForcedDialog.Current();
             // A forced grace state shows its notice before the license decision. A real activated
             // seat shows its notice further down, at the activated branch.
-            if (f0 == ForcedDialogState.InGrace29 || f0 == ForcedDialogState.InGrace30) ExpiryNoticeUi.MaybeShow();
+            if (f0 == ForcedDialogState.NearExpiry || f0 == ForcedDialogState.NearExpiryCode) ExpiryNoticeUi.MaybeShow();
             // Current() is read again here rather than reusing f0; the forced OfflineExpired state
             // skips the real check and goes straight to the blocked screen.
             if (ForcedDialog.Current() == ForcedDialogState.OfflineExpired)
@@ -53,7 +53,7 @@ namespace Garvavel.Revit2024.Licensing
             }
             // This first decision does not know about subscription problems or the trial count
             // yet; it only catches commands that are free outright.
-            var gateResult = LicenseGate.Decide(isActivated: false, countsAsUse, deferCommit);
+            var gateResult = LicenseGate.Decide(activated: false, countsAsUse, deferCommit, false, 0);
             if (gateResult == GateOutcome.Allow)
             {
                 // The gate allows outright: nothing to count and nothing to show.
@@ -82,14 +82,14 @@ namespace Garvavel.Revit2024.Licensing
 
             // isSubscriptionProblem is false here because every case that reaches this line has
             // already been dealt with above.
-            var decision = LicenseGate.Decide(isActivated: false, countsAsUse, deferCommit,
-                isSubscriptionProblem: false, trialUsesRemaining: LicenseManager.TrialRemaining());
-            // Both allowing outcomes show the trial notice; only AllowCounted records a use at
+            var decision = LicenseGate.Decide(activated: false, countsAsUse, deferCommit,
+                subscriptionProblem: false, trialRemaining: LicenseManager.TrialRemaining());
+            // Both allowing outcomes show the trial notice; only AllowConsumed records a use at
             // this point.
-            if (decision == GateOutcome.AllowDeferred || decision == GateOutcome.AllowCounted)
+            if (decision == GateOutcome.AllowDeferred || decision == GateOutcome.AllowConsumed)
             {
                 // AllowDeferred: the use is committed on success, so the remaining count is shown as is;
-                // AllowCounted records the use now.
+                // AllowConsumed records the use now.
                 int left = decision == GateOutcome.AllowDeferred
                     ? LicenseManager.TrialRemaining()
                     : LicenseManager.RecordTrialUse();
@@ -137,7 +137,7 @@ namespace Garvavel.Revit2024.Licensing
             catch (Exception ex)
             {
                 LicenseLog.Write("license.silent", $"command={commandName} failed closed: {ex.GetType().Name}");
-                LicDiag.Err("licence_check", "gate", Core.Diagnostics.DiagReason.LicSecureWallGateUncertain, ex);
+                LicDiag.Err("licence_check", "gate", Core.Diagnostics.DiagReason.gate_exception, ex);
                 // TransientlyUnknown denies this one request without claiming the trial is
                 // exhausted or blocked.
                 return GateOutcome.TransientlyUnknown;
@@ -196,7 +196,7 @@ namespace Garvavel.Revit2024.Licensing
         private static bool HandleSubscriptionProblem(IntPtr handle, LicenseCheckResult check, string commandName)
         {
             LicenseLog.Write("license.blocked", "command=" + commandName + " reason=" + check.Reason);
-            LicDiag.Err("licence_check", "gate", Core.Diagnostics.DiagReason.LicRequireActiveRefused);
+            LicDiag.Err("licence_check", "gate", Core.Diagnostics.DiagReason.subscription_problem);
 
             string title = LicenseMessages.BlockedTitle(check.Reason);
             string body = BlockedBody(check.Reason, check.ValidUntil);
@@ -276,7 +276,7 @@ namespace Garvavel.Revit2024.Licensing
             }
             catch (Exception ex)
             {
-                LicDiag.Err("licence_check", "gate", Core.Diagnostics.DiagReason.LicSurfaceShowFailed, ex);
+                LicDiag.Err("licence_check", "gate", Core.Diagnostics.DiagReason.show_failed, ex);
             }
 
             // This line is reached by a closed or dismissed dialog and by any exception; both deny
@@ -299,16 +299,16 @@ namespace Garvavel.Revit2024.Licensing
             if (LicenseManager.TrialBusy)
             {
                 LicenseLog.Write("license.trial.busy", "command=" + commandName);
-                LicDiag.Err("trial", "gate", Core.Diagnostics.DiagReason.LicTrialBusy);
+                LicDiag.Err("trial", "gate", Core.Diagnostics.DiagReason.trial_busy);
                 // A busy trial gets only a toast. No purchase screen is offered, because the trial
                 // may not actually be exhausted.
-                try { GarvavelToast.Show(Core.I18n.L.T("license.trial.busy"), false, handle); }
+                try { GarvavelToast.Show(Core.I18n.L.T("license.trial.busy"), false, handle, 4000); }
                 catch { /* no visual: the command still said no */ }
                 return false;
             }
 
             LicenseLog.Write("license.trial.exhausted", "command=" + commandName);
-            LicDiag.Err("trial", "gate", Core.Diagnostics.DiagReason.LicTrialExhaustedOpen);
+            LicDiag.Err("trial", "gate", Core.Diagnostics.DiagReason.trial_exhausted);
 
             try
             {
@@ -345,7 +345,7 @@ namespace Garvavel.Revit2024.Licensing
             }
             catch (Exception ex)
             {
-                LicDiag.Err("trial", "gate", Core.Diagnostics.DiagReason.LicSurfaceShowFailed, ex);
+                LicDiag.Err("trial", "gate", Core.Diagnostics.DiagReason.show_failed, ex);
             }
 
             LicenseLog.Write("license.deny", "command=" + commandName);
@@ -365,7 +365,7 @@ namespace Garvavel.Revit2024.Licensing
             }
             catch (Exception ex)
             {
-                LicDiag.Err("licence_check", "activate_dialog", Core.Diagnostics.DiagReason.LicSurfaceShowFailed, ex);
+                LicDiag.Err("licence_check", "activate_dialog", Core.Diagnostics.DiagReason.show_failed, ex);
             }
 
             if (result == null) return false;
@@ -400,7 +400,7 @@ namespace Garvavel.Revit2024.Licensing
             }
             catch (Exception ex)
             {
-                LicDiag.Err("licence_check", "open_site", Core.Diagnostics.DiagReason.LicSurfaceShowFailed, ex);
+                LicDiag.Err("licence_check", "open_site", Core.Diagnostics.DiagReason.browser_open_failed, ex);
             }
         }
     }

@@ -31,18 +31,18 @@ internal static class LicenseIssueReporter
         if (input is null) return;
 
         // The endpoint and key are read here, outside the flow's try, so a config load failure
-        // propagates to the caller rather than becoming a Transport outcome.
+        // propagates to the caller rather than becoming a NetworkError outcome.
         var cfg = Garvavel.Core.Telemetry.TelemetryConfig.Load();
         var report = new Garvavel.Core.Telemetry.IssueReport(
             message: BuildMessage(input, checkReason, commandName),
-            contact: null, email: input.Email,
+            reporterName: null, reporterEmail: input.Email,
             diagnostics: ReportContext.BuildDiagnostics(),
             installId: ReportContext.InstallId,
             appVersion: ReportContext.AppVersion,
-            revitVersion: ReportContext.RevitYear,
+            revitYear: ReportContext.RevitYear,
             language: ReportContext.Language,
-            licenseKeyIndex: ReportContext.LicenseKeyIndex,
-            type: input.Category, severity: "red");
+            licenseKeyId: ReportContext.LicenseKeyIndex,
+            category: input.Category, severity: "red");
 
         Garvavel.Core.Telemetry.IssueReportResult result;
         try
@@ -57,13 +57,13 @@ internal static class LicenseIssueReporter
         catch (System.Exception ex)
         {
             GarvavelLog.Exception("license.report.send", ex);
-            // Any exception from preview, redaction or upload is reported as a Transport failure
+            // Any exception from preview, redaction or upload is reported as NetworkError
             // carrying only the exception type name, so the user still gets the failure dialog.
-            result = new Garvavel.Core.Telemetry.IssueReportResult(Garvavel.Core.Telemetry.IssueReportOutcome.Transport, ex.GetType().Name);
+            result = new Garvavel.Core.Telemetry.IssueReportResult(Garvavel.Core.Telemetry.IssueReportOutcome.NetworkError, ex.GetType().Name);
         }
-        // Declined means the user rejected the preview; no confirmation or failure message is
+        // Cancelled means the user rejected the preview; no confirmation or failure message is
         // shown.
-        if (result.Outcome == Garvavel.Core.Telemetry.IssueReportOutcome.Declined) return;
+        if (result.Outcome == Garvavel.Core.Telemetry.IssueReportOutcome.Cancelled) return;
 
         var title = "Garvavel — " + L.T("license.report.title");
         if (result.Outcome == Garvavel.Core.Telemetry.IssueReportOutcome.Sent)
@@ -73,13 +73,13 @@ internal static class LicenseIssueReporter
         }
         else
         {
-            // Outcomes map to diagnostic reasons: Busy to Timeout, BadRequest to Http, RateLimited
-            // to Plan, and anything else, including Transport, to Offline.
+            // Outcomes map to diagnostic reasons: Busy to timeout, ValidationFailed to validation_failed, RateLimited
+            // to http_4xx, and anything else, including NetworkError, to offline.
             Garvavel.Core.Licensing.LicDiag.Err("licence_check", "issue_report",
-                result.Outcome == Garvavel.Core.Telemetry.IssueReportOutcome.Busy ? Garvavel.Core.Diagnostics.DiagReason.Timeout
-                : result.Outcome == Garvavel.Core.Telemetry.IssueReportOutcome.BadRequest ? Garvavel.Core.Diagnostics.DiagReason.Http
-                : result.Outcome == Garvavel.Core.Telemetry.IssueReportOutcome.RateLimited ? Garvavel.Core.Diagnostics.DiagReason.Plan
-                : Garvavel.Core.Diagnostics.DiagReason.Offline);
+                result.Outcome == Garvavel.Core.Telemetry.IssueReportOutcome.Busy ? Garvavel.Core.Diagnostics.DiagReason.timeout
+                : result.Outcome == Garvavel.Core.Telemetry.IssueReportOutcome.ValidationFailed ? Garvavel.Core.Diagnostics.DiagReason.validation_failed
+                : result.Outcome == Garvavel.Core.Telemetry.IssueReportOutcome.RateLimited ? Garvavel.Core.Diagnostics.DiagReason.http_4xx
+                : Garvavel.Core.Diagnostics.DiagReason.offline);
             GarvavelLog.Write("license.report", $"send failed outcome={result.Outcome} detail={result.Detail ?? ""} category={input.Category}");
             // The failure text ends with the support address so the user can still reach support
             // by email when the upload fails.

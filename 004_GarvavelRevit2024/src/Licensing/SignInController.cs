@@ -56,7 +56,7 @@ internal static class SignInController
         // BeginInvoke marshals back to the UI thread.
         SignInResult? stored = null;
         var flow = new Garvavel.Core.Licensing.SignIn.BrowserSignIn(
-            factory: () => new Garvavel.Core.Licensing.SignIn.LoopbackCallback(),
+            listen: () => new Garvavel.Core.Licensing.SignIn.LoopbackCallback(),
             openBrowser: url =>
             {
                 // Native default browser first; show the link only if that fails.
@@ -72,8 +72,8 @@ internal static class SignInController
                     throw;
                 }
             },
-            clock: () => DateTime.UtcNow,
-            say: (k, v) => GarvavelLog.Write(k, v));
+            utcNow: () => DateTime.UtcNow,
+            log: (k, v) => GarvavelLog.Write(k, v));
 
         _ = System.Threading.Tasks.Task.Run(async () =>
         {
@@ -93,10 +93,10 @@ internal static class SignInController
             {
                 GarvavelLog.Write("revit_signin_failed", ex.GetType().Name);
                 Garvavel.Core.Licensing.LicDiag.Err("sign_in", "run",
-                    Garvavel.Core.Diagnostics.DiagReason.Signin, ex);
+                    Garvavel.Core.Diagnostics.DiagReason.sign_in_failed, ex);
                 r = new Garvavel.Core.Licensing.SignIn.BrowserSignInResult
                 {
-                    Outcome = Garvavel.Core.Licensing.SignIn.BrowserSignInOutcome.Failed,
+                    Outcome = Garvavel.Core.Licensing.SignIn.BrowserSignInOutcome.ExchangeFailed,
                     Message = L.T("license.signin.failed"),
                 };
             }
@@ -167,7 +167,7 @@ internal static class SignInController
                     }
                     break;
                 // A user cancel needs no message; the user already knows.
-                case Garvavel.Core.Licensing.SignIn.BrowserSignInOutcome.Cancelled:
+                case Garvavel.Core.Licensing.SignIn.BrowserSignInOutcome.Canceled:
                     break;
                 default:
                     // TimedOut / Failed: say it here so the command the user asked
@@ -180,7 +180,7 @@ internal static class SignInController
         {
             GarvavelLog.Write("revit_signin_ui_failed", ex.GetType().Name);
             Garvavel.Core.Licensing.LicDiag.Err("sign_in", "finish",
-                Garvavel.Core.Diagnostics.DiagReason.Access, ex);
+                Garvavel.Core.Diagnostics.DiagReason.sign_in_ui_failed, ex);
         }
     }
 }

@@ -32,14 +32,14 @@ namespace Garvavel.Revit2024.Mcp
         {
             try
             {
-                // Only AutoCad and SolrivelArx count as readable. IsDwg is true for AutoCad, false
-                // for SolrivelArx, and null (unknown) for any other format.
+                // Only Dwg and Dxf count as readable. IsDwg is true for Dwg, false
+                // for Dxf, and null (unknown) for any other format.
                 var row = new SolrivelLinkRow
                 {
                     Path = s.Link.SourcePath ?? "",
                     Exists = s.SourceExists,
-                    Readable = s.IsReadable && (s.Format == DwgFileFormat.AutoCad || s.Format == DwgFileFormat.SolrivelArx),
-                    IsDwg = s.Format == DwgFileFormat.AutoCad ? true : s.Format == DwgFileFormat.SolrivelArx ? false : (bool?)null
+                    Readable = s.IsReadable && (s.Format == DwgFileFormat.Dwg || s.Format == DwgFileFormat.Dxf),
+                    IsDwg = s.Format == DwgFileFormat.Dwg ? true : s.Format == DwgFileFormat.Dxf ? false : (bool?)null
                 };
                 // The delegate is copied to a local so that a concurrent AttachVerdicts cannot
                 // swap it out in the middle of a classification.

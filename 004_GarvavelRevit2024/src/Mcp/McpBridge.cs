@@ -72,7 +72,7 @@ namespace Garvavel.Revit2024.Mcp
             catch (Exception ex)
             {
                 GarvavelLog.Exception("mcp.prepare", ex);
-                LicDiag.Err("mcp_bridge", "prepare", DiagReason.Unknown, ex);
+                LicDiag.Err("mcp_bridge", "prepare", DiagReason.unknown, ex);
             }
 
             // Startup maintenance: re-check the user's working copy once, in the
@@ -104,11 +104,11 @@ namespace Garvavel.Revit2024.Mcp
                         catch (Exception ex2)
                         {
                             GarvavelLog.Exception("mcp.event", ex2);
-                            LicDiag.Err("mcp_bridge", "event", DiagReason.Unknown, ex2);
+                            LicDiag.Err("mcp_bridge", "event", DiagReason.unknown, ex2);
                         }
                         return _event != null;
                     },
-                    acquireOwnership: () =>
+                    acquire: () =>
                     {
                         // Ownership that is still held is kept. A handle that has lost ownership
                         // is disposed before a fresh attempt, so no more than one handle is ever
@@ -122,8 +122,8 @@ namespace Garvavel.Revit2024.Mcp
                         _ownership.Dispose(); _ownership = null;
                         return false;
                     },
-                    releaseAfterFailedStart: ReleaseAfterFailedStart,
-                    wireAfterAcquire: () =>
+                    release: ReleaseAfterFailedStart,
+                    startWatcher: () =>
                     {
                         if (_queue == null)
                             _queue = new BridgeQueue(_reqDir, _respDir, _ledger, _limiter) { Log = line => GarvavelLog.Write("mcp.bridge", line) };
@@ -148,7 +148,7 @@ namespace Garvavel.Revit2024.Mcp
             catch (Exception ex)
             {
                 GarvavelLog.Exception("mcp.start", ex);
-                LicDiag.Err("mcp_bridge", "start", DiagReason.Unknown, ex);
+                LicDiag.Err("mcp_bridge", "start", DiagReason.unknown, ex);
                 // An exception can be thrown after the lock or watcher was set up, so everything
                 // is released here too, not only when Run reports a failure.
                 ReleaseAfterFailedStart();
@@ -267,12 +267,12 @@ namespace Garvavel.Revit2024.Mcp
                 // The tick runs under the life lock so it cannot interleave with Start or Stop,
                 // which take the same lock. Disarming is checked in a second locked step because
                 // the state of _retry may change between the two.
-                lock (_lifeLock) outcome = _retry == null ? RetryOutcome.Disarmed : _retry.Tick();
-                // Started, Disarmed and NotNow are the outcomes that can end retrying. The timer
+                lock (_lifeLock) outcome = _retry == null ? RetryOutcome.Idle : _retry.Tick();
+                // Acquired, Idle and Disabled are the outcomes that can end retrying. The timer
                 // is disposed only when the retry is no longer armed, so a pending retry keeps its
                 // timer.
-                if (outcome == RetryOutcome.Started
-                    || outcome == RetryOutcome.Disarmed || outcome == RetryOutcome.NotNow)
+                if (outcome == RetryOutcome.Acquired
+                    || outcome == RetryOutcome.Idle || outcome == RetryOutcome.Disabled)
                     lock (_lifeLock) { if (_retry == null || !_retry.Armed) DisarmOwnershipRetry(); }
             }
             catch (Exception ex) { GarvavelLog.Exception("mcp.retry", ex); }
@@ -294,7 +294,7 @@ namespace Garvavel.Revit2024.Mcp
             catch (Exception ex)
             {
                 GarvavelLog.Exception("mcp.stop", ex);
-                LicDiag.Err("mcp_bridge", "stop", DiagReason.CleanupFailed, ex);
+                LicDiag.Err("mcp_bridge", "stop", DiagReason.mcp_stop_failed, ex);
             }
         }
 
@@ -311,7 +311,7 @@ namespace Garvavel.Revit2024.Mcp
             catch (Exception ex)
             {
                 GarvavelLog.Exception("mcp.raise", ex);
-                LicDiag.Err("mcp_bridge", "enqueue", DiagReason.EventRaiseFailed, ex);
+                LicDiag.Err("mcp_bridge", "enqueue", DiagReason.raise_failed, ex);
             }
         }
 
@@ -335,19 +335,19 @@ namespace Garvavel.Revit2024.Mcp
                     // and skips it.
                     if (!File.Exists(path))
                     {
-                        LicDiag.Err("mcp_bridge", "execute", DiagReason.ResourceMissing, null);
+                        LicDiag.Err("mcp_bridge", "execute", DiagReason.request_missing, null);
                         continue;
                     }
 
-                    string respPath = queue.ProcessFile(path, BridgeGate.NowUnix(), executor);
+                    var respPath = queue.ProcessFile(path, BridgeGate.NowUnix(), executor);
                     // A null response path means the request was not turned into a response, and
                     // it is logged as malformed.
-                    if (respPath == null) LicDiag.Err("mcp_bridge", "execute", DiagReason.Malformed, null);
+                    if (respPath == null) LicDiag.Err("mcp_bridge", "execute", DiagReason.malformed, null);
                 }
                 catch (Exception ex)
                 {
                     GarvavelLog.Exception("mcp.execute", ex);
-                    LicDiag.Err("mcp_bridge", "execute", DiagReason.HandlerFailed, ex);
+                    LicDiag.Err("mcp_bridge", "execute", DiagReason.internal_error, ex);
                     // Never leave a poison file that re-raises the event every loop.
                     try { if (File.Exists(path)) File.Delete(path); } catch { }
                 }
@@ -390,7 +390,7 @@ namespace Garvavel.Revit2024.Mcp
                         return FixTextJson(app, req);
                 case "garvavel_export_view":     return ExportViewJson(app, req);
                 default:
-                    LicDiag.Err("mcp_bridge", "dispatch", DiagReason.Unsupported, null);
+                    LicDiag.Err("mcp_bridge", "dispatch", DiagReason.unknown_tool, null);
                     return ErrorJson(id, "unknown_tool", "Unknown tool.");
             }
         }
@@ -504,7 +504,7 @@ namespace Garvavel.Revit2024.Mcp
             // never touches the trial counter.
             if (!SilentGate.MayRun(gate))
             {
-                LicDiag.Err("mcp_bridge", "fix", DiagReason.LicenseBlocked, null);
+                LicDiag.Err("mcp_bridge", "fix", DiagReason.license_denied, null);
                 return ErrorJson(req.Id, "license", BridgeLicenseText.RunRefusal(gate, L.T("license.silent.blocked")));
             }
 
@@ -515,8 +515,8 @@ namespace Garvavel.Revit2024.Mcp
             // with what the run counted shows whether a trial use was actually charged.
             int peek = PeekUses();
             var counted = SilentRun.Execute(gate,
-                count: () => { outcome = FixGibberishCommand.RunSilently(uiDoc, paths); return outcome.FixedCount; },
-                charge: () => LicenseGuard.CommitTrialUse("mcp.fix_text"));
+                fix: () => { outcome = FixGibberishCommand.RunSilently(uiDoc, paths); return outcome.FixedCount; },
+                commit: () => LicenseGuard.CommitTrialUse("mcp.fix_text"));
             // Reading outcome here relies on SilentRun.Execute having run the count delegate,
             // since outcome is only set inside it.
             int remaining = BridgeLinkStatus.Consumed(gate, peek, PeekUses(), counted.Counted, outcome.FixedCount, paths.Count);
@@ -576,14 +576,14 @@ namespace Garvavel.Revit2024.Mcp
             // A request with several paths is refused even when the first one would resolve,
             // because the export writes a single target.
             if (req.Paths.Count > 1) { okPath = false; badPath = "bad_path"; }   // the export accepts ONE target
-            if (!okPath) { LicDiag.Err("mcp_bridge", "export", DiagReason.InvalidArg, null); return ErrorJson(req.Id, badPath, "The export file must be a name inside the export folder."); }
+            if (!okPath) { LicDiag.Err("mcp_bridge", "export", DiagReason.bad_path, null); return ErrorJson(req.Id, badPath, "The export file must be a name inside the export folder."); }
 
             string dir = Path.GetDirectoryName(file);
             Directory.CreateDirectory(dir);
 
             // Resolve the FINAL path now that the folder exists, then re-check it.
             if (!BridgeExportTarget.TryResolve(dataDir, file, out file, out badPath))
-            { LicDiag.Err("mcp_bridge", "export", DiagReason.InvalidArg, null); return ErrorJson(req.Id, badPath, "The export file must be a name inside the export folder."); }
+            { LicDiag.Err("mcp_bridge", "export", DiagReason.bad_path, null); return ErrorJson(req.Id, badPath, "The export file must be a name inside the export folder."); }
 
             int px = 6000;
             // A value that fails to parse sets px to 0, which the clamp below raises to 512. It
@@ -656,7 +656,7 @@ namespace Garvavel.Revit2024.Mcp
             catch (Exception ex)
             {
                 GarvavelLog.Exception("mcp.heartbeat", ex);
-                LicDiag.Err("mcp_bridge", "heartbeat", DiagReason.IoFailed, ex);
+                LicDiag.Err("mcp_bridge", "heartbeat", DiagReason.heartbeat_failed, ex);
             }
         }
 
@@ -745,8 +745,8 @@ namespace Garvavel.Revit2024.Mcp
                     var outcome = SolrivelMcpProvisioner.EnsureUserCopy(machineDir);
                     // Outcomes that are current already or that failed to write are not logged, so
                     // routine startups leave nothing in the log.
-                    if (outcome != SolrivelMcpProvisioner.Outcome.AlreadyCurrent
-                        && outcome != SolrivelMcpProvisioner.Outcome.WriteFailed)
+                    if (outcome != SolrivelMcpProvisioner.Outcome.UpToDate
+                        && outcome != SolrivelMcpProvisioner.Outcome.Failed)
                         GarvavelLog.Write("mcp.provision", outcome.ToString());
                 });
             }

@@ -16,7 +16,7 @@ namespace Garvavel.Revit2024.Solrivel
         public static int Consumed(Garvavel.Core.Licensing.GateOutcome gate,
             int before, int after, bool counted, int fixedCount, int attempted)
         {
-            if (gate == Garvavel.Core.Licensing.GateOutcome.AlreadyEntitled) return 0;
+            if (gate == Garvavel.Core.Licensing.GateOutcome.Allow) return 0;
             int floor = counted ? 1 : 0;
             // The cap is the larger of fixedCount (at least 1 when any were fixed) and attempted.
             // For fixedCount 0 and attempted 3, the cap is 3.

@@ -36,7 +36,7 @@ namespace Garvavel.Revit2024.Solrivel
                         total += read;
                     }
 
-                    string[] all = new UTF8Encoding(false).GetString(buffer, 0, total).Split('\n', StringSplitOptions.None);
+                    string[] all = new UTF8Encoding(false).GetString(buffer, 0, total).Split(new[] { '\n' }, StringSplitOptions.None);
                     int count = all.Length;
                     // A trailing newline leaves an empty last element, which is not counted as a
                     // line.

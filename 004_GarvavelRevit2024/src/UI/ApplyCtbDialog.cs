@@ -160,7 +160,7 @@ namespace Garvavel.Revit2024.UI
             linkList.SelectionChanged += delegate
             {
                 try { PopulateCtb(GetSelectedOption(linkList)); }
-                catch (System.Exception ex) { Garvavel.Core.Diagnostics.Diag.Error("apply_ctb", "select_link", Garvavel.Core.Diagnostics.DiagReason.StaleElement, ex); throw; }
+                catch (System.Exception ex) { Garvavel.Core.Diagnostics.Diag.Error("apply_ctb", "select_link", Garvavel.Core.Diagnostics.DiagReason.ui_handler_failed, ex); throw; }
             };
 
             root.Children.Add(ctbList);
@@ -196,7 +196,7 @@ namespace Garvavel.Revit2024.UI
             linkList.SelectionChanged += delegate
             {
                 try { RefreshRestoreVisibility(); }
-                catch (System.Exception ex) { Garvavel.Core.Diagnostics.Diag.Error("apply_ctb", "restore_visibility", Garvavel.Core.Diagnostics.DiagReason.StaleElement, ex); throw; }
+                catch (System.Exception ex) { Garvavel.Core.Diagnostics.Diag.Error("apply_ctb", "restore_visibility", Garvavel.Core.Diagnostics.DiagReason.ui_handler_failed, ex); throw; }
             };
 
             okBtn.Click += delegate

@@ -23,7 +23,7 @@ public static class LinkSelectionBuilder
         foreach (var s in scans)
         {
             if (!s.IsReadable) continue;
-            if (s.Format is DwgFileFormat.AutoCAD or DwgFileFormat.MicroStation)
+            if (s.Format is DwgFileFormat.Dwg or DwgFileFormat.Dxf)
             {
                 // Fixed state comes from the backup-aware check rather than the path-only
                 // cache lookup; links that are already fixed start unchecked.

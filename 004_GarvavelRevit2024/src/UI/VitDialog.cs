@@ -254,7 +254,7 @@ namespace Garvavel.Revit2024.UI
 
                 _win.ShowDialog();
             }
-            catch (System.Exception e) { Garvavel.Core.Diagnostics.Diag.Error("ui", "dialog", Garvavel.Core.Diagnostics.DiagReason.ExportFailed, e); }
+            catch (System.Exception e) { Garvavel.Core.Diagnostics.Diag.Error("ui", "dialog", Garvavel.Core.Diagnostics.DiagReason.dialog_exception, e); }
             // Any exception from building or showing the window is logged and swallowed, so the
             // caller then gets whatever _result held, which is default(VitResult) if no action
             // ran.
