@@ -15,8 +15,12 @@ using Xunit;
 
 namespace Garvavel.Tests.AddIn
 {
+    /// <summary>Runs alone: UserDataRoot.Redirect and the stand-in's current UIApplication are process-wide.</summary>
+    [CollectionDefinition("addin-bridge", DisableParallelization = true)]
+    public class AddinBridgeCollection { }
+
     /// <summary>The add-in's MCP bridge end to end: request files in, answer files out, over the Revit stand-in.</summary>
-    [Collection("TrialStore")]   // UserDataRoot.Redirect is process-wide
+    [Collection("addin-bridge")]
     public class McpBridgeTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "garvavel-addin-" + Guid.NewGuid().ToString("N"));

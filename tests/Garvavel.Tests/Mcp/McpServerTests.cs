@@ -22,7 +22,12 @@ namespace Garvavel.Tests.Mcp
         private List<JsonObject> Serve(params string[] lines)
         {
             var output = new StringWriter();
-            new McpServer(output, new BridgeClient(_data)).Run(new StringReader(string.Join("\n", lines) + "\n"));
+            // Input stays open until every request has its reply, as a host keeps stdin open.
+            int expected = lines.Count(l => l.Contains("\"id\""));
+            new McpServer(output, new BridgeClient(_data)).Run(new HeldReader(lines, () =>
+            {
+                try { return output.ToString().Count(c => c == '\n') >= expected; } catch { return false; }
+            }));
             return output.ToString().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(l => (JsonObject)Json.Parse(l)).ToList();
         }
@@ -152,6 +157,21 @@ namespace Garvavel.Tests.Mcp
         {
             using (var sha = SHA256.Create())
                 return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("x2")));
+        }
+
+        /// <summary>Gives the lines, then ends the input only once <c>done</c> holds (30 s at most).</summary>
+        private sealed class HeldReader : TextReader
+        {
+            private readonly Queue<string> _lines;
+            private readonly Func<bool> _done;
+            public HeldReader(IEnumerable<string> lines, Func<bool> done) { _lines = new Queue<string>(lines); _done = done; }
+            public override string ReadLine()
+            {
+                if (_lines.Count > 0) return _lines.Dequeue();
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (!_done() && DateTime.UtcNow < until) Thread.Sleep(20);
+                return null;
+            }
         }
 
         /// <summary>
