@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Garvavel.Tests.Mcp
 {
-    /// <summary>solrivel-mcp serving MCP over a stream, with the bridge folder answered by the test.</summary>
+    /// <summary>solrivel-mcp serving MCP over a stream, with the bridge folder answered by Core's BridgeQueue.</summary>
     public class McpServerTests : IDisposable
     {
         private readonly string _data = Path.Combine(Path.GetTempPath(), "garvavel-mcp-" + Guid.NewGuid().ToString("N"));
@@ -87,10 +87,8 @@ namespace Garvavel.Tests.Mcp
         [Fact]
         public void FixText_OnApprovalRequired_ResendsSameArgsWithNewIdAndHash()
         {
-            int n = 0;
-            using (var bridge = new FakeBridge(_data, env => Interlocked.Increment(ref n) == 1
-                ? "{\"id\":\"" + env["id"] + "\",\"ok\":false,\"error\":\"approval_required\"}"
-                : "{\"id\":\"" + env["id"] + "\",\"ok\":true,\"tool\":\"fix_text\",\"data\":{\"fixed\":1}}"))
+            // The bridge's gate answers approval_required first; the card (here: approve) grants the resend.
+            using (var bridge = new FakeBridge(_data, env => "{\"id\":\"" + env["id"] + "\",\"ok\":true,\"tool\":\"fix_text\",\"data\":{\"fixed\":1}}"))
             {
                 var reply = Serve(Call(1, "garvavel_fix_text", "{\"paths\":[\"C:\\\\links\\\\קומה.dwg\"]}")).Single();
 
@@ -196,6 +194,7 @@ namespace Garvavel.Tests.Mcp
                     .With("pid", Process.GetCurrentProcess().Id)
                     .With("requests", requests).With("responses", Responses), false));
 
+                var queue = new Garvavel.Core.Mcp.BridgeQueue(requests, Responses, new Garvavel.Core.Mcp.ApprovalLedger(), new Garvavel.Core.Mcp.RateLimiter());
                 _loop = Task.Factory.StartNew(() =>
                 {
                     while (!_stop.IsCancellationRequested)
@@ -203,15 +202,24 @@ namespace Garvavel.Tests.Mcp
                         foreach (string req in Directory.GetFiles(requests, "*.req"))
                         {
                             var env = (JsonObject)Json.Parse(File.ReadAllText(req, Encoding.UTF8));
-                            File.Delete(req);
                             lock (_seen) _seen.Add(env);
-                            string resp = Path.Combine(Responses, env["id"] + ".json");
-                            File.WriteAllText(resp + ".tmp", answer(env));
-                            File.Move(resp + ".tmp", resp);
+                            queue.ProcessFile(req, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), new Approving(queue.Ledger, () => answer(env)));
                         }
                         Thread.Sleep(20);
                     }
                 }, TaskCreationOptions.LongRunning);   // its own thread: a busy pool must not starve the bridge
+            }
+
+            /// <summary>The add-in's executor: runs the tool, and approves every card at once.</summary>
+            private sealed class Approving : Garvavel.Core.Mcp.IBridgeExecutor
+            {
+                private readonly Garvavel.Core.Mcp.ApprovalLedger _ledger;
+                private readonly Func<string> _run;
+                public Approving(Garvavel.Core.Mcp.ApprovalLedger ledger, Func<string> run) { _ledger = ledger; _run = run; }
+                public string Execute(Garvavel.Core.Mcp.BridgeRequest request) => _run();
+                public string RefuseBeforeApproval(Garvavel.Core.Mcp.BridgeRequest request) => null;
+                public void RequestApproval(Garvavel.Core.Mcp.BridgeRequest request)
+                    => _ledger.Grant(request.Source, request.ArgsHash, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             }
 
             public List<JsonObject> Seen { get { lock (_seen) return _seen.ToList(); } }
