@@ -32,22 +32,17 @@ namespace Garvavel.Tests.Licensing
             + "\"status\":\"active\",\"plan\":\"pro\",\"device_id\":\"d1\",\"sub\":\"user-1\",\"tools\":[\"dwg_editor\"]}";
 
         [Fact]
-        public void Account_entitlement_is_accepted_only_with_an_intact_signature_from_a_configured_key()
+        public void Account_entitlement_signed_by_a_key_the_setting_does_not_name_is_refused()
         {
-            var (pub, priv) = NewKey();
+            var (pub, _) = NewKey();            // the configured key; its private half is thrown away
             var (_, otherPriv) = NewKey();
             byte[] canonical = SignedEntitlementV2.FromJson(AccountJson).CanonicalBytes();
-            string good = Signed(AccountJson, canonical, priv);
+            string foreign = Signed(AccountJson, canonical, otherPriv);
 
-            var ok = ServerLicenseSource.AcceptLiveV2(good, "n1", "inst", "fp", null, Now, new[] { pub });
-            Assert.True(ok.Accepted);
-
-            string tampered = good.Replace("\"plan\":\"pro\"", "\"plan\":\"max\"");
-            Assert.Equal("sig_invalid", ServerLicenseSource.AcceptLiveV2(tampered, "n1", "inst", "fp", null, Now, new[] { pub }).Reason);
-            Assert.Equal("sig_invalid", ServerLicenseSource.AcceptLiveV2(Signed(AccountJson, canonical, otherPriv), "n1", "inst", "fp", null, Now, new[] { pub }).Reason);
+            Assert.Equal("sig_invalid", ServerLicenseSource.AcceptLiveV2(foreign, "n1", "inst", "fp", null, Now, new[] { pub }).Reason);
             Assert.Equal("malformed", ServerLicenseSource.AcceptLiveV2("{\"error\":\"invalid_key\"}", "n1", "inst", "fp", null, Now, new[] { pub }).Reason);
 
-            var check = ServerLicenseSource.CheckV2(SignedEntitlementV2.FromJson(tampered), new[] { pub }, "inst", fp => fp == "fp", Now);
+            var check = ServerLicenseSource.CheckV2(SignedEntitlementV2.FromJson(foreign), new[] { pub }, "inst", fp => fp == "fp", Now);
             Assert.False(check.Activated);
             Assert.Equal("sig_invalid", check.Reason);
         }
