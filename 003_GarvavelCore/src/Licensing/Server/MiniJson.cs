@@ -14,27 +14,7 @@ namespace Garvavel.Core.Licensing.Server
     public static class MiniJson
     {
         /// <summary>A JSON string literal, quotes included; null gives the literal null.</summary>
-        public static string Q(string s)
-        {
-            if (s == null) return "null";
-            var sb = new StringBuilder(s.Length + 2).Append('"');
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            return sb.Append('"').ToString();
-        }
+        public static string Q(string s) => s == null ? "null" : "\"" + Garvavel.Core.Mcp.BridgeQueue.Esc(s) + "\"";
 
         /// <summary>The string value of a top-level key, unescaped; null when absent or not a string.</summary>
         public static string String(string json, string key)
