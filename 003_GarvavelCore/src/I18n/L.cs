@@ -752,6 +752,9 @@ namespace Garvavel.Core.I18n
                     "This computer's clock is wrong. Set the clock and try again."),
                 ["license.signin.failed"]     = new Pair(
                     "הכניסה לא הושלמה. אפשר לנסות שוב.", "Sign-in did not complete. You can try again."),
+                ["license.signin.notConfigured"] = new Pair(
+                    "הכניסה לחשבון אינה זמינה במחשב הזה: לא הוגדר שרת רישוי.",
+                    "Sign-in isn't available on this computer: no licence server is set up."),
                 ["license.signin.done"]       = new Pair(
                     "נכנסת לחשבון.", "You are signed in."),
                 ["license.signin.cta"]        = new Pair("כניסה לחשבון", "Sign in"),

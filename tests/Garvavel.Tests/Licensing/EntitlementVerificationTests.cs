@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Garvavel.Core.Licensing;
 using Garvavel.Core.Licensing.Server;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
@@ -48,24 +49,35 @@ namespace Garvavel.Tests.Licensing
         }
 
         [Fact]
-        public void Stored_key_entitlement_with_a_foreign_signature_checks_as_sig_invalid()
+        public void A_key_written_into_the_settings_file_is_not_trusted_and_the_trial_stays_in_force()
         {
             using (var box = new LicensingSandbox())
             {
-                var (pub, _) = NewKey();
-                var (_, otherPriv) = NewKey();
-                box.Configure("http://127.0.0.1:9", pub);
-                AccountRefreshHooks.Fingerprint = () => "fp";
-                AccountRefreshHooks.InstallId = () => "inst";
-                const string keyJson = "{\"iat\":1800000000,\"exp\":1800086400,\"fingerprint\":\"fp\",\"install_id\":\"inst\",\"nonce\":\"n1\","
-                    + "\"status\":\"active\",\"key_id\":3,\"key_hash\":\"abc\"}";
-                // The record as activation would have stored it, but signed by a key the setting does not name.
-                var parsed = SignedEntitlement.FromJson(keyJson);
-                File.WriteAllText(EntitlementStore.PathOverride, "{\"v\":1,\"entitlement\":" + Signed(keyJson, parsed.CanonicalBytes(), otherPriv) + "}");
+                TrialStore.PlacesOverride = new ITrialPlace[] { new TrialMemoryPlace("appdata"), new TrialMemoryPlace("hkcu"), new TrialMemoryPlace("programdata") };
+                try
+                {
+                    // A user makes a key pair, names its public half in the setting and signs a "pro" entitlement with it.
+                    var (pub, priv) = NewKey();
+                    box.Configure("http://127.0.0.1:9", pub);
+                    AccountRefreshHooks.Fingerprint = () => "fp";
+                    AccountRefreshHooks.InstallId = () => "inst";
+                    long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    string json = AccountJson.Replace("1800000000", (now - 60).ToString()).Replace("1800086400", (now + 86400).ToString());
+                    File.WriteAllText(EntitlementStore.PathOverride, "{\"v\":2,\"entitlement\":"
+                        + Signed(json, SignedEntitlementV2.FromJson(json).CanonicalBytes(), priv) + "}");
+                    TrialStore.Increment();
 
-                var result = ServerLicenseSource.CheckCached();
-                Assert.False(result.Activated);
-                Assert.Equal("sig_invalid", result.Reason);
+                    LicenseManager.InvalidateCache();
+                    var check = LicenseManager.Check();
+                    Assert.False(check.Activated);
+                    Assert.Equal("sig_invalid", check.Reason);
+                    Assert.Equal(1, TrialStore.Load());
+                }
+                finally
+                {
+                    LicenseManager.InvalidateCache();
+                    TrialStore.PlacesOverride = null;
+                }
             }
         }
     }

@@ -26,7 +26,7 @@ namespace Garvavel.Tests.Licensing
             LeaseSoftLanding.Clear();
         }
 
-        /// <summary>Writes the licence-server setting the way a user would.</summary>
+        /// <summary>Writes the licence-server setting the way a user would, with any keys the user adds.</summary>
         public void Configure(string serverUrl, params byte[][] keys)
         {
             File.WriteAllText(LicenseServerConfig.PathOverride, "{\"serverUrl\":\"" + serverUrl + "\",\"portalUrl\":\"" + serverUrl

@@ -1,7 +1,9 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Garvavel.Core.Licensing;
 using Garvavel.Core.Licensing.Server;
+using Garvavel.Core.Licensing.SignIn;
 using Xunit;
 
 namespace Garvavel.Tests.Licensing
@@ -16,11 +18,16 @@ namespace Garvavel.Tests.Licensing
             {
                 var unconfigured = Assert.Throws<LicenseActivationException>(() => LicenseManager.Activate("VIT-AB12-CD34-EF56", "Office", "Architect", "a@b.example"));
                 Assert.Equal(ActivationFailure.Unconfigured, unconfigured.Reason);
+                // Sign-in without a server says why it did not start.
+                var signIn = new BrowserSignIn(() => throw new InvalidOperationException("no listener without a server"), url => { }, () => DateTime.UtcNow, (k, v) => { });
+                var notStarted = signIn.RunAsync("pc", (code, verifier) => Task.CompletedTask, CancellationToken.None).Result;
+                Assert.Equal(BrowserSignInOutcome.NotConfigured, notStarted.Outcome);
+                Assert.False(string.IsNullOrWhiteSpace(notStarted.Message));
 
                 int port = LicensingSandbox.FreePort();
                 using (LicensingSandbox.RunStandIn(port))
                 {
-                    box.Configure("http://127.0.0.1:" + port, new byte[32]);
+                    box.Configure("http://127.0.0.1:" + port);
                     var refused = Assert.Throws<LicenseActivationException>(() => LicenseManager.Activate("VIT-AB12-CD34-EF56", "Office", "Architect", "a@b.example"));
                     Assert.Equal(ActivationFailure.UnknownKey, refused.Reason);
                     Assert.Equal("invalid_key", refused.Message);
@@ -37,7 +44,7 @@ namespace Garvavel.Tests.Licensing
                 int port = LicensingSandbox.FreePort();
                 using (LicensingSandbox.RunStandIn(port))
                 {
-                    box.Configure("http://127.0.0.1:" + port, new byte[32]);
+                    box.Configure("http://127.0.0.1:" + port);
                     AccountRefreshHooks.InstallId = () => "install-1";
                     AccountRefreshHooks.Fingerprint = () => "fp-1";
                     SignInResult? seen = null;

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Garvavel.Core.State;
@@ -7,11 +5,11 @@ using Garvavel.Core.State;
 namespace Garvavel.Core.Licensing.Server
 {
     /// <summary>
-    /// Where the licence server and the sign-in portal are, and which Ed25519 public keys sign
-    /// its entitlements: the settings file %AppData%\Garvavel\licenseserver.config, e.g.
-    /// {"serverUrl":"https://…","portalUrl":"https://…","publicKeys":["base64 of the 32-byte key", …]}.
-    /// Without the file, a server URL or a usable key the server is not configured and every
-    /// path that needs it says so. Read on each use, so an edited file counts at once.
+    /// Where the licence server and the sign-in portal are: the settings file
+    /// %AppData%\Garvavel\licenseserver.config, e.g. {"serverUrl":"https://…","portalUrl":"https://…"}.
+    /// Without the file or a server URL the server is not configured and every path that needs it
+    /// says so. Read on each use, so an edited file counts at once. The keys that sign entitlements
+    /// are the product's own, never read from this user-writable file.
     /// </summary>
     public static class LicenseServerConfig
     {
@@ -20,7 +18,7 @@ namespace Garvavel.Core.Licensing.Server
 
         private static string Path_ => PathOverride ?? Path.Combine(UserDataRoot.AppData(), "Garvavel", "licenseserver.config");
 
-        public static bool IsConfigured => !string.IsNullOrEmpty(ServerUrl) && PublicKeys().Length > 0;
+        public static bool IsConfigured => !string.IsNullOrEmpty(ServerUrl);
 
         /// <summary>The licence server's base URL, no trailing slash; null when not set.</summary>
         public static string ServerUrl => Setting("serverUrl")?.TrimEnd('/');
@@ -28,21 +26,11 @@ namespace Garvavel.Core.Licensing.Server
         /// <summary>The sign-in portal's base URL, no trailing slash; null when not set.</summary>
         public static string PortalUrl => Setting("portalUrl")?.TrimEnd('/');
 
-        /// <summary>The 32-byte public keys; entries that are not base64 of 32 bytes are left out.</summary>
-        public static byte[][] PublicKeys()
-        {
-            var keys = new List<byte[]>();
-            foreach (string k in MiniJson.Strings(Read(), "publicKeys") ?? new List<string>())
-            {
-                try
-                {
-                    byte[] b = Convert.FromBase64String(k.Trim());
-                    if (b.Length == 32) keys.Add(b);
-                }
-                catch (FormatException) { }
-            }
-            return keys.ToArray();
-        }
+        /// <summary>
+        /// The product's 32-byte Ed25519 keys that sign entitlements. This build holds none (the
+        /// maker's key is not available), so every signature check fails and the trial stays in force.
+        /// </summary>
+        public static byte[][] PublicKeys() => new byte[0][];
 
         private static string Setting(string key)
         {

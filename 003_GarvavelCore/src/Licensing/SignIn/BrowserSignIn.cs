@@ -79,7 +79,12 @@ namespace Garvavel.Core.Licensing.SignIn
                                                         string provider = null)
         {
             var result = new BrowserSignInResult();
-            if (!Garvavel.Core.Licensing.Server.LicenseServerConfig.IsConfigured) { result.Outcome = BrowserSignInOutcome.NotConfigured; return result; }
+            if (!Garvavel.Core.Licensing.Server.LicenseServerConfig.IsConfigured)
+            {
+                result.Outcome = BrowserSignInOutcome.NotConfigured;
+                result.Message = Garvavel.Core.I18n.L.T("license.signin.notConfigured");
+                return result;
+            }
 
             LoopbackCallback cb = null;
             while (cb == null && result.Attempts < ListenAttempts)
