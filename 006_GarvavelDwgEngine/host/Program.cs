@@ -2,21 +2,29 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using Garvavel.Core.Dwg;
 using Garvavel.Core.Dwg.Engine;
+using Garvavel.Core.Licensing;
 
 namespace Garvavel.DwgEngine.Host
 {
     /// <summary>
     /// The engine host EngineHostClient runs: one verb per process, the outcome as the exit code
-    /// (EngineHostExitCodes) and one JSON line on stdout with the keys the client reads.
+    /// (EngineHostExitCodes) and one JSON line on stdout with the keys the client reads. Core's
+    /// HostLicenseGate runs before any engine work: a refusal answers NotLicensed with its reason
+    /// as "detail"; a trial use reserved for the run is kept when the run succeeds (reported as
+    /// "trial_committed") and given back when it fails.
     /// </summary>
     internal static class Program
     {
         private const string Usage =
             "usage: dxfout <src.dwg> <out.dxf> | apply <src.dwg> <plan> <out.dwg> [--force-rebuild]" +
             " | selfcheck <src.dwg> <out.dwg> <plan> | probe <src.dwg>";
+
+        /// <summary>This run's licence verdict; a reservation it holds is settled by Reply.</summary>
+        private static HostLicenseGate.Verdict _gate;
 
         private static int Main(string[] args)
         {
@@ -26,16 +34,21 @@ namespace Garvavel.DwgEngine.Host
                 switch (verb)
                 {
                     case "dxfout" when args.Length == 3:
+                        if (!Licensed(false, args[1])) return NotLicensed(verb);
                         VitDwgEngine.ExportDxf(args[1], args[2]);
                         return Reply(verb, EngineHostExitCodes.Ok);
                     case "apply" when args.Length == 4 || args.Length == 5 && args[4] == "--force-rebuild":
+                        if (!Licensed(true, args[1])) return NotLicensed(verb);
                         ApplyResult r = VitDwgEngine.ApplyPlan(args[1], ReadPlan(args[2]), args[3], args.Length == 5);
                         return Reply(verb, r.ExitCode, r.Error);
                     case "selfcheck" when args.Length == 4:
+                        // A check of a run's output charges nothing: the gate decision only.
+                        if (!(_gate = HostLicenseGate.Evaluate()).Allowed) return NotLicensed(verb);
                         SelfCheckReport rep = VitDwgEngine.SelfCheck(args[1], args[2], ReadPlan(args[3]));
                         return rep.Pass ? Reply(verb, EngineHostExitCodes.Ok)
                             : Reply(verb, EngineHostExitCodes.SelfCheckFailed, string.Join("; ", rep.Details.Take(3)));
                     case "probe" when args.Length == 2:
+                        if (!Licensed(false, args[1])) return NotLicensed(verb);
                         return Probe(args[1]);
                     default:
                         return Reply(verb, EngineHostExitCodes.Usage, Usage);
@@ -46,6 +59,25 @@ namespace Garvavel.DwgEngine.Host
                 bool locked = FailureMarks.IsLock(ex);
                 return Reply(verb, CodeOf(ex, locked), ex.Message, locked: locked);
             }
+        }
+
+        /// <summary>
+        /// Evaluates the licence and, on a trial, reserves one use for this input. An applying run
+        /// may finish on the credit an earlier non-applying run of the same input left.
+        /// </summary>
+        private static bool Licensed(bool apply, string src)
+        {
+            _gate = HostLicenseGate.EvaluateAndReserve(apply, () => FileSha(src));
+            return _gate.Allowed;
+        }
+
+        private static int NotLicensed(string verb) => Reply(verb, EngineHostExitCodes.NotLicensed, _gate.Reason, detail: _gate.Reason);
+
+        private static string FileSha(string path)
+        {
+            using (var sha = SHA256.Create())
+            using (var f = File.OpenRead(path))
+                return BitConverter.ToString(sha.ComputeHash(f)).Replace("-", "");
         }
 
         private static int CodeOf(Exception ex, bool locked)
@@ -77,12 +109,19 @@ namespace Garvavel.DwgEngine.Host
             }
         }
 
-        private static int Reply(string verb, int code, string error = null, string status = null, bool locked = false)
+        private static int Reply(string verb, int code, string error = null, string status = null, bool locked = false, string detail = null)
         {
             var sb = new StringBuilder("{\"verb\":").Append(Json(verb))
                 .Append(",\"status\":").Append(Json(status ?? EngineHostExitCodes.Name(code)));
             if (code != EngineHostExitCodes.Ok && error != null) sb.Append(",\"error\":").Append(Json(error));
+            if (detail != null) sb.Append(",\"detail\":").Append(Json(detail));
             if (locked) sb.Append(",\"locked\":true");
+            if (_gate.Reserved)
+            {
+                if (code == EngineHostExitCodes.Ok) sb.Append(",\"trial_committed\":true");
+                else HostLicenseGate.RefundTrialUse(_gate.Reservation);
+                _gate = default(HostLicenseGate.Verdict);
+            }
             Console.Out.WriteLine(sb.Append('}').ToString());
             return code;
         }
