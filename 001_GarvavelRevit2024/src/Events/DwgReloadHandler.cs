@@ -75,6 +75,13 @@ namespace Garvavel.Revit2024.Events
                         // No state entry for this DWG — it's a new/unknown link, not a re-fix
                         continue;
                     }
+                    // Restore Text put this link back from its backup: the reload is the restore's
+                    // own, and a restored link is not fixed until Fix Text fixes it again.
+                    if (existingEntry.Restored)
+                    {
+                        GarvavelLog.Write("reload.skip", $"path={GarvavelLog.Tok(path)}: restored from its backup");
+                        continue;
+                    }
 
                     // A file that cannot be stat'ed (moved, offline share) is skipped instead of
                     // re-fixed blindly.

@@ -20,14 +20,14 @@ namespace Garvavel.Core.State
         /// True when the file exists and was not written after Garvavel fixed it: not after the
         /// fix time state.json records for it, or, with no entry there, not later than
         /// <see cref="BackupWriteWindow"/> after its newest backup's stamp. A file written later
-        /// (a consultant's update, a restore) needs fixing again.
+        /// (a consultant's update) or put back by Restore Text needs fixing again.
         /// </summary>
         public static bool IsCurrentlyFixed(string path, GarvavelStateCache cache, BackupDiscoveryService backups)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
             DateTime written = File.GetLastWriteTimeUtc(path);
             var entry = cache?.Get(path);
-            if (entry != null) return written <= entry.FixedAt;
+            if (entry != null) return !entry.Restored && written <= entry.FixedAt;
             var backup = backups?.FindNewestBackup(path);
             // Backup stamps are local wall-clock time.
             return backup != null && written.ToLocalTime() <= backup.CreatedAt + BackupWriteWindow;

@@ -9,25 +9,28 @@ using Garvavel.Core.Mcp;
 
 namespace Garvavel.Core.State
 {
-    /// <summary>One link Garvavel fixed: when, with which backup, in which format.</summary>
+    /// <summary>One link Garvavel fixed: when, with which backup, in which format, and whether
+    /// Restore Text has since put it back from a backup.</summary>
     public sealed class FixedLinkEntry
     {
-        public FixedLinkEntry(DateTime fixedAt, string backupPath, string format)
+        public FixedLinkEntry(DateTime fixedAt, string backupPath, string format, bool restored = false)
         {
             FixedAt = fixedAt;
             BackupPath = backupPath;
             Format = format;
+            Restored = restored;
         }
 
         /// <summary>UTC time the fix was recorded, taken after the fixed file was written.</summary>
         public DateTime FixedAt { get; }
         public string BackupPath { get; }
         public string Format { get; }
+        public bool Restored { get; }
     }
 
     /// <summary>
     /// Which links were fixed when: state.json in the data folder (%APPDATA%\Garvavel), as
-    /// <c>{"fixedLinks":{"&lt;path&gt;":{"fixedAt":…,"backupPath":…,"format":…}}}</c>. Paths compare
+    /// <c>{"fixedLinks":{"&lt;path&gt;":{"fixedAt":…,"backupPath":…,"format":…[,"restored":true]}}}</c>. Paths compare
     /// case-insensitively. A missing file is an empty cache; a damaged one is logged and read as
     /// empty.
     /// </summary>
@@ -57,6 +60,25 @@ namespace Garvavel.Core.State
             if (string.IsNullOrEmpty(path)) return;
             _links = Read(_path);
             _links[path] = new FixedLinkEntry(DateTime.UtcNow, backupPath, format);
+            Save();
+        }
+
+        /// <summary>
+        /// Records that Restore Text put <paramref name="path"/> back from <paramref name="backupPath"/>:
+        /// the link no longer reads as fixed, and the reload that follows is not a consultant's
+        /// update. A later fix records it afresh.
+        /// </summary>
+        public void MarkRestored(string path, string backupPath)
+        {
+            if (string.IsNullOrEmpty(path)) return;
+            _links = Read(_path);
+            var e = Get(path);
+            _links[path] = new FixedLinkEntry(e?.FixedAt ?? DateTime.UtcNow, e?.BackupPath ?? backupPath, e?.Format, restored: true);
+            Save();
+        }
+
+        private void Save()
+        {
             try
             {
                 var sb = new StringBuilder("{\n  \"fixedLinks\": {");
@@ -67,7 +89,8 @@ namespace Garvavel.Core.State
                     first = false;
                     sb.Append("    \"").Append(BridgeQueue.Esc(kv.Key)).Append("\": { \"fixedAt\": \"")
                       .Append(kv.Value.FixedAt.ToString("o", CultureInfo.InvariantCulture)).Append("\", \"backupPath\": ")
-                      .Append(Quote(kv.Value.BackupPath)).Append(", \"format\": ").Append(Quote(kv.Value.Format)).Append(" }");
+                      .Append(Quote(kv.Value.BackupPath)).Append(", \"format\": ").Append(Quote(kv.Value.Format))
+                      .Append(kv.Value.Restored ? ", \"restored\": true }" : " }");
                 }
                 sb.Append("\n  }\n}\n");
                 AtomicFile.WriteAllText(_path, sb.ToString(), new UTF8Encoding(false), null);
@@ -98,7 +121,8 @@ namespace Garvavel.Core.State
                         continue;
                     links[kv.Key] = new FixedLinkEntry(fixedAt.ToUniversalTime(),
                         e.TryGetValue("backupPath", out object b) ? b as string : null,
-                        e.TryGetValue("format", out object f) ? f as string : null);
+                        e.TryGetValue("format", out object f) ? f as string : null,
+                        e.TryGetValue("restored", out object r) && r is bool restored && restored);
                 }
             }
             catch (Exception ex) { Diag.Error("fix_text", "state", DiagReason.state_cache_corrupt, ex); }

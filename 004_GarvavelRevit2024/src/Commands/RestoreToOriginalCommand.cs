@@ -146,9 +146,10 @@ public class RestoreToOriginalCommand : IExternalCommand
     }
 
     /// <summary>
-    /// Writes the link's backup back over it. The write gets a new time stamp, so the fix state
-    /// (<see cref="FixStatusEvaluator"/>) sees the file as needing a fix again. False with a
-    /// message suffix when there is no backup or the copy fails; the link is then unchanged.
+    /// Writes the link's backup back over it and marks the link restored in state.json, so the fix
+    /// state (<see cref="FixStatusEvaluator"/>) sees it as needing a fix again and the reload that
+    /// follows is not taken for a consultant's update. False with a message suffix when there is
+    /// no backup or the copy fails; the link is then unchanged.
     /// </summary>
     internal static bool RestoreFile(string path, GarvavelStateCache cache, BackupDiscoveryService backups, out string? error)
     {
@@ -165,6 +166,7 @@ public class RestoreToOriginalCommand : IExternalCommand
         try
         {
             AtomicFile.WriteAllBytes(path, File.ReadAllBytes(backup), null);
+            cache.MarkRestored(path, backup);
             GarvavelLog.Write("restore.file", $"path={GarvavelLog.Tok(path)} from={GarvavelLog.Tok(backup)}");
             return true;
         }
