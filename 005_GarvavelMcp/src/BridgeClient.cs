@@ -179,13 +179,20 @@ namespace Garvavel.Mcp
             }
         }
 
-        /// <summary>The parsed state.json, or null when it is absent or unreadable.</summary>
+        /// <summary>
+        /// The parsed state.json, or null when it is absent or unreadable. A link Restore Text put
+        /// back from its backup ("restored":true) is no longer fixed and is left out.
+        /// </summary>
         public object ReadState()
         {
             try
             {
                 string path = Path.Combine(_dataDir, "state.json");
-                return File.Exists(path) ? Json.Parse(File.ReadAllText(path, Encoding.UTF8)) : null;
+                if (!File.Exists(path)) return null;
+                object state = Json.Parse(File.ReadAllText(path, Encoding.UTF8));
+                if ((state as JsonObject)?["fixedLinks"] is JsonObject links)
+                    links.Items.RemoveAll(kv => (kv.Value as JsonObject)?["restored"] is bool restored && restored);
+                return state;
             }
             catch (Exception) { return null; }
         }

@@ -11,6 +11,7 @@ using Autodesk.Revit.UI;
 using Garvavel.Core.I18n;
 using Garvavel.Core.Io;
 using Garvavel.Core.State;
+using Garvavel.Mcp;
 using Garvavel.Revit2024.Commands;
 using Garvavel.Revit2024.Events;
 using Xunit;
@@ -98,6 +99,9 @@ namespace Garvavel.Tests.Commands
 
                 Assert.Equal(original, File.ReadAllBytes(dxf));
                 Assert.False(FixStatusEvaluator.IsCurrentlyFixed(dxf, new GarvavelStateCache(), _backups));
+                // The MCP server's list_fixed leaves it out.
+                var state = (JsonObject)new BridgeClient(GarvavelConfig.DataDir()).ReadState();
+                Assert.Empty(((JsonObject)state["fixedLinks"]).Items);
             }
             finally { UserDataRoot.Redirect = null; }
         }
