@@ -17,6 +17,7 @@ using Garvavel.Core.Licensing;
 using Garvavel.Core.Mcp;
 using Garvavel.Core.State;
 using Garvavel.Core.Snapshot;
+using Garvavel.Revit2024.Bridge;
 using Garvavel.Revit2024.Commands;
 using Garvavel.Revit2024.Dwg;
 using Garvavel.Revit2024.Licensing;
@@ -362,17 +363,23 @@ namespace Garvavel.Revit2024.Mcp
             // An export always touches exactly one non-DWG output and no links, so link paths are
             // never resolved for it.
             if (req.Tool == "garvavel_export_view") { other = 1; return; }
-            BridgeCardText.CountByKind(ResolvePaths(app, req), ref dwg, ref other);
+            BridgeCardText.CountByKind(ResolvePaths(app, req).Approved, ref dwg, ref other);
         }
 
         /// <summary>
-        /// An empty path list falls back to the default selection from the active document, so "no
-        /// paths" means "the usual set", not "nothing".
+        /// The request's paths checked against the active document's links
+        /// (<see cref="BridgeLinkScope"/>). An empty path list falls back to the default selection,
+        /// so "no paths" means "the usual set", not "nothing"; a path or file name that matches no
+        /// link, or more than one, is refused.
         /// </summary>
-        private static List<string> ResolvePaths(UIApplication app, BridgeRequest req)
-            => req.Paths.Count > 0
-                ? req.Paths
-                : DefaultFixSelection.Paths(app.ActiveUIDocument?.Document);
+        private static LinkScopeResult ResolvePaths(UIApplication app, BridgeRequest req)
+            => BridgeLinkScope.Resolve(app.ActiveUIDocument?.Document, req.Paths);
+
+        private static string NotALink(string id, List<string> refused)
+        {
+            LicDiag.Err("mcp_bridge", "fix", DiagReason.bad_path, null);
+            return ErrorJson(id, LinkScope.CodeNotALink, "Not a link of the open model: " + string.Join(", ", refused));
+        }
 
         // -- Tool dispatch --------------------------------------------------
 
@@ -495,7 +502,9 @@ namespace Garvavel.Revit2024.Mcp
             Document doc = uiDoc?.Document;
             if (uiDoc == null || doc == null) return ErrorJson(req.Id, "no_active_document", "No active Revit document.");
 
-            var paths = ResolvePaths(app, req);
+            var scope = ResolvePaths(app, req);
+            if (scope.Refused.Count > 0) return NotALink(req.Id, scope.Refused);
+            var paths = scope.Approved;
             if (paths.Count == 0) return ErrorJson(req.Id, "no_links", "No fixable DWG/DXF links found.");
 
             // Refused here means "unlicensed", and that is all this reads it as.
@@ -769,13 +778,16 @@ namespace Garvavel.Revit2024.Mcp
             public string Execute(BridgeRequest req) { return Dispatch(_app, req); }
 
             /// <summary>
-            /// Requests are refused before an approval card is shown if there is no document, the
-            /// export target is bad, or the card's own checks refuse. The first refusal found wins.
+            /// Requests are refused before an approval card is shown if there is no document, a
+            /// fix names something that is not a link, the export target is bad, or the card's own
+            /// checks refuse. The first refusal found wins.
             /// </summary>
             public string RefuseBeforeApproval(BridgeRequest req)
             {
                 if (_app.ActiveUIDocument?.Document == null)
                     return ErrorJson(req.Id, "no_active_document", "No active Revit document.");
+                if (req.Tool == "garvavel_fix_text" && ResolvePaths(_app, req).Refused is { Count: > 0 } refused)
+                    return NotALink(req.Id, refused);
                 return BridgeExportTarget.RefusalBeforeCard(req, GarvavelConfig.DataDir())
                     ?? BridgeApprovalCard.RefusalBeforeCard(req);
             }

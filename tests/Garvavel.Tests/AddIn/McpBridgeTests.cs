@@ -7,6 +7,7 @@ using System.Threading;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Garvavel.Core.Licensing;
 using Garvavel.Core.Mcp;
 using Garvavel.Core.Solrivel;
 using Garvavel.Core.State;
@@ -73,6 +74,34 @@ namespace Garvavel.Tests.AddIn
             Assert.False(File.Exists(Path.Combine(mcp, "requests", "l1.req")));
         }
 
+        [Fact]
+        public void Fix_text_naming_a_file_that_is_not_a_link_is_refused_before_the_card_and_the_trial()
+        {
+            string links = Directory.CreateDirectory(Path.Combine(_root, "links")).FullName;
+            string dxf = Path.Combine(links, "site.dxf"), other = Path.Combine(links, "other.dxf");
+            const string Body = "0\nSECTION\n2\nENTITIES\n0\nENDSEC\n0\nEOF\n";
+            File.WriteAllText(dxf, Body);
+            File.WriteAllText(other, Body);
+            var doc = new Document { Title = "Tower" };
+            AddLink(doc, dxf);
+            new UIApplication(new Application()) { ActiveUIDocument = new UIDocument(doc) };
+            int uses = TrialStore.Peek();
+
+            string mcp = Path.Combine(GarvavelConfig.DataDir(), "mcp");
+            _bridge = new McpBridge();
+            _bridge.Prepare();
+            _bridge.Start();
+            Request(mcp, "f1", "fix_text", "{\"paths\":[\"site.dxf\",\"" + BridgeQueue.Esc(other) + "\"]}");
+
+            var answer = Answer(mcp, "f1");
+            Assert.Equal(false, answer["ok"]);
+            Assert.Equal("not_a_link", answer["error"]);   // not approval_required: no card is raised
+            Assert.Contains("other.dxf", (string)answer["detail"]);
+            Assert.DoesNotContain("site.dxf", (string)answer["detail"]);
+            Assert.Equal(uses, TrialStore.Peek());
+            Assert.Equal(Body, File.ReadAllText(dxf));
+        }
+
         private static void AddLink(Document doc, string path)
         {
             var type = doc.Add(new CADLinkType(new ExternalFileReference(new FilePath(path), LinkedFileStatus.Loaded)) { Name = Path.GetFileName(path) });
@@ -80,11 +109,11 @@ namespace Garvavel.Tests.AddIn
         }
 
         // A client's write: a .tmp renamed to .req, in the v2 envelope.
-        private static void Request(string mcp, string id, string tool)
+        private static void Request(string mcp, string id, string tool, string argsJson = "{}")
         {
             string dir = Directory.CreateDirectory(Path.Combine(mcp, "requests")).FullName;
             string body = "{\"v\":2,\"id\":\"" + id + "\",\"tool\":\"" + tool + "\",\"source\":\"garvavel-mcp\",\"ts\":" + BridgeGate.NowUnix()
-                + ",\"argsJson\":\"{}\",\"argsHash\":\"" + BridgeEnvelope.ComputeArgsHash(tool, "{}") + "\"}";
+                + ",\"argsJson\":\"" + BridgeQueue.Esc(argsJson) + "\",\"argsHash\":\"" + BridgeEnvelope.ComputeArgsHash(tool, argsJson) + "\"}";
             File.WriteAllText(Path.Combine(dir, id + ".tmp"), body);
             File.Move(Path.Combine(dir, id + ".tmp"), Path.Combine(dir, id + ".req"));
         }
