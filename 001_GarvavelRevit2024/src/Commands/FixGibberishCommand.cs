@@ -472,6 +472,13 @@ namespace Garvavel.Revit2024.Commands
             {
                 string? path = scan.Link.SourcePath;
                 if (path == null) continue;
+                // A drawing already handled as an xref of an earlier parent in this run is not
+                // reversed a second time as a top-level link.
+                if (processedXrefs.Contains(path))
+                {
+                    GarvavelLog.Write("fix.skip", $"already handled as xref — path={GarvavelLog.Tok(path)}");
+                    continue;
+                }
                 if (scan.Format == DwgFileFormat.Dxf)
                 {
                     GarvavelLog.Write("fix.dxf.start", $"path={GarvavelLog.Tok(path)}");

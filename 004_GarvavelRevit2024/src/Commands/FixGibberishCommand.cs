@@ -525,6 +525,13 @@ namespace Garvavel.Revit2024.Commands
             {
                 var path = scan.Link.SourcePath;
                 if (path == null) continue;
+                // A drawing already handled as an xref of an earlier parent in this run is not
+                // reversed a second time as a top-level link.
+                if (processedXrefs.Contains(path))
+                {
+                    GarvavelLog.Write("fix.skip", "already handled as xref — path=" + GarvavelLog.Tok(path));
+                    continue;
+                }
 
                 // Any format other than DXF or DWG is ignored without being counted.
                 if (scan.Format == DwgFileFormat.Dxf)
