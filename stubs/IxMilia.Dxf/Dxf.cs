@@ -100,6 +100,12 @@ namespace IxMilia.Dxf.Entities
 
     public sealed class DxfAttributeDefinition : DxfText { }
 
+    /// <summary>INSERT: the ATTRIBs that follow it (up to SEQEND) are its own, not entities of the section.</summary>
+    public sealed class DxfInsert : DxfEntity
+    {
+        public List<DxfAttribute> Attributes { get; } = new List<DxfAttribute>();
+    }
+
     public sealed class DxfMText : DxfEntity
     {
         /// <summary>The 3 chunks and the final 1 joined, MTEXT format codes left in.</summary>

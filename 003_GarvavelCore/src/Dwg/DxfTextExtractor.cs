@@ -170,6 +170,11 @@ namespace Garvavel.Core.Dwg {
                         t.Layer,
                         t.TextStyleName));
                     break;
+                case DxfInsert ins:
+                    foreach (var att in ins.Attributes) {
+                        AppendIfText(sink, att);
+                    }
+                    break;
                 case DxfMText m when !string.IsNullOrWhiteSpace(m.Text):
                     sink.Add(new DxfTextEntry(
                         m.Text,

@@ -69,6 +69,29 @@ namespace Garvavel.Tests.Hebrew
             finally { Directory.Delete(dir, true); }
         }
 
+        [Fact]
+        public void Overlay_scan_reads_the_attribute_values_placed_with_an_insert()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "garvavel-att-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string path = Path.Combine(dir, "title.dxf");
+                File.WriteAllText(path,
+                    "0\nSECTION\n2\nHEADER\n9\n$ACADVER\n1\nAC1027\n0\nENDSEC\n0\nSECTION\n2\nENTITIES\n" +
+                    Entity("INSERT", "B1", "2\nTITLE\n66\n1\n10\n0.0\n20\n0.0\n30\n0.0") +
+                    Entity("ATTRIB", "B2", "10\n1.0\n20\n2.0\n30\n0.0\n40\n2.5\n1\nתוכנית\n2\nNAME") +
+                    "0\nSEQEND\n0\nENDSEC\n0\nEOF\n", new UTF8Encoding(false));
+                var scan = new DwgScanResult(new DwgLink(1, "title", DwgLinkKind.Link, path, true), true, DwgFileFormat.Dxf);
+
+                DxfTextScan text = new DxfTextExtractor().Extract(scan);
+
+                Assert.Equal(new[] { "תוכנית" }, text.Entries.Select(e => e.Value));
+                Assert.Equal(2.0, text.Entries[0].Y);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
         [Theory]
         [InlineData("שלום", Order.Logical)]          // final form at the end
         [InlineData("םולש", Order.Visual)]           // final form at the start
