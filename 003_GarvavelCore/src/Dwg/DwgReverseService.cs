@@ -391,7 +391,7 @@ namespace Garvavel.Core.Dwg
 
         private static string BuildDxfOutScript(string outDxfPath) =>
             "FILEDIA\r\n0\r\n" +
-            "DXFOUT\r\n" + outDxfPath + "\r\n16\r\n" +
+            "DXFOUT\r\n\"" + outDxfPath + "\"\r\n16\r\n" +
             "FILEDIA\r\n1\r\nQUIT\r\nY\r\n";
 
         /// <summary>Sample the AC1xxx header of the source DWG to pick the save-as version.</summary>

@@ -25,7 +25,7 @@ namespace Garvavel.Core.Dwg
             foreach (DwgTextEdit e in edits) L(BuildCall(e));
             L("SAVEAS");
             L(dwgVersion);
-            L(outDwgPath);
+            L("\"" + outDwgPath + "\"");
             L("FILEDIA");
             L("1");
             L("QUIT");
@@ -90,7 +90,7 @@ namespace Garvavel.Core.Dwg
         // The helper that applies one edit.
         // MTEXT gets its text replaced (continuation groups 3 dropped); other entities only have the groups they already carry changed, plus the style.
         // Errors are caught inside the helper, and it ends with (princ) so it echoes nothing.
-        private const string Helper = "(defun vitedit (h v x y z a b c d s / e) (vl-catch-all-apply (quote (lambda () (setq e (entget (handent h))) (if e (progn (if (= \"MTEXT\" (cdr (assoc 0 e))) (if v (progn (setq e (vl-remove-if (quote (lambda (p) (= 3 (car p)))) e)) (if (assoc 1 e) (setq e (subst (cons 1 v) (assoc 1 e) e)) (setq e (append e (list (cons 1 v))))))) (progn (if v (if (assoc 1 e) (setq e (subst (cons 1 v) (assoc 1 e) e)))) (if x (if (assoc 10 e) (setq e (subst (list 10 x y z) (assoc 10 e) e)))) (if (and a (assoc 71 e)) (setq e (subst (cons 71 a) (assoc 71 e) e))) (if (and b (assoc 72 e)) (setq e (subst (cons 72 b) (assoc 72 e) e))) (if (and c (assoc 73 e)) (setq e (subst (cons 73 c) (assoc 73 e) e))) (if (and d (assoc 74 e)) (setq e (subst (cons 74 d) (assoc 74 e) e))) (if s (if (assoc 7 e) (setq e (subst (cons 7 s) (assoc 7 e) e)) (setq e (append e (list (cons 7 s)))))))) (entmod e))))) ) (princ))";
+        private const string Helper = "(defun vitedit (h v x y z a b c d s / e) (vl-catch-all-apply (quote (lambda () (setq e (entget (handent h))) (if e (progn (if (= \"MTEXT\" (cdr (assoc 0 e))) (if v (progn (setq e (vl-remove-if (quote (lambda (p) (= 3 (car p)))) e)) (if (assoc 1 e) (setq e (subst (cons 1 v) (assoc 1 e) e)) (setq e (append e (list (cons 1 v))))))) (progn (if v (if (assoc 1 e) (setq e (subst (cons 1 v) (assoc 1 e) e)))) (if x (if (assoc 10 e) (setq e (subst (list 10 x y z) (assoc 10 e) e)))) (if (and a (assoc 71 e)) (setq e (subst (cons 71 a) (assoc 71 e) e))) (if (and b (assoc 72 e)) (setq e (subst (cons 72 b) (assoc 72 e) e))) (if (and c (assoc 73 e)) (setq e (subst (cons 73 c) (assoc 73 e) e))) (if (and d (assoc 74 e)) (setq e (subst (cons 74 d) (assoc 74 e) e))) (if s (if (assoc 7 e) (setq e (subst (cons 7 s) (assoc 7 e) e)) (setq e (append e (list (cons 7 s)))))))) (entmod e))))) nil) (princ))";
         // ONE statement: creates the VIT_EN text style on arial.ttf when the drawing has no style of that name.
         private const string StylePrologue = "(if (not (tblsearch \"STYLE\" \"VIT_EN\")) (entmake (list (cons 0 \"STYLE\") (cons 100 \"AcDbSymbolTableRecord\") (cons 100 \"AcDbTextStyleTableRecord\") (cons 2 \"VIT_EN\") (cons 70 0) (cons 40 0.0) (cons 41 1.0) (cons 50 0.0) (cons 71 0) (cons 42 2.5) (cons 3 \"arial.ttf\") (cons 4 \"\"))))";
     }
