@@ -73,7 +73,16 @@ namespace Garvavel.Core.Dwg
             {
                 string archiveDir = Path.Combine(folder, ArchiveDirName);
                 // The archive folder is created even when the folder has no shx files.
-                EnsureDir(archiveDir);
+                try
+                {
+                    EnsureDir(archiveDir);
+                }
+                catch (Exception ex)
+                {
+                    Diag.Error("fix_text", "archive", DiagReason.shx_archive_failed, ex, null);
+                    result.Add(new ShxArchiveEntry(folder, archiveDir, ShxArchiveStatus.Error, ex.Message));
+                    continue;
+                }
                 foreach (string shx in EnumerateShx(folder))
                 {
                     string name = Path.GetFileName(shx);
