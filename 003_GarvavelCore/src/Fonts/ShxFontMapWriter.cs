@@ -363,7 +363,7 @@ namespace Garvavel.Core.Fonts
             return backupPath;
         }
 
-        /// <summary>Detect a BOM; otherwise fall back to the system ANSI code page.</summary>
+        /// <summary>Detect a BOM; otherwise UTF-8 when the bytes are valid UTF-8, else the system ANSI code page.</summary>
         private static Encoding DetectEncoding(string path)
         {
             try
@@ -387,6 +387,14 @@ namespace Garvavel.Core.Fonts
                         return Encoding.BigEndianUnicode;
                     }
                 }
+
+                // Without a BOM, bytes that are valid UTF-8 are read as the UTF-8 this writer saves.
+                new UTF8Encoding(false, true).GetString(File.ReadAllBytes(path));
+                return new UTF8Encoding(false);
+            }
+            catch (DecoderFallbackException)
+            {
+                // Not UTF-8: the system ANSI code page below.
             }
             catch (Exception ex)
             {

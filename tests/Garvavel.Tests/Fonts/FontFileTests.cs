@@ -18,6 +18,27 @@ namespace Garvavel.Tests.Fonts
         }
 
         [Fact]
+        public void Font_map_keeps_the_users_non_ascii_lines_across_writes()
+        {
+            string dir = NewDir();
+            try
+            {
+                string map = Path.Combine(dir, "shxfontmap.txt");
+                File.WriteAllText(map, "# גופנים של המשרד\nromans.shx\tArial\n", new UTF8Encoding(false));
+                var writer = new ShxFontMapWriter();
+
+                writer.Apply(map, new[] { new FontRecommendation("hebrew.shx", "David", RecommendationConfidence.High, "test") });
+                writer.Apply(map, new[] { new FontRecommendation("heb2.shx", "Miriam", RecommendationConfidence.High, "test") });
+
+                string text = File.ReadAllText(map, Encoding.UTF8);
+                Assert.StartsWith("# גופנים של המשרד\nromans.shx\tArial\n", text);
+                Assert.Equal("David", writer.Read(map).GetFont("hebrew.shx"));
+                Assert.Equal("Miriam", writer.Read(map).GetFont("heb2.shx"));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
         public void Archive_reports_a_folder_it_cannot_archive_and_goes_on_with_the_others()
         {
             string dir = NewDir();
