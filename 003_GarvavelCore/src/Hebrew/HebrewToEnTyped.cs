@@ -17,10 +17,10 @@ namespace Garvavel.Core.Hebrew
         /// </summary>
         private static readonly HashSet<char> UnsafeAsLiteral = BuildUnsafeSet();
         /// <summary>
-        /// Lowercase letters plus ',' and ';'. Later keys overwrite earlier ones in BuildInverse,
+        /// Lowercase letters plus ',', ';' and '.'. Later keys overwrite earlier ones in BuildInverse,
         /// so if two keys produced the same letter the last one here would win.
         /// </summary>
-        private const string CandidateKeys = "qwertyuiopasdfghjklzxcvbnm,;";
+        private const string CandidateKeys = "qwertyuiopasdfghjklzxcvbnm,;.";
         /// <summary>
         /// ',' הוא גם מפתח של אות עברית, ולכן Encode מחליף פסיק אמיתי ב-'‚' (U+201A).
         /// </summary>

@@ -136,7 +136,9 @@ namespace Garvavel.Tests.Hebrew
 
             Assert.True(HebrewToEnTyped.TryEncode("שלום, עולם", out string enc));
             Assert.Equal("akuo\u201A guko", enc);
-            Assert.False(HebrewToEnTyped.TryEncode("ארץ", out _));   // ץ sits on '.', which is no candidate key
+            Assert.True(HebrewToEnTyped.TryEncode("ארץ", out string tsadi));   // ץ sits on '.'
+            Assert.Equal("tr.", tsadi);
+            Assert.False(HebrewToEnTyped.TryEncode("שלום.", out _)); // a literal '.' would draw as ץ
             Assert.False(HebrewToEnTyped.TryEncode("שלום a", out _)); // a Latin 'a' would draw as ש
         }
     }
