@@ -56,5 +56,18 @@ namespace Garvavel.Tests.Licensing
                 }
             }
         }
+
+        [Fact]
+        public void Sign_in_wait_still_times_out_while_a_browser_connection_sends_nothing()
+        {
+            using (var callback = new LoopbackCallback())
+            using (var idle = new System.Net.Sockets.TcpClient())
+            {
+                idle.Connect(System.Net.IPAddress.Loopback, callback.Port);
+                var wait = callback.WaitAsync("state", TimeSpan.FromMilliseconds(500));
+                Assert.True(wait.Wait(TimeSpan.FromSeconds(20)));
+                Assert.Equal(CallbackOutcome.Timeout, wait.Result.Outcome);
+            }
+        }
     }
 }

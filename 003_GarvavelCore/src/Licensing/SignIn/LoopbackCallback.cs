@@ -56,7 +56,13 @@ namespace Garvavel.Core.Licensing.SignIn
                     using (var client = t.Result)
                     using (var stream = client.GetStream())
                     {
-                        var target = await ReadTarget(stream).ConfigureAwait(false);
+                        // The read is polled like the accept, so a connection that never sends a
+                        // request line cannot hold off the cancel and timeout checks.
+                        var read = ReadTarget(stream);
+                        while (!read.IsCompleted && !ct.IsCancellationRequested && now() - start < timeout)
+                            await Task.WhenAny(read, Task.Delay(100, ct)).ConfigureAwait(false);
+                        if (!read.IsCompleted) { read.ContinueWith(x => { _ = x.Exception; }, TaskContinuationOptions.OnlyOnFaulted); continue; }
+                        var target = await read.ConfigureAwait(false);
                         var q = target.IndexOf('?');
                         var path = q < 0 ? target : target.Substring(0, q);
                         var query = q < 0 ? "" : target.Substring(q + 1);
