@@ -46,8 +46,18 @@ namespace Garvavel.Core.Telemetry
         }
 
         /// <summary>
-        /// Flush is forwarded even without consent; dropping happens only through Track.
+        /// Flush is forwarded even without consent; without consent the queued events are dropped first.
         /// </summary>
-        public void Flush() { _inner.Flush(); }
+        public void Flush()
+        {
+            bool consented;
+            try { consented = _consent(); }
+            catch { consented = false; } // an unreadable setting means withhold
+
+            if (!consented)
+                DropQueued();
+
+            _inner.Flush();
+        }
     }
 }
