@@ -110,7 +110,7 @@ namespace Garvavel.Core.Telemetry
                 // Protocol errors carry the server response; timeouts and DNS or connection
                 // failures leave it null and fall through to the type-only log.
                 var resp = wex.Response as HttpWebResponse;
-                if (resp != null)
+                if (resp != null) using (resp)
                 {
                     int code = (int)resp.StatusCode;
                     // Only the numeric status is logged, never the response body.
