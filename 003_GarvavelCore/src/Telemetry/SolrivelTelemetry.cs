@@ -105,7 +105,7 @@ namespace Garvavel.Core.Telemetry
                     return false;
                 }
 
-                tel.Track(eventName, props);
+                tel.Track(eventName, sanitized);
                 return true;
             }
             catch
