@@ -56,7 +56,7 @@ namespace Garvavel.Core.Verify
             // A missing info or an unmeasured size passes rather than blocks. This guard only
             // rejects when there is a measured shrink.
             if (info == null) return FixVerdict.Pass();
-            if (info.InputBytes <= 0 || info.OutputBytes <= 0) return FixVerdict.Pass(); // nothing to compare
+            if (info.InputBytes <= 0 || info.OutputBytes < 0) return FixVerdict.Pass(); // nothing to compare
 
             // Strictly below the floor fails. With 100000 bytes in, 65000 out (0.65) passes and
             // 64999 out fails.

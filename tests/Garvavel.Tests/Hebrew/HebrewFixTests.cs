@@ -120,6 +120,9 @@ namespace Garvavel.Tests.Hebrew
             var before = new[] { "שלום", "םולש", "שלום", "abc" };
             var after = new[] { "םולש", "שלום", "שלום", "cba" };
             Assert.Equal(new[] { 0 }, FixGuard.FindRegressedIndices(before, after));
+
+            // An empty output of a measured input is the worst loss the data-loss guard knows.
+            Assert.False(FixGuard.CheckDwgLoss(new DwgLossInfo { InputBytes = 100000, OutputBytes = 0 }).Ok);
         }
 
         [Fact]
