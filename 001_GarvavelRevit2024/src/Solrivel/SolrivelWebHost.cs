@@ -349,6 +349,11 @@ internal sealed class SolrivelWebHost : IDisposable
         core.ProcessFailed += (_, e) =>
         {
             SolrivelHostLog.Write("process_failed", e.ProcessFailedKind.ToString());
+            // Helper processes (GPU, utility and the like) are restarted by the runtime; only
+            // the browser or the page's renderer failing leaves the pane unusable.
+            if (e.ProcessFailedKind != CoreWebView2ProcessFailedKind.BrowserProcessExited &&
+                e.ProcessFailedKind != CoreWebView2ProcessFailedKind.RenderProcessExited &&
+                e.ProcessFailedKind != CoreWebView2ProcessFailedKind.RenderProcessUnresponsive) return;
             _coreDead = true;
             DisposeBackend();
             SetFallback(SolrivelFallback.StartFailed);

@@ -289,6 +289,11 @@ namespace Garvavel.Revit2024.Solrivel
             core.ProcessFailed += (sender, e) =>
             {
                 SolrivelHostLog.Write("process_failed", e.ProcessFailedKind.ToString());
+                // Helper processes (GPU, utility and the like) are restarted by the runtime; only
+                // the browser or the page's renderer failing leaves the pane unusable.
+                if (e.ProcessFailedKind != CoreWebView2ProcessFailedKind.BrowserProcessExited &&
+                    e.ProcessFailedKind != CoreWebView2ProcessFailedKind.RenderProcessExited &&
+                    e.ProcessFailedKind != CoreWebView2ProcessFailedKind.RenderProcessUnresponsive) return;
                 // Marks the core unusable while the control still holds it, so CoreReady turns
                 // false and EnsureStarted rebuilds.
                 _coreDead = true;
