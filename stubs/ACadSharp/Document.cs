@@ -13,7 +13,7 @@ using CSMath;
 
 namespace ACadSharp
 {
-    public enum ACadVersion { AC1018 = 1018, AC1021 = 1021, AC1024 = 1024, AC1027 = 1027, AC1032 = 1032 }
+    public enum ACadVersion { AC1015 = 1015, AC1018 = 1018, AC1021 = 1021, AC1024 = 1024, AC1027 = 1027, AC1032 = 1032 }
 
     /// <summary>DWG object type codes the engine compares against.</summary>
     public enum ObjectType : short { TEXT = 1, ATTRIB = 2, ATTDEF = 3, MTEXT = 44, STYLE_CONTROL_OBJ = 52, STYLE = 53 }

@@ -655,8 +655,8 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
         if (!Util.Eq(_d, start + size - 16, HeaderEnd, 0, 16))
             throw new DwgUnsupportedException("AC1015: header end sentinel missing");
         byte[] section = Util.Slice(_d, start, size);
-        var scanner = new HeaderHandSeedScanner(ACadVersion.AC1018,
-            DwgStreamReaderBase.GetStreamHandler(ACadVersion.AC1018, new MemoryStream(section), null, false),
+        var scanner = new HeaderHandSeedScanner(ACadVersion.AC1015,
+            DwgStreamReaderBase.GetStreamHandler(ACadVersion.AC1015, new MemoryStream(section), null, false),
             new CadHeader());
         try
         {
