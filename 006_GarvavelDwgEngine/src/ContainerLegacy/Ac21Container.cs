@@ -708,8 +708,8 @@ internal sealed class Ac21Container : IDwgContainer
                 " is not the output's largest page id " + maxPageId);
         if (!Util.Eq(g.HeaderDecoded, 0, fs.HeaderDecoded, 0, 16))
             throw new DwgUnsupportedException(T + ": file-header key pair differs from the source");
-        // The 256 bytes from 0x38D of the encoded file header must match the source exactly.
-        if (!Util.Eq(o, 0x380 + 13, _d, 0x380 + 13, 0x10 + 243))
+        // The bytes from 0x38D to the end of the encoded file header at 0x480 must match the source exactly.
+        if (!Util.Eq(o, 0x380 + 13, _d, 0x380 + 13, 243))
             throw new DwgUnsupportedException(T + ": file-header bytes after the Reed-Solomon blocks differ from the source");
         foreach (var p in fs.Pages)
         {
