@@ -143,11 +143,13 @@ namespace Garvavel.DwgEngine.Dxf
                 // 5 with n=1.
                 int n = -exp;
                 System.Numerics.BigInteger p5;
-                if (!Pow5.TryGetValue(n, out p5))
+                bool cached;
+                lock (Pow5) cached = Pow5.TryGetValue(n, out p5);
+                if (!cached)
                 {
                     p5 = System.Numerics.BigInteger.Pow(5, n);
-                    // Lookups are not locked, so concurrent callers may compute the same power
-                    // twice; only the write is serialised.
+                    // Lookups and writes are serialised, but concurrent callers may still compute
+                    // the same power twice.
                     lock (Pow5) Pow5[n] = p5;
                 }
                 string s = (new System.Numerics.BigInteger(mant) * p5).ToString(CultureInfo.InvariantCulture);
