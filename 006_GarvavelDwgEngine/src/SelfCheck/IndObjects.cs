@@ -148,6 +148,8 @@ internal sealed class IndObjects
 
         // Per-record framing, size and CRC — embarrassingly parallel; bad counts via lock-free Interlocked.
         int[] bad = { 0 };
+        try
+        {
         System.Threading.Tasks.Parallel.For(
             0,
             n,
@@ -208,6 +210,11 @@ internal sealed class IndObjects
                 return crc != (objects[after] | objects[after + 1] << 8) ? acc + 1 : acc;
             },
             acc => System.Threading.Interlocked.Add(ref bad[0], acc));
+        }
+        catch (System.AggregateException ae) when (ae.Flatten().InnerExceptions.FirstOrDefault(x => x is IndException) is IndException ie)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ie).Throw();
+        }
         o.CrcBad = bad[0];
         // Verified counts passing chunks and passing records together.
         o.Verified += n - o.CrcBad;
