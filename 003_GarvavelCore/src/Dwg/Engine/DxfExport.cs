@@ -3,8 +3,8 @@ using System;
 namespace Garvavel.Core.Dwg.Engine
 {
     /// <summary>
-    /// FIX G PX-2 (VIT-318/VIT-284): every dxf-reading caller must close its
-    /// world - the closed-world rules (TXT-5 three-cut, STYLE-2, SHX-1, FIXUP-PERSIST-1)
+    /// Every dxf-reading caller must close its
+    /// world - the closed-world rules
     /// converted THREE useful drawings to failures the day a lost engine meant a live
     /// AutoCAD was being driven. Only the engine export REPORTS it HAPPENED (engineDxf);
     /// a service without the out-channel keeps the old contract and reports false.

@@ -3,11 +3,12 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Garvavel.Core.State;
+using Garvavel.Core.Verify;
 
 namespace Garvavel.Core.Dwg.Engine
 {
     /// <summary>
-    /// VIT-124 PX-1's adapter: the reverse service's IDwgPipelineHost over IEngineHost, with a
+    /// The adapter: the reverse service's IDwgPipelineHost over IEngineHost, with a
     /// fallback to accoreconsole when the host run fails. A licence refusal, a locked or
     /// unreadable source and a refused swap are answers of their own and never fall back.
     /// </summary>
@@ -42,7 +43,7 @@ namespace Garvavel.Core.Dwg.Engine
         public DwgReverseResult Reverse(string dwgPath, string tempDir = null)
         {
             if (string.IsNullOrWhiteSpace(dwgPath)) throw new ArgumentException("path required", nameof(dwgPath));
-            // FIX G PX-2 FIRST: the source is opened only ever for reading (the apply
+            // First: the source is opened only ever for reading (the apply
             // writes a NEW file), so exclusion HELD BY ANOTHER PROGRAM can no longer
             // fail this action - and it is doomed out of both backends, which write
             // DXF (dxfout) or read (accoreconsole) but never produce this original.
@@ -81,7 +82,7 @@ namespace Garvavel.Core.Dwg.Engine
                 return new DwgReverseResult(dwgPath, 0, 0, null, "the engine host's licence gate refused the run [not_licensed]");
             }
 
-            // FIX G PX-2 (VIT-318/VIT-325): a file that could not be READ at all - a
+            // A file that could not be READ at all - a
             // locked file surfaces from accoreconsole as a command failure no one types
             // (the OpenFileDialog accepts locks; the old all-files listing hid them) -
             // is an access failure, not an engine fault: its own mark, which makes
@@ -91,7 +92,7 @@ namespace Garvavel.Core.Dwg.Engine
             if (service.LastFault != null && FailureMarks.IsLock(service.LastFault)
                 || adapter.Failure != null && adapter.Failure.Locked)
                 return new DwgReverseResult(dwgPath, 0, 0, null, FailureMarks.LockedError);
-            // FIX G PX-2: the swap refused for ACCESS on a writable-by-record source is the
+            // The swap refused for ACCESS on a writable-by-record source is the
             // system's fault (an antivirus lock the lock probe lost the race to), NOT a
             // declined file, so a "the card's SN is not writable" story is a lie - say
             // what actually happened, every time, NEVER as a read-only stamp.
@@ -150,16 +151,16 @@ namespace Garvavel.Core.Dwg.Engine
             // from colliding on a name.
             var dxf = Path.Combine(dir, "vitctb_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".dxf");
 
-            // FIX G PX-1 hotfix: the same post-answer DXF check as DwgToDxf - dxfout
+            // The same post-answer DXF check as DwgToDxf - dxfout
             // has now been observed to exit 0 while the file on disk is not a DXF.
             var o = HostAdapter.Checked(HostAdapter.Safe(() => _host.DxfOut(dwgPath, dxf)), dxf);
             // Ok here means the host exited well and the written file passed the DXF readability
             // check.
             if (o.Ok)
             {
-                // FIX PX-1 NL-3: the hosted license path holds SN files it may bill for.
+                // The hosted license path holds SN files it may bill for.
                 NoteTrialCharge(o);
-                engineDxf = true; // FIX G PX-2: read the DXF CLOSED-WORLD - never an AutoCAD cruise
+                engineDxf = true; // read the DXF CLOSED-WORLD - never an AutoCAD cruise
                 return dxf;
             }
             // A failed or unreadable export is deleted before any fallback runs, so no
@@ -236,7 +237,7 @@ namespace Garvavel.Core.Dwg.Engine
             public bool ApplyEdits(string dwgPath, string planPath, string outDwgPath, out string error) =>
                 Done(CheckedDwg(Safe(() => _host.Apply(dwgPath, planPath, outDwgPath, forceRebuild: false)), dwgPath, outDwgPath), out error);
 
-            // FIX G PX-2: twice the whole fleet stopped - a protocol/IO exception on the
+            // Twice the whole fleet stopped - a protocol/IO exception on the
             // PIPE thread killed the process at finalisation (.NET's unobserved-exception
             // rule) and .NET 4+ no longer blocks finalisers - so the pipeline outcome is
             // carried and delivered to the waiting pipe call as an answer (K1473 reverse,
@@ -250,7 +251,7 @@ namespace Garvavel.Core.Dwg.Engine
                 catch (Exception ex) { return new EngineHostResult(1, false, ex.GetType().Name + ": " + ex.Message, ""); }
             }
 
-            /// <summary>FIX G PX-1 hotfix: a host answer is only as good as the file it left behind -
+            /// <summary>A host answer is only as good as the file it left behind -
             /// a readable DXF (or at least one with an ENTITIES table) is the whole contract.</summary>
             internal static EngineHostResult Checked(EngineHostResult r, string dxfPath)
             {
@@ -261,10 +262,10 @@ namespace Garvavel.Core.Dwg.Engine
                 return new EngineHostResult(6, false, "engine dxfout exited 0 but wrote an unreadable DXF: " + why, r.Json);
             }
 
-            /// <summary>FIX G PX-2: the DWG counterpart of DXF Checked - a host apply that
+            /// <summary>The DWG counterpart of DXF Checked - a host apply that
             /// exits 0 while its OUTPUT is missing, empty, a stub, or of a different DWG
-            /// version than the source is the same lie, and it would become pipeline work
-            /// (decision adb1087e): only a verdict of OK may ship an .after.dwg - anything
+            /// version than the source is the same lie, and it would become pipeline work:
+            /// only a verdict of OK may ship an .after.dwg - anything
             /// else is the failed status, the source untouched.</summary>
             internal static EngineHostResult CheckedDwg(EngineHostResult r, string srcPath, string outPath)
             {
@@ -286,18 +287,17 @@ namespace Garvavel.Core.Dwg.Engine
                         if (!a.SequenceEqual(b)) why = "output does not start with the source's version magic";
                         else
                         {
-                            // Shrink-only floor (decision b7c7e427, the .after.dxf MIRROR of the
-                            // PX-2 .after.dwg floor): FixGuard's DWG 0.65, not 0.6045 - a host
+                            // Shrink-only floor (the .after.dxf MIRROR of the
+                            // .after.dwg floor): FixGuard's DWG 0.65, not 0.6045 - a host
                             // keeps an overwritten entity's proxy body, and a 0.60 floor let
                             // such an output reach the original. A GROWTH guard exists only
-                            // here: PX-2's rewrite shrank every measured file (ratio <= 1), the
+                            // here: the rewrite shrank every measured file (ratio <= 1), the
                             // MIRROR regenerates SHX geometry into larger entities and proved
-                            // YELLOW on 16 cards (ratio up to 1.89, and the only PX-2 evidence
+                            // YELLOW on 16 cards (ratio up to 1.89, and the only evidence
                             // ran 1.44), so ratio > 1.5 means the apply EXPANDED the file - a
-                            // LIE, not an evidence-grade drawing (decision 9b0d3f06, the flawed
-                            // half).
-                            if (srcLen > 0 && (double)o.Length / srcLen < 0.65)
-                                why = "output is " + o.Length + " bytes, the source " + srcLen + " (below the FixGuard floor " + 0.65 + ")";
+                            // LIE, not an evidence-grade drawing.
+                            if (srcLen > 0 && (double)o.Length / srcLen < FixGuard.SizeRatioFloor)
+                                why = "output is " + o.Length + " bytes, the source " + srcLen + " (below the FixGuard floor " + FixGuard.SizeRatioFloor + ")";
                             else if (srcLen > 0 && (double)o.Length / srcLen > OutputRatioCeiling)
                                 why = "output is " + o.Length + " bytes, the source " + srcLen + " (above the ceiling " + OutputRatioCeiling + ")";
                         }

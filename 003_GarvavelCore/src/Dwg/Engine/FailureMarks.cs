@@ -4,11 +4,11 @@ using System.IO;
 namespace Garvavel.Core.Dwg.Engine
 {
     /// <summary>
-    /// FIX G PX-2: the SKIP/FAIL lines the 1473 hardening follow-up needs to stop being
+    /// The SKIP/FAIL lines that must stop being
     /// typed "failed file_damaged", plus the read probe that makes a LOCKED or
     /// ACCESS-RESTRICTED file a verdict instead of a corruption. One spelling here, so
     /// both the pipeline's error strings and the action's status typing agree - never a
-    /// second, looser heuristic (PX-2 verification pit, VIT-322).
+    /// second, looser heuristic.
     /// </summary>
     public static class FailureMarks
     {
@@ -24,16 +24,16 @@ namespace Garvavel.Core.Dwg.Engine
         public const string NotLicensed = " [not_licensed]";
         public static readonly string NotLicensedError = "the engine host's licence gate refused the run " +
                                                "[" + NotLicensed.Trim() + "]";
-        /// <summary>The exclusion is the card's owner's, not Garvavel's (VIT-318).</summary>
+        /// <summary>The exclusion is the card's owner's, not Garvavel's.</summary>
         public const string FileLocked = " [file_locked]";
-        /// <summary>FIX G PX-2: a SPECIFIC verdict for a read-only file - naming
+        /// <summary>A SPECIFIC verdict for a read-only file - naming
         /// file_locked for it sends the operator hunting an antivirus hold the file
         /// does not have; type it failed, the engine never touched it.</summary>
         public const string FileReadOnly = " [file_readonly]";
-        /// <summary>FIX G PX-2: the file that cannot be OPENED FOR READ for a non-lock
+        /// <summary>The file that cannot be OPENED FOR READ for a non-lock
         /// reason, chiefly ACCESS DENIED (a DACL deny on an admin/station-written new
         /// card, a lingering Unblock-File-era ACL) - naming file_locked for those
-        /// sends the operator hunting a holder that is not there (decision 26f06d75).
+        /// sends the operator hunting a holder that is not there.
         /// A staging failure, typed failed, never fallen to AutoCAD: the access probe
         /// died before the engine ever ran.</summary>
         public const string FileNoAccess = " [file_noaccess]";
@@ -47,7 +47,7 @@ namespace Garvavel.Core.Dwg.Engine
         /// <summary>
         /// The read probe, at the pipeline's own sharing ceiling (FILE_SHARE_READ|Write|
         /// Delete). A sharing VIOLATION - the 1473 case, exclusion held - maps to
-        /// file_locked; a READ FAILURE (access) maps to file_noaccess (decision 26f06d75);
+        /// file_locked; a READ FAILURE (access) maps to file_noaccess;
         /// ANYTHING ELSE opens fine here or is not this probe's business, and the file
         /// proceeds, becoming its own typed, closed-world verdict.
         /// </summary>
@@ -71,7 +71,7 @@ namespace Garvavel.Core.Dwg.Engine
 
         /// <summary>
         /// The one mapping a failed read-probe's exception to the verdict the log and the
-        /// author-facing tab carry (FIX G PX-2): a sharing VIOLATION is file_locked - and it
+        /// author-facing tab carry: a sharing VIOLATION is file_locked - and it
         /// must outrank access; a READ access failure is the staging story file_noaccess -
         /// NEVER file_locked, because sending the operator hunting a holder that is not
         /// there was the lie; anything else is not this probe's business.
@@ -114,7 +114,7 @@ namespace Garvavel.Core.Dwg.Engine
             catch { return false; }
         }
 
-        /// <summary>True when the HOST backend failed on a DENIED WRITE (FIX G PX-2):
+        /// <summary>True when the HOST backend failed on a DENIED WRITE:
         /// UnauthorizedAccessException, ERROR_ACCESS_DENIED or ERROR_WRITE_PROTECT,
         /// walked up to four levels of the inner chain.</summary>
         public static bool IsWriteDenied(Exception ex)

@@ -8,7 +8,7 @@ using Garvavel.Core.Verify;
 namespace Garvavel.Core.Dwg.Engine
 {
     /// <summary>
-    /// FIX G PX-1: the reverse pipeline with its AutoCAD stages replaced by one
+    /// The reverse pipeline with its AutoCAD stages replaced by one
     /// apply_edits session on the host. Mirrors <see cref="DwgReverseService"/> stage for
     /// stage - export, inspect, detect, plan, apply, verify, back up, swap - so the
     /// observable contract (keys, reversal echoes, backup sibling, result shape) is one
@@ -24,7 +24,7 @@ namespace Garvavel.Core.Dwg.Engine
         /// <summary>True when the DXF text reverse itself failed while the host stayed alive.</summary>
         public bool ReverseFailed { get; private set; }
 
-        /// <summary>FIX G PX-2: the edited DWG is built and the swap onto the original has
+        /// <summary>The edited DWG is built and the swap onto the original has
         /// BEGUN (inputs and backup already in place).</summary>
         public bool SwapStarted { get; private set; }
 
@@ -63,7 +63,7 @@ namespace Garvavel.Core.Dwg.Engine
                         return new DwgReverseResult(dwgPath, 0, 0, null, "DWG→DXF failed: " + derr);
 
                     // Xrefs are recorded from the intermediate DXF: fixup-path NEVER walks multi-MB
-                    // source binaries (PX-1 spec), and dxfout's XREF path comment and XDATA
+                    // source binaries, and dxfout's XREF path comment and XDATA
                     // DXF-native SHX fonts name the same things the accoreconsole path records.
                     var inspection = DwgReverseService.InspectIntermediateDxf(dxf, Path.GetDirectoryName(dwgPath));
                     var xrefs = inspection.Xrefs;
@@ -95,7 +95,7 @@ namespace Garvavel.Core.Dwg.Engine
                             "in-place edit failed: " + aerr, xrefs, inspection.ShxFonts,
                             false, rr.HebrewEvidenceFontStems);
 
-                    // FIX G PX-2: FixGuard's G5 DWG-loss verdict, stated for the tab and
+                    // FixGuard's DWG-loss verdict, stated for the tab and
                     // the log - unknown on this backend is a statement not made, never a
                     // verdict (a silently skipped check brought back the lie).
                     bool lossGuardUnknown = !FixGuard.CheckDwgLoss(new DwgLossInfo
@@ -105,9 +105,9 @@ namespace Garvavel.Core.Dwg.Engine
                         InputEntities = inspection.EntityCount,
                         SourceHadProxyObjects = inspection.HadProxyObjects,
                     }).Ok;
-                    // 6. FIX G PX-2: the backup names SECONDS and is written by ATOMIC
+                    // The backup names SECONDS and is written by ATOMIC
                     // swap source->backup (ReplaceFileW), never File.Copy - a NAME-ONLY
-                    // underwrite (SMOKE2-RISK-1): the instant a second record of a
+                    // underwrite: the instant a second record of a
                     // syllable exists beside the original, the file is LOCKED EXCLUSIVELY
                     // (the 27.13 victim: the second of its two duplicates held card A's
                     // active drawing open from 14:12:49 to 14:17:43) and every backend
@@ -142,7 +142,7 @@ namespace Garvavel.Core.Dwg.Engine
             }
         }
 
-        /// <summary>FIX G PX-2: length before the conversion, never after - once the swap
+        /// <summary>Length before the conversion, never after - once the swap
         /// has finished the file IS the output and Old can only ever read 0.</summary>
         private static long SafeLength(string path)
         {

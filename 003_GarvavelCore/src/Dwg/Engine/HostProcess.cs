@@ -23,9 +23,8 @@ namespace Garvavel.Core.Dwg.Engine
     }
 
     /// <summary>
-    /// FIX G PX-1: runs the engine host, collecting STDOUT and STDERR independently. Those
-    /// streams are drained asynchronously and never land on the pipeline's tell-stream
-    /// (PX-1 spec P7).
+    /// Runs the engine host, collecting STDOUT and STDERR independently. Those
+    /// streams are drained asynchronously and never land on the pipeline's tell-stream.
     /// </summary>
     public sealed class ProcessHostRunner : IHostProcessRunner
     {
@@ -58,7 +57,7 @@ namespace Garvavel.Core.Dwg.Engine
     }
 
     /// <summary>
-    /// FIX G PX-1: Windows argument quoting for CreateProcess (the MSVCRT rule set, the same
+    /// Windows argument quoting for CreateProcess (the MSVCRT rule set, the same
     /// one .NET's own argv splitter inverts). Paths with spaces/parentheses - every card file
     /// name - MUST be quoted or the host reads a mangled path. The host's own scanner mirrors
     /// these rules (host-cs/Json.cs, pinned by its json-tests arg round-trips).
@@ -101,7 +100,7 @@ namespace Garvavel.Core.Dwg.Engine
     }
 
     /// <summary>
-    /// FIX G PX-1: the dom-plan-v1 bridge between the DXF dom pass and the host apply - a
+    /// The dom-plan-v1 bridge between the DXF dom pass and the host apply - a
     /// single-UTF-8 plan text whose fields are TAB-separated (no JSON string escaping on
     /// either side). Fields: handle, kind (M mtext / T text), value (=escaped | -),
     /// point10 (x,y,z round-trip | -), 71 | -, 72 | -, 73 | -, 74 | -, style (=escaped | -).
