@@ -87,11 +87,10 @@ namespace Garvavel.Core.Dwg
                     RedirectStandardOutput = true,
                     RedirectStandardError  = true
                 };
-                int _scrubbed;
                 // The child gets a sanitized PATH instead of inheriting this process's PATH
                 // unchanged.
                 psi.EnvironmentVariables["PATH"] = DwgReverseService.SanitizeAccorePath(
-                    Environment.GetEnvironmentVariable("PATH"), out _scrubbed);
+                    Environment.GetEnvironmentVariable("PATH"), out _);
 
                 // The last 40 console lines.
                 var ring = new LinkedList<string>();

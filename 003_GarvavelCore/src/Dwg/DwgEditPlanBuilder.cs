@@ -64,10 +64,10 @@ namespace Garvavel.Core.Dwg {
                     if (r.Has73 && (!o.Has73 || o.V73 != r.V73)) { e.Has73 = true; e.V73 = r.V73; }
                     if (r.Has74 && (!o.Has74 || o.V74 != r.V74)) { e.Has74 = true; e.V74 = r.V74; }
 
-                    bool jdFlipped = r.Has72 && r.V72 != 0;
-                    bool vtFlipped = (r.Type == "TEXT") ? (r.Has73 && r.V73 != 0)
+                    bool hasHAlign = r.Has72 && r.V72 != 0;
+                    bool hasVAlign = (r.Type == "TEXT") ? (r.Has73 && r.V73 != 0)
                                                         : (r.Has74 && r.V74 != 0);
-                    bool isTr = transliteratedHandles != null && transliteratedHandles.Contains(h);
+                    bool isTransliterated = transliteratedHandles != null && transliteratedHandles.Contains(h);
                     bool pinApplied = false;
                     // A pinned right X for a changed value overrides the point: alignment goes to
                     // left/baseline, X comes from the pin, and Y and Z stay as in the original.
@@ -77,7 +77,7 @@ namespace Garvavel.Core.Dwg {
                         if (r.Type == "TEXT") { e.Has73 = true; e.V73 = 0; } else { e.Has74 = true; e.V74 = 0; }
                         e.HasPoint10 = true; e.X10 = pinX; e.Y10 = o.Y10; e.Z10 = o.Z10;
                         pinApplied = true;
-                    } else if (!isTr && e.HasValue && o.Has10 && (jdFlipped || vtFlipped)) {
+                    } else if (!isTransliterated && e.HasValue && o.Has10 && (hasHAlign || hasVAlign)) {
                         e.Has72 = true; e.V72 = 0;
                         if (r.Type == "TEXT") { e.Has73 = true; e.V73 = 0; } else { e.Has74 = true; e.V74 = 0; }
                         e.HasPoint10 = true; e.X10 = o.X10; e.Y10 = o.Y10; e.Z10 = o.Z10;
@@ -85,13 +85,13 @@ namespace Garvavel.Core.Dwg {
 
                     // Restyling is skipped for pinned or transliterated items; when the original
                     // was aligned, alignment is reset to left/baseline at the original point.
-                    if (restyleHandles != null && restyleHandles.Contains(h) && !pinApplied && !isTr) {
+                    if (restyleHandles != null && restyleHandles.Contains(h) && !pinApplied && !isTransliterated) {
                         e.HasStyleOverride = true;
                         e.StyleName = EnglishStyleName;
-                        bool jdFlippedO = o.Has72 && o.V72 != 0;
-                        bool vtFlippedO = (o.Type == "TEXT") ? (o.Has73 && o.V73 != 0)
+                        bool origHasHAlign = o.Has72 && o.V72 != 0;
+                        bool origHasVAlign = (o.Type == "TEXT") ? (o.Has73 && o.V73 != 0)
                                                              : (o.Has74 && o.V74 != 0);
-                        if (o.Has10 && (jdFlippedO || vtFlippedO)) {
+                        if (o.Has10 && (origHasHAlign || origHasVAlign)) {
                             e.Has72 = true; e.V72 = 0;
                             if (o.Type == "TEXT") { e.Has73 = true; e.V73 = 0; } else { e.Has74 = true; e.V74 = 0; }
                             e.HasPoint10 = true; e.X10 = o.X10; e.Y10 = o.Y10; e.Z10 = o.Z10;

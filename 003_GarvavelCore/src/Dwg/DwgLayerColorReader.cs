@@ -68,7 +68,6 @@ namespace Garvavel.Core.Dwg {
         }
 
         public DwgLayerColorScan ReadFromDxfPath(string dxfPath) {
-            string _;
             return ReadFromDxfPath(dxfPath, out _);
         }
 

@@ -375,9 +375,9 @@ namespace Garvavel.Core.Dwg
                     return false;
                 }
                 LastConsoleTail = TailText(tail, tailLock);
-                var spx = ConsoleTailClassifier.Classify(RingText(tail, tailLock));
-                LastRunAlert = Array.IndexOf(spx, "acad_alert") >= 0;
-                GarvavelLog.Write("accore.run", "exit=" + p.ExitCode + " ms=" + (long)(DateTime.UtcNow - tStart).TotalMilliseconds + " tail=" + string.Join(",", spx));
+                var tailSignals = ConsoleTailClassifier.Classify(RingText(tail, tailLock));
+                LastRunAlert = Array.IndexOf(tailSignals, "acad_alert") >= 0;
+                GarvavelLog.Write("accore.run", "exit=" + p.ExitCode + " ms=" + (long)(DateTime.UtcNow - tStart).TotalMilliseconds + " tail=" + string.Join(",", tailSignals));
                 if (p.ExitCode != 0) {
                     error = $"accoreconsole exit code {p.ExitCode}" + (LastRunAlert ? AlertMark : "") + ". " + TailText(tail, tailLock);
                     Diag.Error("fix_text", "dwg", LastRunAlert ? DiagReason.process_error : DiagReason.exit_code_nonzero);

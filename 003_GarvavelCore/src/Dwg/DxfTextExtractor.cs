@@ -111,8 +111,7 @@ namespace Garvavel.Core.Dwg {
                 // Opening with FileShare.ReadWrite lets the read succeed while another process
                 // holds the file open for writing.
                 using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-                    var dxf = DxfFile.Load(fs);
-                    return Build(dxf);
+                    return Build(DxfFile.Load(fs));
                 }
             }
             catch (IOException ioEx) {

@@ -350,13 +350,13 @@ namespace Garvavel.Core.Dwg
                 // Snapshot of the original values for the regression guard.
                 var baselineLines = new List<string>(valueLineIdx.Count);
                 foreach (var li in valueLineIdx) baselineLines.Add(lines[li]);
-                var okHandles = CollectBackwardHandles(lines);
+                var backwardHandles = CollectBackwardHandles(lines);
                 int changedPerStr = 0, fixedPerStr = 0, fixedFallback = 0;
                 int padded = 0, padChars = 0, padSeams = 0, rightPinned = 0;
                 var fallbackHandleList = new List<string>();
-                var styleMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+                var reversedByEntityType = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 var okValueLineIndexSet = new HashSet<int>();
-                var greSet = new HashSet<string>(StringComparer.Ordinal);
+                var transliteratedHandles = new HashSet<string>(StringComparer.Ordinal);
                 var pinMetrics = new Dictionary<string, double>(StringComparer.Ordinal);
                 // English restyle candidates: TEXT/ATTRIB/ATTDEF and MTEXT value indices.
                 var engTextEligible = new List<int>();
@@ -387,7 +387,7 @@ namespace Garvavel.Core.Dwg
                             // not marked backward. If TryEncode fails, the value falls through to
                             // plain reversal below.
                             if (_anchorPreservingFix
-                                && (handle.Length == 0 || !okHandles.Contains(handle))
+                                && (handle.Length == 0 || !backwardHandles.Contains(handle))
                                 && Hebrew.HebrewToEnTyped.TryEncode(masked, out enTyped)) {
                                 string fixedStr = enTyped!;
                                 SpanInfo span = valueSpan![jj];
@@ -462,8 +462,8 @@ namespace Garvavel.Core.Dwg
                     if (changed) {
                         changedPerStr++;
                         okValueLineIndexSet.Add(li);
-                        if (styleMap.TryGetValue(ekind, out int sc)) styleMap[ekind] = sc + 1;
-                        else styleMap[ekind] = 1;
+                        if (reversedByEntityType.TryGetValue(ekind, out int sc)) reversedByEntityType[ekind] = sc + 1;
+                        else reversedByEntityType[ekind] = 1;
                     }
                     // English candidate: unchanged, rejected as English by the remapper (or holding '@' or
                     // an uppercase ASCII letter), with enough lowercase letters.
@@ -475,7 +475,7 @@ namespace Garvavel.Core.Dwg
                     if (_englishRestyle && !changed && rejected
                         && handle.Length > 0
                         && CountLowercaseAsciiLetters(raw) >= MinRestyleLowercaseLetters) {
-                        if (okHandles.Contains(handle)) {
+                        if (backwardHandles.Contains(handle)) {
                             engSkippedBackwardGate++;
                         } else if (ekind.Equals("MTEXT", StringComparison.OrdinalIgnoreCase)) {
                             engMtextEligible.Add(jj);
@@ -502,10 +502,10 @@ namespace Garvavel.Core.Dwg
                     if (okValueLineIndexSet.Remove(li)) {
                         changedPerStr--;
                         string ek = valueEntity[idx];
-                        if (styleMap.TryGetValue(ek, out int sc2)) {
+                        if (reversedByEntityType.TryGetValue(ek, out int sc2)) {
                             // The per-type count is decremented, and the type is dropped at zero
                             // so the histogram lists no empty types.
-                            if (sc2 <= 1) styleMap.Remove(ek); else styleMap[ek] = sc2 - 1;
+                            if (sc2 <= 1) reversedByEntityType.Remove(ek); else reversedByEntityType[ek] = sc2 - 1;
                         }
                     }
                     guardReverted++;
@@ -562,7 +562,7 @@ namespace Garvavel.Core.Dwg
                 byte[] outBytes = isUtf8 ? EncodeUtf8(outText, hasBom) : EncodeLossless(outText, enc1255);
                 // A probe returns here, before any write, with a null backup path.
                 if (t_quiet) {
-                    return new DxfReverseResult(path, entities, changedPerStr, null, null, styleMap, greSet, pinMetrics, hebrewEvidenceFontStems, engRestyledHandles);
+                    return new DxfReverseResult(path, entities, changedPerStr, null, null, reversedByEntityType, transliteratedHandles, pinMetrics, hebrewEvidenceFontStems, engRestyledHandles);
                 }
                 // Writes the new bytes and keeps the original under the backup name computed at
                 // the start.
@@ -570,13 +570,13 @@ namespace Garvavel.Core.Dwg
 
                 // Post-Reverse histogram — separates "reverse declined" from "rendering failed".
                 try {
-                    string typeList = styleMap.Count == 0 ? "(none)" : string.Join(",", styleMap.OrderByDescending(kv => kv.Value).Select(kv => kv.Key + ":" + kv.Value));
-                    string evIdxList = hebrewEvidenceFontStems.Count == 0 ? "(none)" : string.Join(",", hebrewEvidenceFontStems.OrderBy(s => s, StringComparer.OrdinalIgnoreCase));
+                    string typeList = reversedByEntityType.Count == 0 ? "(none)" : string.Join(",", reversedByEntityType.OrderByDescending(kv => kv.Value).Select(kv => kv.Key + ":" + kv.Value));
+                    string evidenceFontList = hebrewEvidenceFontStems.Count == 0 ? "(none)" : string.Join(",", hebrewEvidenceFontStems.OrderBy(s => s, StringComparer.OrdinalIgnoreCase));
                     GarvavelLog.Write("dxf.reverse.histogram", string.Format("path={0} entities={1} reversed={2} types=[{3}] ", GarvavelLog.Tok(path), entities, changedPerStr, typeList)
                         + string.Format("mixed={0} confVisual={1} confLogical={2} ambiguous={3} reverted={4} ", mixedDrawing, confVis, confLog, confAmb, guardReverted)
                         + string.Format("backwardNormalized={0} backwardSkipped={1} backwardKeptFixed={2} ", plan.Normalized, plan.Skipped, plan.NormalizedKept)
                         + string.Format("englishRestyled={0} mtextEnglishSkipped={1} englishBackwardSkipped={2} ", engApplied, engMtextSkipped, engSkippedBackwardGate)
-                        + "evidenceFonts=[" + evIdxList + "]");
+                        + "evidenceFonts=[" + evidenceFontList + "]");
                     if (_anchorPreservingFix) {
                         GarvavelLog.Write("fix.anchorPreserving",
                             string.Format("path={0} transliterated={1} fallback={2} padded={3} totalPadChars={4} padSeams={5} rightPin={6}",
@@ -588,7 +588,7 @@ namespace Garvavel.Core.Dwg
                     }
                 } catch { }
 
-                return new DxfReverseResult(path, entities, changedPerStr, backup, null, styleMap, greSet, pinMetrics, hebrewEvidenceFontStems, engRestyledHandles);
+                return new DxfReverseResult(path, entities, changedPerStr, backup, null, reversedByEntityType, transliteratedHandles, pinMetrics, hebrewEvidenceFontStems, engRestyledHandles);
             } catch (Exception ex) {
                 DiagError(DiagReason.reverse_failed, ex);
                 // Any failure after the argument check becomes an error result carrying the

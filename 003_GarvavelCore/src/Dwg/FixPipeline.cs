@@ -52,8 +52,7 @@ namespace Garvavel.Core.Dwg
                 long total = src.Length;
                 // First read is at most 4 MiB, e.g. a 20 MiB file is read as 4 MiB, then 16, then
                 // all 20 until the layer ENDTAB is found.
-                long headCap = Math.Min(total, 4 * 1024 * 1024L);
-                long head = headCap;
+                long head = Math.Min(total, 4 * 1024 * 1024L);
                 string t = null;
                 List<Patch> patches;
                 int n;

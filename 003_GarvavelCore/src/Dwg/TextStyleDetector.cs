@@ -38,8 +38,7 @@ namespace Garvavel.Core.Dwg
 
         public TextStyleScan Detect(DwgScanResult scan)
         {
-            string failureReason;
-            return TryDetect(scan, out failureReason);
+            return TryDetect(scan, out _);
         }
 
         /// <summary>
@@ -69,8 +68,7 @@ namespace Garvavel.Core.Dwg
                 // open for writing.
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    DxfFile file = DxfFile.Load(fs);
-                    return BuildScan(file);
+                    return BuildScan(DxfFile.Load(fs));
                 }
             }
             catch (IOException x) { failureReason = "io:" + x.GetType().Name + ":" + x.Message;     Diag.Error("fix_text", "scan", DiagReason.read_io,     x); return null; }

@@ -33,8 +33,7 @@ namespace Garvavel.Core.Fonts
                 throw new ArgumentException("Revit version is required.", nameof(revitVersion));
             }
 
-            string appData = UserDataRoot.AppData();
-            return Path.Combine(appData, "Autodesk", "Revit",
+            return Path.Combine(UserDataRoot.AppData(), "Autodesk", "Revit",
                 "Autodesk Revit " + revitVersion.Trim(), "shxfontmap.txt");
         }
 

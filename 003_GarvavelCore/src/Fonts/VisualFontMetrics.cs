@@ -219,8 +219,7 @@ namespace Garvavel.Core.Fonts
 
                 // Each UTF-16 char is looked up separately, so a surrogate pair counts as two
                 // average glyphs.
-                int cp = c;
-                units += Advances.TryGetValue(cp, out int value) ? value : AverageAdvance;
+                units += Advances.TryGetValue(c, out int value) ? value : AverageAdvance;
                 i++;
             }
 

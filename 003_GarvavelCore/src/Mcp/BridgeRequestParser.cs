@@ -70,9 +70,9 @@ namespace Garvavel.Core.Mcp {
             if (!(env.TryGetValue("ts", out object tsObj) && tsObj is StrictJsonNumber tsn && tsn.TryLong(out long ts)))
                 return Malformed(id);
 
-            if (!(env.TryGetValue("argsJson", out object aj) && aj is string argsJson))
+            if (!(env.TryGetValue("argsJson", out object argsJsonObj) && argsJsonObj is string argsJson))
                 return Malformed(id);
-            if (!(env.TryGetValue("argsHash", out object ah) && ah is string argsHash))
+            if (!(env.TryGetValue("argsHash", out object argsHashObj) && argsHashObj is string argsHash))
                 return Malformed(id);
 
             // argsJson is a JSON object encoded inside a string and is parsed separately; argsHash

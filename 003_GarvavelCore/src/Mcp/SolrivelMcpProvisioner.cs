@@ -70,11 +70,11 @@ namespace Garvavel.Core.Mcp {
             catch (Exception) { return Outcome.Failed; }
         }
 
-        static void RetireOld(string user)
+        static void RetireOld(string userCopyPath)
         {
             try
             {
-                string dir = System.IO.Path.GetDirectoryName(user);
+                string dir = System.IO.Path.GetDirectoryName(userCopyPath);
                 foreach (string f in System.IO.Directory.GetFiles(dir, ExeName + ".old*"))
                     try { System.IO.File.Delete(f); } catch (Exception) { }
                 // Leftover temp copies from interrupted runs.

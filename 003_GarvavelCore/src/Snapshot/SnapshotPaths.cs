@@ -108,8 +108,7 @@ namespace Garvavel.Core.Snapshot
                 {
                     return null;
                 }
-                object root = StrictJson.TryParseObject(File.ReadAllText(mapPath, Encoding.UTF8));
-                var dict = root as System.Collections.Generic.Dictionary<string, object>;
+                var dict = StrictJson.TryParseObject(File.ReadAllText(mapPath, Encoding.UTF8));
                 if (dict == null)
                 {
                     return null;

@@ -5,7 +5,7 @@ using System.Text;
 namespace Garvavel.Core.Solrivel
 {
     /// <summary>
-    /// Freshness + identity stamp for a SOLRIVEL → Garvavel request (M2 hardening, DESIGN-APPROVAL-GATE.md §4.3).
+    /// Freshness + identity stamp for a SOLRIVEL → Garvavel request.
     /// SOLRIVEL stamps every request it sends toward Garvavel; Garvavel rejects (fail-closed) when the stamp is
     /// absent, stale, or the source is unknown. The envelope carries NO license material.
     /// </summary>

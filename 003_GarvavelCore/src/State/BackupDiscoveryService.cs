@@ -71,7 +71,7 @@ namespace Garvavel.Core.State
         public static IReadOnlyList<string> FindBackedUpOriginalsUnder(
             string rootFolder)
         {
-            var dirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seenOriginals = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var result = new List<string>();
             try
             {
@@ -93,7 +93,7 @@ namespace Garvavel.Core.State
                         string orig = file.Substring(0, m.Index);
                         // Paths are compared case-insensitively, so one original with several
                         // backups is listed once.
-                        if (dirs.Add(orig)) result.Add(orig);
+                        if (seenOriginals.Add(orig)) result.Add(orig);
                     }
                 }
             }

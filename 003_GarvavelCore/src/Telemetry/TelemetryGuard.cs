@@ -345,9 +345,8 @@ namespace Garvavel.Core.Telemetry
         /// </summary>
         public static bool IsCleanToken(string s)
         {
-            string unused;
             // The reason is discarded; callers get only a yes or no answer.
-            return IsCleanShortToken(s, "", out unused);
+            return IsCleanShortToken(s, "", out _);
         }
 
         private static bool IsCleanShortToken(string s, string key, out string reason)

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace Garvavel.Core.Ui
 {
     /// <summary>
-    /// #RRGGBB parse/format shared by SOLRIVEL's admin panel and the web editor (Option B).
+    /// #RRGGBB parse/format shared by SOLRIVEL's admin panel and the web editor.
     /// Accepts 6 hex digits with an optional leading '#' and the CSS 3-digit shorthand (#FA0 = #FFAA00).
     /// </summary>
     public static class ColorCode
@@ -37,7 +37,7 @@ namespace Garvavel.Core.Ui
     }
 
     /// <summary>
-    /// Pure HSV&#x2194;RGB conversion for the web editor's colour picker (Option B). Kept dependency-free
+    /// Pure HSV&#x2194;RGB conversion for the web editor's colour picker. Kept dependency-free
     /// so it is unit-testable.
     /// </summary>
     public static class ColorHsv

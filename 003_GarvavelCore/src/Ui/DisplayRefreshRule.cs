@@ -1,7 +1,7 @@
 namespace Garvavel.Core.Ui
 {
     /// <summary>
-    /// The rule behind the 4.6.6 fix (A: repaint never refreshed).
+    /// Why a repaint needs RefreshDrawing().
     ///
     /// <c>Editor.Regen()</c> only marks a <b>style sheet</b> for re-render; it does NOT invalidate the
     /// geometry raster. <c>Editor.Invalidate()</c> only marks the screen dirty. The call that actually

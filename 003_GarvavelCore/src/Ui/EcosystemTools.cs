@@ -128,14 +128,14 @@ namespace Garvavel.Core.Ui
         public static double PhotoScale(int physicalWidth, int physicalHeight, int reportedWidth, int reportedHeight)
         {
             if (physicalWidth <= 0 || physicalHeight <= 0 || reportedWidth <= 0 || reportedHeight <= 0) return 1;
-            double wx = (double)physicalWidth / reportedWidth;
-            double hy = (double)physicalHeight / reportedHeight;
+            double xRatio = (double)physicalWidth / reportedWidth;
+            double yRatio = (double)physicalHeight / reportedHeight;
             // Axes must agree within 5% of the larger ratio: 2.0 and 1.92 pass, 2.0 and 1.8 fall
             // back to 1.
-            if (Math.Abs(wx - hy) > 0.05 * Math.Max(wx, hy)) return 1;
+            if (Math.Abs(xRatio - yRatio) > 0.05 * Math.Max(xRatio, yRatio)) return 1;
             // Only the x ratio is returned once the axes agree; a ratio below 0.5 or above 4 is
             // treated as no scaling.
-            return wx >= 0.5 && wx <= 4 ? wx : 1;
+            return xRatio >= 0.5 && xRatio <= 4 ? xRatio : 1;
         }
 
         /// <summary>
@@ -280,8 +280,7 @@ namespace Garvavel.Core.Ui
                     // For a window taller than the work area, its top may go as low as
                     // HeaderKeepPx above the bottom; Math.Max keeps maxStart from falling above
                     // min when the area is shorter than that.
-                    int hi = max - HeaderKeepPx;
-                    maxStart = Math.Max(min, hi);
+                    maxStart = Math.Max(min, max - HeaderKeepPx);
                 }
                 else
                 {

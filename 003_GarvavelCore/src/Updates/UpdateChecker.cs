@@ -205,7 +205,7 @@ namespace Garvavel.Core.Updates
             }
             string minimum = ExtractString(text, "minimumVersion");
             string channel = ExtractString(text, "channel");
-            // storeUrl is OPTIONAL runway (O2): drop an unsafe link, never the whole manifest.
+            // storeUrl is OPTIONAL runway: drop an unsafe link, never the whole manifest.
             string storeUrl = ExtractString(text, "storeUrl");
             if (!string.IsNullOrEmpty(storeUrl))
             {

@@ -16,12 +16,12 @@ namespace Garvavel.Core.Updates
                           string minimumVersion, DateTime? releaseDate, string channel)
             : this(latestVersion, downloadUrl, releaseNotesUrl, minimumVersion, releaseDate, channel, null) { }
 
-        // Additive O2 runway: storeUrl is OPTIONAL and PASSIVE. A manifest without it is exactly as valid as before.
+        // Additive: storeUrl is OPTIONAL and PASSIVE. A manifest without it is exactly as valid as before.
         public UpdateInfo(string latestVersion, string downloadUrl, string releaseNotesUrl,
                           string minimumVersion, DateTime? releaseDate, string channel, string storeUrl)
             : this(latestVersion, downloadUrl, releaseNotesUrl, minimumVersion, releaseDate, channel, storeUrl, null) { }
 
-        // Additive O2 integrity pin: downloadSha256 is OPTIONAL (null = no pin, the pre-pin behavior),
+        // Optional integrity pin: downloadSha256 is OPTIONAL (null = no pin, the pre-pin behavior),
         // already validated at the parse boundary (64 hex → lowercase) or nulled.
         public UpdateInfo(string latestVersion, string downloadUrl, string releaseNotesUrl,
                           string minimumVersion, DateTime? releaseDate, string channel,
@@ -44,7 +44,7 @@ namespace Garvavel.Core.Updates
         public string MinimumVersion { get; }
         public DateTime? ReleaseDate { get; }
         public string Channel { get; }
-        /// <summary>Store listing URL (O2). Null when absent/unsafe.</summary>
+        /// <summary>Store listing URL. Null when absent/unsafe.</summary>
         public string StoreUrl { get; }
 
         /// <summary>Lowercase 64-hex SHA-256 pin for the installer. Null = no pin (pre-pin behavior).</summary>

@@ -44,7 +44,7 @@ namespace Garvavel.Core.Updates
         /// (<see cref="IsAllowedDownload"/>).</summary>
         public static bool IsAllowedReleaseNotes(Uri u) => IsAllowedDownload(u);
 
-        /// <summary>Runway link (O2): the Autodesk App Store listing — the store contract's single
+        /// <summary>Runway link: the Autodesk App Store listing — the store contract's single
         /// host. Download-class release pages stay on the site + this product's own GitHub org
         /// (<see cref="IsAllowedDownload"/>).</summary>
         public static bool IsAllowedStore(Uri u)

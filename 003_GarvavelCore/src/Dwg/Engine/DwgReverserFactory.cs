@@ -55,7 +55,7 @@ namespace Garvavel.Core.Dwg.Engine
                 // The fallback is built from accorePath alone, so it can exist even when the
                 // selector chose the engine.
                 DwgReverseService acadFallback = string.IsNullOrWhiteSpace(accorePath)
-                    ? (DwgReverseService)null
+                    ? null
                     : new DwgReverseService(accorePath, reverser, null, null);
 
                 AlertGatedFallback gate = null;
@@ -68,7 +68,7 @@ namespace Garvavel.Core.Dwg.Engine
 
                 IEngineHost host = engineHostOverride;
                 if (host == null) host = new EngineHostClient(engineHostExe);
-                EngineReverseService engine = new EngineReverseService(host, reverser, (IDwgReverser)gate ?? (IDwgReverser)acadFallback);
+                EngineReverseService engine = new EngineReverseService(host, reverser, (IDwgReverser)gate ?? acadFallback);
                 return new DwgReverserChoice(kind, engine, engine, acadFallback != null, gate);
             }
 

@@ -240,15 +240,13 @@ namespace Garvavel.Core.Dwg.Engine
             // Twice the whole fleet stopped - a protocol/IO exception on the
             // PIPE thread killed the process at finalisation (.NET's unobserved-exception
             // rule) and .NET 4+ no longer blocks finalisers - so the pipeline outcome is
-            // carried and delivered to the waiting pipe call as an answer (K1473 reverse,
-            // all 105 in 1473-reverse-src2, the 27.05.2026 incident; then the convert
-            // batch on Reverse_O's 26,1 MB original, the same crash, NO boot tag).
+            // carried and delivered to the waiting pipe call as an answer.
             internal static EngineHostResult Safe(Func<EngineHostResult> call)
             {
                 // Any exception from the host call becomes a failed answer with exit code 1, so
                 // callers only ever handle results.
                 try { return call(); }
-                catch (Exception ex) { return new EngineHostResult(1, false, ex.GetType().Name + ": " + ex.Message, ""); }
+                catch (Exception ex) { return new EngineHostResult(EngineHostExitCodes.Failed, false, ex.GetType().Name + ": " + ex.Message, ""); }
             }
 
             /// <summary>A host answer is only as good as the file it left behind -
@@ -259,7 +257,7 @@ namespace Garvavel.Core.Dwg.Engine
                 // A zero exit with an unreadable file becomes code 6, keeping the original Json so
                 // the licence and trial fields stay readable.
                 if (EngineDxfCheck.IsReadable(dxfPath, out var why)) return r;
-                return new EngineHostResult(6, false, "engine dxfout exited 0 but wrote an unreadable DXF: " + why, r.Json);
+                return new EngineHostResult(EngineHostExitCodes.WriteFailed, false, "engine dxfout exited 0 but wrote an unreadable DXF: " + why, r.Json);
             }
 
             /// <summary>The DWG counterpart of DXF Checked - a host apply that
@@ -310,7 +308,7 @@ namespace Garvavel.Core.Dwg.Engine
                     why = "output cannot be checked: " + ex.GetType().Name;
                 }
                 if (why == null) return r;
-                return new EngineHostResult(6, false,
+                return new EngineHostResult(EngineHostExitCodes.WriteFailed, false,
                     "engine apply exited 0 but its output is not a DWG of the source's version: " + why, r.Json);
             }
 

@@ -46,7 +46,7 @@ namespace Garvavel.Core.Dwg.Engine
 
         /// <summary>
         /// The read probe, at the pipeline's own sharing ceiling (FILE_SHARE_READ|Write|
-        /// Delete). A sharing VIOLATION - the 1473 case, exclusion held - maps to
+        /// Delete). A sharing VIOLATION - exclusion held - maps to
         /// file_locked; a READ FAILURE (access) maps to file_noaccess;
         /// ANYTHING ELSE opens fine here or is not this probe's business, and the file
         /// proceeds, becoming its own typed, closed-world verdict.

@@ -109,8 +109,7 @@ namespace Garvavel.Core.Dwg.Engine
                     // swap source->backup (ReplaceFileW), never File.Copy - a NAME-ONLY
                     // underwrite: the instant a second record of a
                     // syllable exists beside the original, the file is LOCKED EXCLUSIVELY
-                    // (the 27.13 victim: the second of its two duplicates held card A's
-                    // active drawing open from 14:12:49 to 14:17:43) and every backend
+                    // and every backend
                     // then types the whole card failed. Seconds, never milliseconds - the
                     // builds order by Path.GetFileName, where millisecond stamps drift.
                     var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
@@ -133,12 +132,12 @@ namespace Garvavel.Core.Dwg.Engine
                     if (backup != null) TryDelete(backup); // ScratchFile curates its named scratch afterwards
                 }
             }
-            catch (Exception exThis)
+            catch (Exception ex)
             {
                 // Only faults thrown by a step land here; failures the host reports through false
                 // return values leave LastFault null.
-                LastFault = exThis;
-                return new DwgReverseResult(dwgPath, 0, 0, null, exThis.GetType().Name + ": " + exThis.Message);
+                LastFault = ex;
+                return new DwgReverseResult(dwgPath, 0, 0, null, ex.GetType().Name + ": " + ex.Message);
             }
         }
 

@@ -138,7 +138,7 @@ namespace Garvavel.Core.Dwg.Engine
 
         // Exactly 9 fields per row. The kind must be the single character M or T: the host's
         // reader (PlanReader.cs) throws on anything else and the engine's catch-all maps that to
-        // bad_alloc [EXIT 6] indistinguishably from a real apply fault (P-N2 runtime probe) - so
+        // bad_alloc [EXIT 6] indistinguishably from a real apply fault - so
         // a malformed plan must be rejected here before it reaches the boundary.
         private const int FieldCount = 9;
         private const string Absent = "-";
