@@ -87,14 +87,14 @@ public class GarvavelApp : IExternalApplication
         // for theme reloads.
         IconById["Garvavel_Language"] = "language";
 
-        var txtBrand = new PushButtonData("Garvavel_Language", L.ToggleLabel, assemblyPath, "Garvavel.Revit2024.Commands.LanguageToggleCommand")
+        var languageButton = new PushButtonData("Garvavel_Language", L.ToggleLabel, assemblyPath, "Garvavel.Revit2024.Commands.LanguageToggleCommand")
         {
             ToolTip = Rtl(L.T("ribbon.language.tip")),
             Image = LoadIcon(assemblyDir, "language-16.png"),
             LargeImage = LoadIcon(assemblyDir, "language.png")
         };
 
-        var aboutBrand = MakePush(assemblyPath, assemblyDir, "Garvavel_About", "ribbon.about", "AboutCommand", "about");
+        var about = MakePush(assemblyPath, assemblyDir, "Garvavel_About", "ribbon.about", "AboutCommand", "about");
         var reportIssue = MakePush(assemblyPath, assemblyDir, "Garvavel_ReportIssue", "ribbon.reportIssue", "ReportIssueCommand", "report-issue");
         var settings = MakePush(assemblyPath, assemblyDir, "Garvavel_Settings", "ribbon.settings", "SettingsCommand", "settings");
         var signIn = MakePush(assemblyPath, assemblyDir, "Garvavel_SignIn", "ribbon.signin", "SignInCommand", "signin");
@@ -129,17 +129,17 @@ public class GarvavelApp : IExternalApplication
 
         try
         {
-            brandPanel.AddStackedItems(txtBrand, settings);
-            brandPanel.AddStackedItems(aboutBrand, reportIssue);
+            brandPanel.AddStackedItems(languageButton, settings);
+            brandPanel.AddStackedItems(about, reportIssue);
         }
         catch (Exception exBrandStack)
         {
             GarvavelLog.Exception("startup.brandStack", exBrandStack);
             try
             {
-                brandPanel.AddItem(txtBrand);
+                brandPanel.AddItem(languageButton);
                 brandPanel.AddItem(settings);
-                brandPanel.AddItem(aboutBrand);
+                brandPanel.AddItem(about);
                 brandPanel.AddItem(reportIssue);
             }
             catch (Exception ex) { StartupFail("brand_stack_fallback", DiagReason.ribbon_stack_failed, ex); }
@@ -546,13 +546,12 @@ public class GarvavelApp : IExternalApplication
         // Each button's icon base name is recorded by id, so SetIcon can reload it on a theme
         // change.
         IconById[id] = icon;
-        var btn = new PushButtonData(id, Rtl(L.T(labelKey)), assemblyPath, $"Garvavel.Revit2024.Commands.{command}")
+        return new PushButtonData(id, Rtl(L.T(labelKey)), assemblyPath, $"Garvavel.Revit2024.Commands.{command}")
         {
             ToolTip = Rtl(L.T(labelKey + ".tip")),
             LargeImage = LoadIcon(assemblyDir, icon + ".png"),
             Image = LoadIcon(assemblyDir, icon + "-16.png")
         };
-        return btn;
     }
 
     /// <summary>Revit's current theme, light or dark — resolved at call time so an open Revit follows a switch.</summary>

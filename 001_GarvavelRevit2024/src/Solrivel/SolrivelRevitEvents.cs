@@ -31,7 +31,7 @@ namespace Garvavel.Revit2024.Solrivel
         private volatile Boolean _badgeReapplyPending;
         private volatile Boolean _scanResultWaiting;
         private volatile Boolean _disposed;
-        private Int32 _pendingCount;
+        private Int32 _lastBadgeCount;
         private Int32 _scanRunning;
         private readonly SolrivelActiveDocumentTracker _activeDoc = new SolrivelActiveDocumentTracker();
 
@@ -185,7 +185,7 @@ namespace Garvavel.Revit2024.Solrivel
                     _scanResultWaiting = false;
                     // The count is published before _scanResultWaiting is set, so reading it after
                     // seeing the flag gives the current result.
-                    var count = Volatile.Read(ref _pendingCount);
+                    var count = Volatile.Read(ref _lastBadgeCount);
                     _rt.Badge.Apply(count);
                     _rt.SafeHostChanged(count);
                 }
@@ -246,7 +246,7 @@ namespace Garvavel.Revit2024.Solrivel
                     }).ConfigureAwait(false);
                 }
 
-                Volatile.Write(ref _pendingCount, count);
+                Volatile.Write(ref _lastBadgeCount, count);
                 _scanResultWaiting = true;
             }
             catch (Exception error)

@@ -220,7 +220,7 @@ namespace Garvavel.Revit2024.Solrivel
 
         private static List<SnapshotLevel> LevelsOf(Document doc, SnapshotDocument d)
         {
-            List<SnapshotLevel> out1 = new List<SnapshotLevel>();
+            List<SnapshotLevel> levels = new List<SnapshotLevel>();
             // Levels are sorted by elevation before the budget check, so a cut list keeps the
             // lowest levels.
             foreach (Level lvl in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.Elevation))
@@ -230,14 +230,14 @@ namespace Garvavel.Revit2024.Solrivel
                 // When the parameter gave no double, the raw value falls back to the level's own
                 // Elevation.
                 if (m.Raw == null) m.Raw = lvl.Elevation;
-                out1.Add(new SnapshotLevel { Name = lvl.Name ?? "", Elevation = m });
+                levels.Add(new SnapshotLevel { Name = lvl.Name ?? "", Elevation = m });
             }
-            return out1;
+            return levels;
         }
 
         private static List<SnapshotRoom> RoomsOf(Document doc, SnapshotDocument d)
         {
-            List<SnapshotRoom> out1 = new List<SnapshotRoom>();
+            List<SnapshotRoom> rooms = new List<SnapshotRoom>();
             foreach (Element e in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType())
             {
                 if (OutOfTime) { Mark(d, "rooms"); break; }
@@ -252,7 +252,7 @@ namespace Garvavel.Revit2024.Solrivel
                     // Same fallback as for levels: the Area property when the parameter gave no
                     // double.
                     if (area.Raw == null) area.Raw = r.Area;
-                    out1.Add(new SnapshotRoom
+                    rooms.Add(new SnapshotRoom
                     {
                         Number = r.Number ?? "",
                         Name = NameOf(r),
@@ -264,12 +264,12 @@ namespace Garvavel.Revit2024.Solrivel
                 }
                 catch (Exception) { }
             }
-            return out1;
+            return rooms;
         }
 
         private static List<SnapshotArea> AreasOf(Document doc, SnapshotDocument d)
         {
-            List<SnapshotArea> out1 = new List<SnapshotArea>();
+            List<SnapshotArea> areas = new List<SnapshotArea>();
             foreach (Element e in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Areas).WhereElementIsNotElementType())
             {
                 if (OutOfTime) { Mark(d, "areas"); break; }
@@ -281,11 +281,11 @@ namespace Garvavel.Revit2024.Solrivel
                     try { scheme = a.AreaScheme?.Name ?? ""; } catch (Exception) { }
                     SnapshotMeasure area = OfParam(a, BuiltInParameter.ROOM_AREA);
                     if (area.Raw == null) area.Raw = a.Area;
-                    out1.Add(new SnapshotArea { Scheme = scheme, Number = a.Number ?? "", Name = NameOf(a), Area = area });
+                    areas.Add(new SnapshotArea { Scheme = scheme, Number = a.Number ?? "", Name = NameOf(a), Area = area });
                 }
                 catch (Exception) { }
             }
-            return out1;
+            return areas;
         }
 
         /// <summary>השם מפרמטר ROOM_NAME, ואם אין — שם האלמנט.</summary>
@@ -328,11 +328,11 @@ namespace Garvavel.Revit2024.Solrivel
 
         private static List<SnapshotSchedule> SchedulesOf(Document doc, SnapshotDocument d)
         {
-            bool budgetAction = false;
+            bool anyTruncated = false;
             List<SnapshotSchedule> tables = new List<SnapshotSchedule>();
             // This clock starts when the schedules section starts. Each schedule is also checked
             // against the total budget.
-            Stopwatch tw = Stopwatch.StartNew();
+            Stopwatch scheduleClock = Stopwatch.StartNew();
             foreach (ViewSchedule vs in new FilteredElementCollector(doc).OfClass(typeof(ViewSchedule)).Cast<ViewSchedule>())
             {
                 try
@@ -343,15 +343,15 @@ namespace Garvavel.Revit2024.Solrivel
                     SnapshotSchedule t = new SnapshotSchedule { Name = vs.Name ?? "" };
                     // Over budget, the schedule is still listed by name, marked truncated, with no
                     // columns or rows.
-                    if (tw.ElapsedMilliseconds > ScheduleBudgetMs || OutOfTime) { t.Truncated = true; budgetAction = true; tables.Add(t); continue; }
+                    if (scheduleClock.ElapsedMilliseconds > ScheduleBudgetMs || OutOfTime) { t.Truncated = true; anyTruncated = true; tables.Add(t); continue; }
                     ReadTable(vs, t);
                     // A schedule cut at the row cap also marks the whole section truncated.
-                    if (t.Truncated) budgetAction = true;
+                    if (t.Truncated) anyTruncated = true;
                     tables.Add(t);
                 }
                 catch (Exception e) { SolrivelHostLog.Write("snapshot_failed", "schedule", e.GetType().Name); }
             }
-            if (budgetAction) Mark(d, "schedules");
+            if (anyTruncated) Mark(d, "schedules");
             return tables;
         }
 

@@ -265,12 +265,12 @@ namespace Garvavel.Revit2024.UI
             };
 
             var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
-            var ok_btn = VitWindowStyle.StylePrimary(new Button { Content = L.T("common.ok"), Padding = new Thickness(22, 6, 22, 6), FontWeight = FontWeights.Bold, IsDefault = true });
-            ok_btn.Click += (s, e) => { ok = true; win.Close(); };
-            var no_btn = VitWindowStyle.StyleSecondary(new Button { Content = L.T("common.cancel"), Padding = new Thickness(20, 6, 20, 6), IsCancel = true, Margin = new Thickness(0, 0, 8, 0) });
-            no_btn.Click += (s, e) => { ok = false; win.Close(); };
-            actions.Children.Add(no_btn);
-            actions.Children.Add(ok_btn);
+            var okButton = VitWindowStyle.StylePrimary(new Button { Content = L.T("common.ok"), Padding = new Thickness(22, 6, 22, 6), FontWeight = FontWeights.Bold, IsDefault = true });
+            okButton.Click += (s, e) => { ok = true; win.Close(); };
+            var cancelButton = VitWindowStyle.StyleSecondary(new Button { Content = L.T("common.cancel"), Padding = new Thickness(20, 6, 20, 6), IsCancel = true, Margin = new Thickness(0, 0, 8, 0) });
+            cancelButton.Click += (s, e) => { ok = false; win.Close(); };
+            actions.Children.Add(cancelButton);
+            actions.Children.Add(okButton);
             panel.Children.Add(actions);
 
             VitWindowStyle.SetWindowContent(win, panel);

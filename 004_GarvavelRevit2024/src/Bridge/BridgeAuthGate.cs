@@ -4,7 +4,7 @@ using Garvavel.Core.Solrivel;
 namespace Garvavel.Revit2024.Bridge
 {
     /// <summary>
-    /// Admin v2 — the authoritative <c>api/act</c> gate, as a pure function over a pre-read request.
+    /// The authoritative <c>api/act</c> gate, as a pure function over a pre-read request.
     ///
     /// <para>Pure: the caller reads the file, the secret, the MAC and the clock exactly once
     /// and passes them in, so nothing here can disagree with itself about what it read.</para>

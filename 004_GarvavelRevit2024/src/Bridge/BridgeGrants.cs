@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Garvavel.Revit2024.Bridge
 {
     /// <summary>
-    /// Admin v2 — the grant and memory state.
+    /// The grant and memory state.
     /// <para>A declined id is spent. A spent id is never re-offered.</para>
     /// </summary>
     internal sealed class BridgeGrants

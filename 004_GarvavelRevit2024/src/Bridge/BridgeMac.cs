@@ -7,7 +7,7 @@ using Garvavel.Core.Mcp;
 namespace Garvavel.Revit2024.Bridge
 {
     /// <summary>
-    /// Admin v2 — computes and verifies the HMAC-SHA256 message authentication code
+    /// Computes and verifies the HMAC-SHA256 message authentication code
     /// of a bridge request. The MAC is taken over a fixed-order, domain-separated
     /// text of the id, the raw tool, the source, the timestamp and the args JSON,
     /// keyed by the session secret. The CLI builds the same text; any character

@@ -10,7 +10,7 @@ using System.Text;
 namespace Garvavel.Revit2024.Bridge
 {
     /// <summary>
-    /// Admin v2 — the session secret.
+    /// The session secret.
     ///
     /// <para>A client holding only the token could forge approvals for destructive
     /// actions. The secret is the missing unguessable half: it lives in the bridge

@@ -26,7 +26,7 @@ namespace Garvavel.Revit2024.Bridge
     }
 
     /// <summary>
-    /// Admin v2 — resolves requested link names against the loaded link paths.
+    /// Resolves requested link names against the loaded link paths.
     /// </summary>
     internal static class LinkScope
     {

@@ -33,8 +33,8 @@ public class ArchiveShxCommand : IExternalCommand
         var service = new ShxArchiveService();
 
         var scanResults = scanner.Scan();
-        // Plan only lists the SHX files that would move, for the preview. The actual move at line
-        // 463 scans the folders again rather than working from this plan.
+        // Plan only lists the SHX files that would move, for the preview. The move
+        // scans the folders again rather than working from this plan.
         var plan = service.Plan(scanResults);
 
         if (plan.ShxFiles.Count == 0)

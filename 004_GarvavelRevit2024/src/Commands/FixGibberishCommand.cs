@@ -538,8 +538,7 @@ namespace Garvavel.Revit2024.Commands
                 {
                     GarvavelLog.Write("fix.dxf.start", "path=" + GarvavelLog.Tok(path));
                     var res = dxfReverser.Reverse(path);
-                    var logEv = "fix.dxf.result";
-                    GarvavelLog.Write(logEv, $"success={res.Success} reversed={res.Reversed} backup={GarvavelLog.Tok(res.BackupPath)} err={res.Error ?? "(none)"}");
+                    GarvavelLog.Write("fix.dxf.result", $"success={res.Success} reversed={res.Reversed} backup={GarvavelLog.Tok(res.BackupPath)} err={res.Error ?? "(none)"}");
                     if (res.Success)
                     {
                         outcome.FixedCount++;
@@ -573,8 +572,7 @@ namespace Garvavel.Revit2024.Commands
                     }
                     GarvavelLog.Write("fix.dwg.start", "path=" + GarvavelLog.Tok(path));
                     var res = dwgService.Reverse(path, tempDir: null);
-                    var logEv = "fix.dwg.result";
-                    GarvavelLog.Write(logEv, $"success={res.Success} reversed={res.Reversed} backup={GarvavelLog.Tok(res.BackupPath)} dataLoss={res.DataLossDetected} err={res.Error ?? "(none)"}");
+                    GarvavelLog.Write("fix.dwg.result", $"success={res.Success} reversed={res.Reversed} backup={GarvavelLog.Tok(res.BackupPath)} dataLoss={res.DataLossDetected} err={res.Error ?? "(none)"}");
                     if (res.Success)
                     {
                         outcome.FixedCount++;
@@ -654,8 +652,7 @@ namespace Garvavel.Revit2024.Commands
             var d = Garvavel.Core.Dwg.Engine.DwgReverserFactory.Create(
                 accore, engineHost, dxfReverser, null,
                 AcadAlertProbeOnFallback);
-            var ev = "fix.dwg.engine";
-            GarvavelLog.Write(ev, $"{d.Kind} engineHost={(engineHost != null ? "ok" : "missing")} accore={(accore != null ? "ok" : "missing")} engineFallback={d.EngineHasFallback}");
+            GarvavelLog.Write("fix.dwg.engine", $"{d.Kind} engineHost={(engineHost != null ? "ok" : "missing")} accore={(accore != null ? "ok" : "missing")} engineFallback={d.EngineHasFallback}");
             return d.Reverser;
         }
 

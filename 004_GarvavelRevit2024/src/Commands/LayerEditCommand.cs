@@ -211,7 +211,7 @@ namespace Garvavel.Revit2024.Commands
                 return Result.Cancelled;
             }
 
-            // PICK-FLOW-TRACE: state snapshot before the pick loop and its ESC handling
+            // State snapshot before the pick loop and its ESC handling
             var overridesBefore = DumpOverrides(doc, view);
             var trialBefore = -1;
             try { trialBefore = Core.Licensing.LicenseManager.TrialRemaining(); } catch { }
@@ -290,10 +290,10 @@ namespace Garvavel.Revit2024.Commands
                 group = new TransactionGroup(doc, "Garvavel — בחירת שכבות");
                 group.Start();
             }
-            catch (Exception gstart)
+            catch (Exception groupStartEx)
             {
                 // Without a group the tint silently skips; the picking itself still works.
-                Core.State.GarvavelLog.Exception("layeredit.tint.group", gstart);
+                Core.State.GarvavelLog.Exception("layeredit.tint.group", groupStartEx);
                 // A null group disables tinting everywhere below, and the finally block then has
                 // nothing to roll back.
                 group = null;
@@ -509,7 +509,7 @@ namespace Garvavel.Revit2024.Commands
                 return Result.Cancelled;   // ESC from the layer dialog cancels
 
             int changes = 0, styleChanges = 0;
-            int affectedImports = 0;
+            int affectedLayers = 0;
             bool overrideSkipped = false;
 
             // One transaction group wraps both the transaction and the
@@ -647,7 +647,7 @@ namespace Garvavel.Revit2024.Commands
 
                     // Counts layers with at least one write, used for the multi-layer notice;
                     // changes counts individual writes.
-                    if (applied > 0) affectedImports++;
+                    if (applied > 0) affectedLayers++;
                     changes += applied;
 
                     Core.State.GarvavelLog.Write("layeredit.apply",
@@ -748,15 +748,15 @@ namespace Garvavel.Revit2024.Commands
             // raw number of writes.
             if (picks.Count > 1)
             {
-                if (affectedImports > 0)
-                    GarvavelToast.ShowSuccess($"{Core.I18n.L.T("layer.toast.updatedMulti.prefix")}{affectedImports}{Core.I18n.L.T("layer.toast.updatedMulti.suffix")}", handle, 3000);
+                if (affectedLayers > 0)
+                    GarvavelToast.ShowSuccess($"{Core.I18n.L.T("layer.toast.updatedMulti.prefix")}{affectedLayers}{Core.I18n.L.T("layer.toast.updatedMulti.suffix")}", handle, 3000);
                 else
                     GarvavelToast.ShowSuccess(Core.I18n.L.T("layer.toast.noChangeMulti"), handle, 3000);
             }
             else
             {
-                var plId = picks[0].Qualifier;
-                var picked = Core.Ui.Bidi.Ltr(plId.LayerName);
+                var qualifier = picks[0].Qualifier;
+                var picked = Core.Ui.Bidi.Ltr(qualifier.LayerName);
                 if (changes > 0)
                     GarvavelToast.ShowSuccess($"{Core.I18n.L.T("layer.toast.updated.prefix")}{picked}{Core.I18n.L.T("layer.toast.updated.mid")}{changes}{Core.I18n.L.T("layer.toast.updated.suffix")}", handle, 3000);
                 else

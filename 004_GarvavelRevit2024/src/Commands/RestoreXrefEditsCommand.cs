@@ -119,11 +119,9 @@ public class RestoreXrefEditsCommand : IExternalCommand
         // Remove only the entries we actually restored; keep skipped ones for safety.
         foreach (var pair in keysToRemove)
         {
-            long viewIdValue = pair.viewIdValue;
-            string rawName = pair.rawName;
             // The cache is only changed after the transaction block closes, so savedXrefs is never
             // modified while it is being iterated.
-            cache.RemoveXref(docKey, viewIdValue, rawName);
+            cache.RemoveXref(docKey, pair.viewIdValue, pair.rawName);
         }
         // Refresh the view.
         try { uidoc.RefreshActiveView(); } catch { }
@@ -158,7 +156,7 @@ public class RestoreXrefEditsCommand : IExternalCommand
             {
                 // The first match across all ImportInstances wins. An instance whose category has
                 // no sub-categories is skipped.
-                if (sub != null && (long)sub.Id.Value == subcatIdValue) return sub;
+                if (sub != null && sub.Id.Value == subcatIdValue) return sub;
             }
         }
         return null;

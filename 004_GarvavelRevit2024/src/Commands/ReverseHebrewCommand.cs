@@ -45,71 +45,71 @@ public class ReverseHebrewCommand : IExternalCommand
             anchorPreservingFix: GarvavelConfig.Load().AnchorPreservingFix);
         IReadOnlyList<DwgScanResult> scanResults = scanner.Scan();
         var supportedDxf = new List<DwgScanResult>();
-        var unsupportedDwg = new List<DwgScanResult>();
+        var dwgLinks = new List<DwgScanResult>();
         foreach (DwgScanResult r in scanResults)
         {
             // Links whose source file is missing are dropped silently. They are not counted as
             // failures.
             if (!r.SourceExists) continue;
             if (r.Format == DwgFileFormat.Dxf) supportedDxf.Add(r);
-            else if (r.Format == DwgFileFormat.Dwg) unsupportedDwg.Add(r);
+            else if (r.Format == DwgFileFormat.Dwg) dwgLinks.Add(r);
         }
         // The DWG engine (Garvavel's own) and AutoCAD — optional ladders. Without either, a .dwg
         // being reversed is unsupported; with the engine, the files it can read are done with no
         // user involved, and one it can't read goes through AutoCAD when AutoCAD is there.
-        string? accoreModal = DwgReverseService.FindAccoreConsole();
+        string? accorePath = DwgReverseService.FindAccoreConsole();
         string? engineExe = null;
         // Failing to locate the engine only disables that route, so any exception leaves engineExe
         // null.
         try { engineExe = EngineHostClient.Locate(Path.GetDirectoryName(typeof(ReverseHebrewCommand).Assembly.Location)); }
         catch { }
         // If both ladders are missing AND there are no DXFs, the pre-dialog declares it.
-        DwgReverserChoice chosen = DwgReverserFactory.Create(accoreModal, engineExe, reverser);
+        DwgReverserChoice chosen = DwgReverserFactory.Create(accorePath, engineExe, reverser);
         bool dwgSupport = chosen.CanFixDwg;
         // The command stops before any prompt when there is no DXF and no DWG that can be handled.
-        if (supportedDxf.Count == 0 && (unsupportedDwg.Count == 0 || !dwgSupport))
+        if (supportedDxf.Count == 0 && (dwgLinks.Count == 0 || !dwgSupport))
         {
             var sb = new StringBuilder();
             sb.AppendLine("לא נמצאו קישורי DXF במסמך.");
-            if (unsupportedDwg.Count > 0 && !dwgSupport)
+            if (dwgLinks.Count > 0 && !dwgSupport)
             {
                 sb.AppendLine();
-                sb.AppendLine(string.Format(L.T("reverse.dwg.noEngine"), unsupportedDwg.Count));
+                sb.AppendLine(string.Format(L.T("reverse.dwg.noEngine"), dwgLinks.Count));
                 sb.AppendLine(L.T("fix.err.noAutocad"));
             }
             VitTask.Notice("Garvavel — היפוך טקסט עברי", sb.ToString());
             return Result.Cancelled;
         }
-        var tempStringVar = new StringBuilder();
-        tempStringVar.AppendLine($"קישורי DXF: {supportedDxf.Count}");
-        tempStringVar.AppendLine($"קישורי DWG בינארי: {unsupportedDwg.Count}{(dwgSupport ? "" : "  (לא נתמך — מנוע ה-DWG לא נמצא)")}");
-        tempStringVar.AppendLine();
-        tempStringVar.AppendLine("DXF: היפוך תווים ישיר ב-TEXT/MTEXT.");
-        if (dwgSupport && unsupportedDwg.Count > 0)
+        var overview = new StringBuilder();
+        overview.AppendLine($"קישורי DXF: {supportedDxf.Count}");
+        overview.AppendLine($"קישורי DWG בינארי: {dwgLinks.Count}{(dwgSupport ? "" : "  (לא נתמך — מנוע ה-DWG לא נמצא)")}");
+        overview.AppendLine();
+        overview.AppendLine("DXF: היפוך תווים ישיר ב-TEXT/MTEXT.");
+        if (dwgSupport && dwgLinks.Count > 0)
         {
             // Only the Engine converter can take DWGs without AutoCAD. With any other kind,
             // every DWG counts as going through AutoCAD. For example, 4 DWGs with 3
-            // engine-readable gives needRevit=3 and viaAcad=1.
-            int needRevit = chosen.Kind == DwgConverterKind.Engine
-                ? EngineCoverage.CountNeedingNoAutocad(unsupportedDwg.Select(t => t.Link.SourcePath), EngineUse.Fix)
+            // engine-readable gives viaEngine=3 and viaAcad=1.
+            int viaEngine = chosen.Kind == DwgConverterKind.Engine
+                ? EngineCoverage.CountNeedingNoAutocad(dwgLinks.Select(t => t.Link.SourcePath), EngineUse.Fix)
                 : 0;
-            int viaAcad = unsupportedDwg.Count - needRevit;
-            if (needRevit > 0)
-                tempStringVar.AppendLine($"DWG: מנוע Garvavel קורא את הטקסט ומתקן אותו בקובץ המקורי, בלי AutoCAD ({needRevit} קישורים).");
-            if (viaAcad > 0 && accoreModal != null)
-                tempStringVar.AppendLine($"DWG: {viaAcad} קישורים ({(chosen.Kind == DwgConverterKind.Engine ? "גרסה או גודל שהמנוע לא תומך בהם" : "בלי המנוע")}) יטופלו דרך AutoCAD: המרה ל-DXF, היפוך וחזרה ל-DWG. דקה-שתיים לכל קובץ.");
+            int viaAcad = dwgLinks.Count - viaEngine;
+            if (viaEngine > 0)
+                overview.AppendLine($"DWG: מנוע Garvavel קורא את הטקסט ומתקן אותו בקובץ המקורי, בלי AutoCAD ({viaEngine} קישורים).");
+            if (viaAcad > 0 && accorePath != null)
+                overview.AppendLine($"DWG: {viaAcad} קישורים ({(chosen.Kind == DwgConverterKind.Engine ? "גרסה או גודל שהמנוע לא תומך בהם" : "בלי המנוע")}) יטופלו דרך AutoCAD: המרה ל-DXF, היפוך וחזרה ל-DWG. דקה-שתיים לכל קובץ.");
             else if (viaAcad > 0)
-                tempStringVar.AppendLine($"DWG: {viaAcad} קישורים (גרסה או גודל שהמנוע לא תומך בהם) דורשים AutoCAD, שלא נמצא במחשב. הם יידחו והקבצים לא ישונו.");
+                overview.AppendLine($"DWG: {viaAcad} קישורים (גרסה או גודל שהמנוע לא תומך בהם) דורשים AutoCAD, שלא נמצא במחשב. הם יידחו והקבצים לא ישונו.");
         }
-        tempStringVar.AppendLine();
-        tempStringVar.AppendLine("גיבוי טיים-סטמפ נשמר בתיקייה לכל קובץ ששונה.");
-        var firstFew = new StringBuilder();
-        foreach (DwgScanResult r in supportedDxf) firstFew.AppendLine("  DXF · " + r.Link.SourcePath);
+        overview.AppendLine();
+        overview.AppendLine("גיבוי טיים-סטמפ נשמר בתיקייה לכל קובץ ששונה.");
+        var details = new StringBuilder();
+        foreach (DwgScanResult r in supportedDxf) details.AppendLine("  DXF · " + r.Link.SourcePath);
         // DWG paths appear in the details only when they will actually be processed.
         if (dwgSupport)
-            foreach (DwgScanResult r in unsupportedDwg) firstFew.AppendLine("  DWG · " + r.Link.SourcePath);
+            foreach (DwgScanResult r in dwgLinks) details.AppendLine("  DWG · " + r.Link.SourcePath);
         if (!VitTask.Confirm("Garvavel — היפוך טקסט עברי",
-                "היפוך טקסט עברי בקישורי DXF/DWG", tempStringVar.ToString(), firstFew.ToString()))
+                "היפוך טקסט עברי בקישורי DXF/DWG", overview.ToString(), details.ToString()))
         {
             return Result.Cancelled;
         }
@@ -140,7 +140,7 @@ public class ReverseHebrewCommand : IExternalCommand
         {
             // Reverser is non-null whenever CanFixDwg is true; the ! operator relies on this.
             IDwgReverser dwgReverser = chosen.Reverser!;
-            foreach (DwgScanResult r in unsupportedDwg)
+            foreach (DwgScanResult r in dwgLinks)
             {
                 DwgReverseResult result = dwgReverser.Reverse(r.Link.SourcePath);
                 if (result.Success)
@@ -159,7 +159,7 @@ public class ReverseHebrewCommand : IExternalCommand
         var summary = new StringBuilder();
         // Files handled = files attempted minus failures. DWGs count only when dwgSupport is true.
         // For example, 2 DXF + 3 DWG with 1 failure gives 4.
-        summary.AppendLine($"קבצים שטופלו: {supportedDxf.Count + (dwgSupport ? unsupportedDwg.Count : 0) - failed}");
+        summary.AppendLine($"קבצים שטופלו: {supportedDxf.Count + (dwgSupport ? dwgLinks.Count : 0) - failed}");
         summary.AppendLine($"סך TEXT/MTEXT שסודרו: {totalReversed} מתוך {totalEntities}");
         if (failed > 0) summary.AppendLine($"כישלונות: {failed}");
         summary.AppendLine();

@@ -34,7 +34,7 @@ public class ScanFontsCommand : IExternalCommand
         }
         var provider = new Garvavel.Revit2024.Dwg.RevitDwgLinkProvider(doc);
         var scanner = new DwgLinkScanner(provider);
-        var tsd = new TextStyleDetector();
+        var detector = new TextStyleDetector();
         IReadOnlyList<DwgScanResult> results = scanner.Scan();
         // Font names are merged case-insensitively and sorted, so "Romans.shx" and "ROMANS.SHX"
         // are listed once.
@@ -69,7 +69,7 @@ public class ScanFontsCommand : IExternalCommand
             string reason = "";
             // A null scan means the DXF could not be read, and reason holds the explanation that
             // gets shown.
-            TextStyleScan? scan = tsd.TryDetect(r, out reason);
+            TextStyleScan? scan = detector.TryDetect(r, out reason);
             if (scan == null)
             {
                 lineByLine.AppendLine($"• {name} — DXF לא קריא: {reason}");

@@ -38,18 +38,18 @@ internal sealed class DwgSelectionTabSwitcher
         try
         {
             var doc = e.GetDocument();
-            var hadDwg = doc is not null &&
+            var hasDwg = doc is not null &&
                 e.GetSelectedElements().Any(id => doc.GetElement(id) is ImportInstance);
 
             // Only jump when the selection *gains* a DWG; clearing it must not
             // yank the user off whatever tab they were working in.
-            if (hadDwg && !_lastHadDwg && !_pending)
+            if (hasDwg && !_lastHadDwg && !_pending)
             {
                 _pending = true;
                 _app.Idling += OnIdling;
             }
 
-            _lastHadDwg = hadDwg;
+            _lastHadDwg = hasDwg;
         }
         catch (Exception ex)
         {

@@ -57,7 +57,7 @@ namespace Garvavel.Revit2024.Mcp
                     // Only the first path is the export target; with no paths, null goes in and
                     // the resolver decides.
                     if (!BridgeExportTarget.TryResolve(GarvavelConfig.DataDir(),
-                        r.Paths.Count > 0 ? r.Paths[0] : null, out string target, out string timeline))
+                        r.Paths.Count > 0 ? r.Paths[0] : null, out string target, out _))
                     { ledger.Decline(r.Source, r.ArgsHash); return; }
                     // The resolved target goes into the card body, so the user approves the exact
                     // file the command will write.

@@ -39,12 +39,12 @@ namespace Garvavel.Revit2024.Mcp
                 var w = window;
                 // IsCancel lets Escape close the window through the button as well. A separate
                 // KeyDown handler below also catches Escape.
-                var close1 = new System.Windows.Controls.Button
+                var closeButton = new System.Windows.Controls.Button
                 {
                     Content = close, Padding = new Thickness(24, 9, 24, 9), FontSize = 15,
                     IsCancel = true, HorizontalAlignment = System.Windows.HorizontalAlignment.Left
                 };
-                var btn = VitWindowStyle.StyleSecondary(close1);
+                var btn = VitWindowStyle.StyleSecondary(closeButton);
                 btn.Click += (_, _) => w.Close();
                 var panel = new StackPanel { Margin = new Thickness(17, 16, 17, 16) };
                 panel.Children.Add(new RtTextBlock

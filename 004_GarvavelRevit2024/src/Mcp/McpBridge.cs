@@ -205,8 +205,8 @@ namespace Garvavel.Revit2024.Mcp
                 // The heartbeat is written as "pid":N followed by a comma, so matching on that
                 // exact text removes only this process's file, and pid 12 never matches a file
                 // written by pid 123.
-                string me = "\"pid\":" + Process.GetCurrentProcess().Id + ",";
-                if (File.Exists(hb) && File.ReadAllText(hb).Contains(me)) File.Delete(hb);
+                string pidMarker = "\"pid\":" + Process.GetCurrentProcess().Id + ",";
+                if (File.Exists(hb) && File.ReadAllText(hb).Contains(pidMarker)) File.Delete(hb);
             }
             catch (Exception ex) { GarvavelLog.Exception("mcp.heartbeat.remove", ex); }
         }
@@ -287,8 +287,8 @@ namespace Garvavel.Revit2024.Mcp
                 if (_watcher != null) { _watcher.EnableRaisingEvents = false; _watcher.Dispose(); _watcher = null; }
                 var hb = Path.Combine(_baseDir, "bridge.json");
                 // Only remove the heartbeat if it is ours.
-                string me = "\"pid\":" + Process.GetCurrentProcess().Id + ",";
-                if (File.Exists(hb) && File.ReadAllText(hb).Contains(me)) File.Delete(hb);
+                string pidMarker = "\"pid\":" + Process.GetCurrentProcess().Id + ",";
+                if (File.Exists(hb) && File.ReadAllText(hb).Contains(pidMarker)) File.Delete(hb);
                 if (_ownership != null) _ownership.Dispose();
                 _ownership = null;
             }
@@ -696,10 +696,9 @@ namespace Garvavel.Revit2024.Mcp
             // Escape is never given null here: Field checks for null first, and export paths come
             // from GetFiles.
             var sb = new StringBuilder(s.Length + 8);
-            var src = s;
-            for (int i = 0; i < src.Length; i++)
+            for (int i = 0; i < s.Length; i++)
             {
-                char c = src[i];
+                char c = s[i];
                 switch (c)
                 {
                     case '"': sb.Append("\\\""); break;

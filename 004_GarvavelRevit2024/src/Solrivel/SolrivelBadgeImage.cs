@@ -32,16 +32,16 @@ internal static class SolrivelBadgeImage
         {
             dc.DrawImage(baseImg, new Rect(0, 0, w, h));
             SolidColorBrush fill = new(Color.FromRgb(
-                SolrivelColors.R(0xD97757),
-                SolrivelColors.G(0xD97757),
-                SolrivelColors.B(0xD97757)));
+                SolrivelColors.R(SolrivelColors.Clay),
+                SolrivelColors.G(SolrivelColors.Clay),
+                SolrivelColors.B(SolrivelColors.Clay)));
             // Freezing the brushes lets the rendered bitmap be shared across threads along with
             // the frozen result.
             fill.Freeze();
             SolidColorBrush glyph = new(Color.FromRgb(
-                SolrivelColors.R(0x2A1712),
-                SolrivelColors.G(0x2A1712),
-                SolrivelColors.B(0x2A1712)));
+                SolrivelColors.R(SolrivelColors.OnClay),
+                SolrivelColors.G(SolrivelColors.OnClay),
+                SolrivelColors.B(SolrivelColors.OnClay)));
             glyph.Freeze();
             double r = circle / 2.0;
             // The disc touches the top-left corner, so its center sits at (r, r), for example (7,

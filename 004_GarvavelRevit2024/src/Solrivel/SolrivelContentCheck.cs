@@ -124,7 +124,7 @@ namespace Garvavel.Revit2024.Solrivel
                 // Ownership of the slot passes to the worker once it is started. Until then, the
                 // finally below releases it.
                 var slot = new Slot(_one);
-                bool async = false;
+                bool handedToWorker = false;
                 try
                 {
                     // Re-check: another caller may have finished this exact file while
@@ -149,7 +149,7 @@ namespace Garvavel.Revit2024.Solrivel
                     });
                     // From here the worker releases the slot. The finally must not release it as
                     // well.
-                    async = true;
+                    handedToWorker = true;
 
                     // The engine call is not interruptible - a budget, not a kill.
                     task.ContinueWith(t => { var _ = t.Exception; },
@@ -167,7 +167,7 @@ namespace Garvavel.Revit2024.Solrivel
                     // "unchecked".
                     return task.Result ?? "unchecked";
                 }
-                finally { if (!async) slot.Release(); }
+                finally { if (!handedToWorker) slot.Release(); }
             }
             catch (Exception) { return "unchecked"; }
         }

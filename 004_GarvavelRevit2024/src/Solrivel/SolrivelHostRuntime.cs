@@ -93,7 +93,7 @@ namespace Garvavel.Revit2024.Solrivel
             // The view receives Host.Theme, which was set above, so its first render matches the
             // current theme.
             View = new SolrivelPaneView(addinDir,
-                post => (ISolrivelBackend)new SolrivelControllerBackend(Host, post),
+                post => new SolrivelControllerBackend(Host, post),
                 Host.Theme);
             // The host posts notices; the panel renders them as in-pane cards.
             View.AttachNotices(Host.Notices);
@@ -153,7 +153,7 @@ namespace Garvavel.Revit2024.Solrivel
                     VitSchedules.Core.Ai.Frozen.StoragePaths.EngineFile,
                     VitSchedules.Core.Ai.Frozen.StoragePaths.EngineKeyFile,
                     changed,
-                    500);
+                    SolrivelEngineConfigWatch.DefaultDebounceMs);
                 if (watch.Start()) return watch;
                 watch.Dispose();
             }

@@ -32,7 +32,7 @@ internal sealed class SolrivelPalette
     {
         Color rule = Color.FromRgb(
             Mix(paper.R, ink.R), Mix(paper.G, ink.G), Mix(paper.B, ink.B));
-        return new SolrivelPalette(dark, paper, ink, Rgb(0xD97757), rule);
+        return new SolrivelPalette(dark, paper, ink, Rgb(SolrivelColors.Clay), rule);
     }
 
     private static Color Rgb(int rgb)
@@ -43,7 +43,7 @@ internal sealed class SolrivelPalette
     /// <summary>
     /// This is the dark glyph color drawn on clay, the same color the badge label uses.
     /// </summary>
-    public Color OnClay => Rgb(0x2A1712);
+    public Color OnClay => Rgb(SolrivelColors.OnClay);
 
     private static byte Mix(byte under, byte over)
     {

@@ -110,10 +110,10 @@ namespace Garvavel.Revit2024.Solrivel
 
                 // When the count matches the broken list or the default run, what that run will
                 // free is priced; otherwise the ceiling over the count.
-                var freed = matches ? PlannedUsesFor(defaults) : UpperBoundForCount(files);
+                var uses = matches ? PlannedUsesFor(defaults) : UpperBoundForCount(files);
                 _lastPlannedDefault = matches;
-                _lastPlanned = new[] { files, freed };
-                return freed;
+                _lastPlanned = new[] { files, uses };
+                return uses;
             }
             catch (Exception)
             {
@@ -468,14 +468,14 @@ namespace Garvavel.Revit2024.Solrivel
 
                     // Unchecked models in a default run the card did not price are held back
                     // unless the user is licensed.
-                    var knowable = rescanned
+                    var uncheckedPaths = rescanned
                         .Where(l => l.Status == "unchecked" && !string.IsNullOrEmpty(l.Path))
                         .Select(l => l.Path).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                     // Licensed() is checked last, so the license callback is called only when a
                     // refusal is otherwise due.
-                    if (knowable.Count > 0 && !_lastPlannedDefault && !Licensed())
+                    if (uncheckedPaths.Count > 0 && !_lastPlannedDefault && !Licensed())
                     {
-                        return Result<FixTextOutcome>.Failure("failed", UncheckedUnpricedMessage(knowable));
+                        return Result<FixTextOutcome>.Failure("failed", UncheckedUnpricedMessage(uncheckedPaths));
                     }
                 }
 

@@ -90,11 +90,11 @@ namespace Garvavel.Revit2024.Solrivel
                     // Draw from the base, never from what we last painted, so a
                     // number can't sit on top of itself across beats. A source
                     // that isn't a bitmap stays the shipped icon.
-                    System.Windows.Media.Imaging.BitmapSource lb = _baseLarge as System.Windows.Media.Imaging.BitmapSource;
-                    if (lb != null) btn.LargeImage = SolrivelBadgeImage.Compose(lb, label, Face());
+                    System.Windows.Media.Imaging.BitmapSource largeBase = _baseLarge as System.Windows.Media.Imaging.BitmapSource;
+                    if (largeBase != null) btn.LargeImage = SolrivelBadgeImage.Compose(largeBase, label, Face());
 
-                    System.Windows.Media.Imaging.BitmapSource sb = _baseSmall as System.Windows.Media.Imaging.BitmapSource;
-                    if (sb != null) btn.Image = SolrivelBadgeImage.Compose(sb, label, Face());
+                    System.Windows.Media.Imaging.BitmapSource smallBase = _baseSmall as System.Windows.Media.Imaging.BitmapSource;
+                    if (smallBase != null) btn.Image = SolrivelBadgeImage.Compose(smallBase, label, Face());
 
                     // Replaces the tooltip outright from localized text; the captured tooltip is
                     // only used when restoring.

@@ -161,7 +161,7 @@ namespace Garvavel.Revit2024.Solrivel
             // base-name list, never a local path.
             if (files.Warnings.Count > 0) SolrivelHostLog.Write("files_warning", files.Warnings.ToArray());
 
-            // 1-2. Runtime version, then the LOCAL data root.
+            // Runtime version, then the LOCAL data root.
             if (_web?.CoreWebView2 == null || _coreDead)
             {
                 string version;
@@ -177,7 +177,7 @@ namespace Garvavel.Revit2024.Solrivel
                 UserDataFolder = udf;
                 var env = await GetEnvironmentAsync(udf).ConfigureAwait(true);
 
-                // 3-4. A fresh control per live Core — never rewire across lifetimes.
+                // A fresh control per live Core — never rewire across lifetimes.
                 RecreateControl();
                 // Set before the core exists so the pane shows the theme colour rather than white
                 // while the page loads.
@@ -188,12 +188,12 @@ namespace Garvavel.Revit2024.Solrivel
                 // leaves the pane marked dead so EnsureStarted tries again.
                 _coreDead = false;
 
-                // 5-8. Mapping → allowlist → surface minimization → message bridge.
+                // Mapping → allowlist → surface minimization → message bridge.
                 Wire(_web.CoreWebView2);
                 LogVersionOnce();
             }
 
-            // 9-11. Backend after the browser is ready, then navigate.
+            // Backend after the browser is ready, then navigate.
             DisposeBackend();
             try
             {
@@ -327,10 +327,10 @@ namespace Garvavel.Revit2024.Solrivel
             try
             {
                 var asm = typeof(CoreWebView2).Assembly;
-                var core = System.Diagnostics.FileVersionInfo.GetVersionInfo(asm.Location).FileVersion ?? "unknown";
+                var fileVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(asm.Location).FileVersion ?? "unknown";
                 var dir = Path.GetFileName(Path.GetDirectoryName(asm.Location) ?? "") ?? "";
-                WebviewAssemblyVersion = core;
-                SolrivelHostLog.Write("webview", core, BrowserVersion, dir.Replace(' ', '_'));
+                WebviewAssemblyVersion = fileVersion;
+                SolrivelHostLog.Write("webview", fileVersion, BrowserVersion, dir.Replace(' ', '_'));
             }
             catch (Exception ex) { SolrivelHostLog.Write("start_failed", ex.GetType().Name); }
         }

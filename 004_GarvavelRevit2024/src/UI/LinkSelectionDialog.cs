@@ -74,34 +74,34 @@ public static class LinkSelectionDialog
         root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // list
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // footer
 
-        var heading_tb = new TextBlock
+        var headingText = new TextBlock
         {
             Text = heading,
             FontSize = 18, FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 0, 0, 4),
             Foreground = VitWindowStyle.Ink
         };
-        Grid.SetRow(heading_tb, 0);
-        root.Children.Add(heading_tb);
+        Grid.SetRow(headingText, 0);
+        root.Children.Add(headingText);
 
-        var sub_tb = new TextBlock
+        var subText = new TextBlock
         {
             Text = sub,
             FontSize = 12, Margin = new Thickness(0, 0, 0, 10),
             Foreground = VitWindowStyle.Ink3
         };
-        Grid.SetRow(sub_tb, 1);
-        root.Children.Add(sub_tb);
+        Grid.SetRow(subText, 1);
+        root.Children.Add(subText);
 
         // List
-        var scroll = new StackPanel { Orientation = Orientation.Vertical };
+        var rowsPanel = new StackPanel { Orientation = Orientation.Vertical };
         // checkBoxes is filled in the same order as items; the OK handler pairs them by index, so
         // the two lists must stay aligned.
         var checkBoxes = new List<CheckBox>(items.Count);
         foreach (var it in items)
         {
             var row = BuildRow(it, out var cb);
-            scroll.Children.Add(row);
+            rowsPanel.Children.Add(row);
             checkBoxes.Add(cb);
         }
 
@@ -109,7 +109,7 @@ public static class LinkSelectionDialog
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            Content = scroll,
+            Content = rowsPanel,
             Background = VitWindowStyle.Paper2,
             BorderBrush = VitWindowStyle.Line,
             BorderThickness = new Thickness(1),

@@ -214,8 +214,8 @@ namespace Garvavel.Revit2024.UI
 
                     // A card or button registered through Focusable resolves to its own result, so
                     // Return on a focused Secondary gives Secondary and not Primary.
-                    var ax = Keyboard.FocusedElement as UIElement;
-                    if (ax != null && _actions.TryGetValue(ax, out var r))
+                    var focused = Keyboard.FocusedElement as UIElement;
+                    if (focused != null && _actions.TryGetValue(focused, out var r))
                     {
                         _result = r;
                         _win?.Close();
@@ -324,7 +324,7 @@ namespace Garvavel.Revit2024.UI
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
             };
-            var wc = new Border
+            var closeButton = new Border
             {
                 Child = close,
                 Width = 28,
@@ -336,15 +336,15 @@ namespace Garvavel.Revit2024.UI
             };
             // The ✕ must not start a window drag, or the mouse-up that closes the dialog would be
             // lost to the drag.
-            WindowDrag.SetNoDrag(wc, true);
+            WindowDrag.SetNoDrag(closeButton, true);
             // The ✕ has to stay clickable inside the caption area that WindowChrome defines.
-            WindowChrome.SetIsHitTestVisibleInChrome(wc, true);
+            WindowChrome.SetIsHitTestVisibleInChrome(closeButton, true);
             // Announce this control's label to UI Automation.
-            System.Windows.Automation.AutomationProperties.SetName(wc, Garvavel.Core.I18n.L.T("common.close"));
+            System.Windows.Automation.AutomationProperties.SetName(closeButton, Garvavel.Core.I18n.L.T("common.close"));
             // The dialog closes on mouse-up, not mouse-down, like the cards and buttons.
-            wc.MouseLeftButtonUp += (_, __) => { _result = VitResult.Closed; _win?.Close(); };
-            Grid.SetColumn(wc, 0);
-            head.Children.Add(wc);
+            closeButton.MouseLeftButtonUp += (_, __) => { _result = VitResult.Closed; _win?.Close(); };
+            Grid.SetColumn(closeButton, 0);
+            head.Children.Add(closeButton);
 
             FrameworkElement brand;
             var logo = VitTheme.LoadLogo();

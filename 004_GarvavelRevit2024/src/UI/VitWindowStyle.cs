@@ -140,39 +140,37 @@ public static class VitWindowStyle
 
         if (glass)
         {
-            DockPanel spane = new DockPanel { LastChildFill = true };
+            DockPanel pane = new DockPanel { LastChildFill = true };
             DockPanel.SetDock(header, Dock.Top);
-            spane.Children.Add(header);
-            spane.Children.Add(body);
+            pane.Children.Add(header);
+            pane.Children.Add(body);
 
-            Border sframe = new Border();
-            sframe.Child = spane;
-            sframe.CornerRadius = new CornerRadius(inset);
+            Border slabLayer = new Border();
+            slabLayer.Child = pane;
+            slabLayer.CornerRadius = new CornerRadius(inset);
             // On working glass this is a black tint at alpha 112 of 255 (about 44%) over the
             // backdrop. When the backdrop failed, the solid surface stands in for it.
-            sframe.Background = glassOn ? Tone(112, 0) : VitTheme.GlassSurface;
-            Border slabLayer = sframe;
+            slabLayer.Background = glassOn ? Tone(112, 0) : VitTheme.GlassSurface;
             // The shell stays transparent only when the backdrop is live, so the window is never
             // see-through without something drawn behind it.
             Border shell = new Border { CornerRadius = new CornerRadius(Glass.WindowRadius), BorderThickness = new Thickness(1), SnapsToDevicePixels = true, BorderBrush = Tone(36, 255), Background = glassOn ? Brushes.Transparent : VitTheme.GlassSurface };
-            Grid sframe2 = new Grid();
+            Grid layers = new Grid();
             Border backdropClip = new Border { CornerRadius = new CornerRadius(inset), ClipToBounds = true };
             backdropClip.Child = backdrop;
             // Children stack in add order: backdrop at the bottom, then the tinted slab, then the
             // sheen on top.
-            if (glassOn) { sframe2.Children.Add(backdropClip); }
-            sframe2.Children.Add(slabLayer);
+            if (glassOn) { layers.Children.Add(backdropClip); }
+            layers.Children.Add(slabLayer);
             // Top sheen, so the pane reads as lit glass rather than a flat tint.
-            Border sshine = new Border { IsHitTestVisible = false, CornerRadius = new CornerRadius(Glass.WindowRadius) };
+            Border sheenLayer = new Border { IsHitTestVisible = false, CornerRadius = new CornerRadius(Glass.WindowRadius) };
             GradientStopCollection sheenStops = new GradientStopCollection();
             sheenStops.Add(new GradientStop(Color.FromArgb(56, 255, 255, 255), 0.0));
             sheenStops.Add(new GradientStop(Color.FromArgb(0, 255, 255, 255), 0.25));
             // The angle of 70 degrees runs the gradient mostly downward; the white fades from
             // alpha 56 to zero over the first quarter.
-            sshine.Background = new LinearGradientBrush(sheenStops, 70);
-            Border sheenLayer = sshine;
-            if (glassOn) { sframe2.Children.Add(sheenLayer); }
-            shell.Child = sframe2;
+            sheenLayer.Background = new LinearGradientBrush(sheenStops, 70);
+            if (glassOn) { layers.Children.Add(sheenLayer); }
+            shell.Child = layers;
             win.Content = shell;
             // Keep every layer edge on the same radius when the window maximizes, so no inner rim shows past the now-sharp outer shell.
             win.StateChanged += delegate
@@ -202,72 +200,71 @@ public static class VitWindowStyle
     {
         // Forced left-to-right so the close button stays on the left and the wordmark on the right
         // in right-to-left languages.
-        Grid lwrap = new Grid { FlowDirection = System.Windows.FlowDirection.LeftToRight };
-        lwrap.Margin = new Thickness(15, 0, 15, 0);
-        lwrap.Height = 40;
-        lwrap.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        lwrap.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        Grid row = new Grid { FlowDirection = System.Windows.FlowDirection.LeftToRight };
+        row.Margin = new Thickness(15, 0, 15, 0);
+        row.Height = 40;
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // Only a glass window gets its own close button. The opaque header is built without one,
         // so the window must provide its own way to close.
         if (glassWindow != null)
         {
             TextBlock xlabel = new TextBlock { Text = "\u2715", FontSize = 16, Foreground = Ink, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            Border xn = new Border();
-            xn.Child = xlabel;
-            xn.Width = 28;
-            xn.Height = 28;
-            xn.CornerRadius = new CornerRadius(14);
-            xn.Background = Tone(0x50, 0);
-            xn.Cursor = Cursors.Hand;
-            xn.VerticalAlignment = VerticalAlignment.Center;
-            Border xclose = xn;
+            Border closeButton = new Border();
+            closeButton.Child = xlabel;
+            closeButton.Width = 28;
+            closeButton.Height = 28;
+            closeButton.CornerRadius = new CornerRadius(14);
+            closeButton.Background = Tone(0x50, 0);
+            closeButton.Cursor = Cursors.Hand;
+            closeButton.VerticalAlignment = VerticalAlignment.Center;
             // The header lies in the window chrome's caption area; without this flag, clicks on
             // the button would go to the chrome as a drag instead of to the button.
-            System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(xclose, true);
+            System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(closeButton, true);
             // Excludes the button from WindowDrag so a press on it does not start moving the
             // window.
-            WindowDrag.SetNoDrag(xclose, true);
-            System.Windows.Automation.AutomationProperties.SetName(xclose, Garvavel.Core.I18n.L.T("common.close"));
-            xclose.MouseLeftButtonUp += delegate (object xs, System.Windows.Input.MouseButtonEventArgs xe)
+            WindowDrag.SetNoDrag(closeButton, true);
+            System.Windows.Automation.AutomationProperties.SetName(closeButton, Garvavel.Core.I18n.L.T("common.close"));
+            closeButton.MouseLeftButtonUp += delegate (object xs, System.Windows.Input.MouseButtonEventArgs xe)
             {
                 // Close can throw, for example when the window is already closing; that is ignored
                 // so a second click does nothing.
                 try { glassWindow.Close(); } catch { }
             };
-            Grid.SetColumn(xclose, 0);
-            lwrap.Children.Add(xclose);
+            Grid.SetColumn(closeButton, 0);
+            row.Children.Add(closeButton);
         }
-        ImageSource llogo = VitTheme.LoadLogo();
-        FrameworkElement lmarkEl;
-        if (llogo != null)
+        ImageSource logo = VitTheme.LoadLogo();
+        FrameworkElement wordmark;
+        if (logo != null)
         {
-            lmarkEl = new Image { Source = llogo, Height = 19, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
+            wordmark = new Image { Source = logo, Height = 19, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
         }
         else
         {
-            lmarkEl = new TextBlock { Text = "GARVAVEL", FontSize = 15, FontWeight = FontWeights.Bold, Foreground = Ink, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
+            wordmark = new TextBlock { Text = "GARVAVEL", FontSize = 15, FontWeight = FontWeights.Bold, Foreground = Ink, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
         }
         if (glassWindow != null)
         {
             // Dark glow under the wordmark keeps it readable on a bright backdrop.
-            lmarkEl.Effect = new DropShadowEffect { Color = System.Windows.Media.Colors.Black, ShadowDepth = 0, BlurRadius = 4, Opacity = 1.0 };
-            Border mp = new Border();
-            mp.Child = lmarkEl;
-            mp.HorizontalAlignment = HorizontalAlignment.Right;
-            mp.Padding = new Thickness(2);
-            mp.Effect = new DropShadowEffect { Color = System.Windows.Media.Colors.Black, ShadowDepth = 0, BlurRadius = 12, Opacity = 0.90 };
-            lmarkEl = mp;
+            wordmark.Effect = new DropShadowEffect { Color = System.Windows.Media.Colors.Black, ShadowDepth = 0, BlurRadius = 4, Opacity = 1.0 };
+            Border glow = new Border();
+            glow.Child = wordmark;
+            glow.HorizontalAlignment = HorizontalAlignment.Right;
+            glow.Padding = new Thickness(2);
+            glow.Effect = new DropShadowEffect { Color = System.Windows.Media.Colors.Black, ShadowDepth = 0, BlurRadius = 12, Opacity = 0.90 };
+            wordmark = glow;
         }
-        System.Windows.Automation.AutomationProperties.SetName(lmarkEl, "Garvavel");
-        Grid.SetColumn(lmarkEl, 1);
-        lwrap.Children.Add(lmarkEl);
+        System.Windows.Automation.AutomationProperties.SetName(wordmark, "Garvavel");
+        Grid.SetColumn(wordmark, 1);
+        row.Children.Add(wordmark);
 
-        Border lborder = new Border();
-        lborder.Child = lwrap;
-        lborder.BorderBrush = glassWindow != null ? Tone(0x1a, 255) : LineFaint;
-        lborder.BorderThickness = new Thickness(0, 0, 0, 1);
-        System.Windows.Automation.AutomationProperties.SetName(lborder, "Garvavel");
-        return lborder;
+        Border headerBorder = new Border();
+        headerBorder.Child = row;
+        headerBorder.BorderBrush = glassWindow != null ? Tone(0x1a, 255) : LineFaint;
+        headerBorder.BorderThickness = new Thickness(0, 0, 0, 1);
+        System.Windows.Automation.AutomationProperties.SetName(headerBorder, "Garvavel");
+        return headerBorder;
     }
 
     public static TextBlock SectionLabel(string text, double fontSize = 15)
@@ -472,10 +469,9 @@ public static class VitWindowStyle
         pop.AppendChild(pbd);
         grid.AppendChild(pop);
 
-        ComboBox targetCb = cb;
         ControlTemplate cbTemplate = new ControlTemplate(typeof(ComboBox));
         cbTemplate.VisualTree = grid;
-        targetCb.Template = cbTemplate;
+        cb.Template = cbTemplate;
         return cb;
     }
 
