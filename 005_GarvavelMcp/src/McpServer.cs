@@ -207,7 +207,7 @@ namespace Garvavel.Mcp
                     var result = new JsonObject()
                         .With("live", live)
                         .With("heartbeat", heartbeat.Items.Count > 0 ? PublicHeartbeat(heartbeat) : null)
-                        .With("status", live ? response["data"] : (object)response);
+                        .With("status", live ? response["data"] : response);
 
                     // When the bridge is down, the whole response, bridge error included, goes
                     // through the same scrub used for tool errors.
@@ -317,7 +317,7 @@ namespace Garvavel.Mcp
 
             object data = resp["data"];
             // A successful reply with no data is returned whole.
-            return ToolText(data ?? (object)resp);
+            return ToolText(data ?? resp);
         }
 
         private static JsonObject ToolText(object v)  { return Content(v, false); }

@@ -208,11 +208,10 @@ internal sealed class Ac18Writer
             {
                 int a = k0;
                 while (a + 1 < n && !modified[byLocs[a + 1]]) a++;
-                // first is the last object of the run and last is its first, so s0 is where the
-                // run starts and end is where it stops.
-                int first = byLocs[a], last = byLocs[k0];
-                int s0 = s.Loc[last];
-                int end = s.DataOff[first] + s.DataLen[first] + 2;
+                // s0 is where the run starts and end is where it stops.
+                int lastObj = byLocs[a], firstObj = byLocs[k0];
+                int s0 = s.Loc[firstObj];
+                int end = s.DataOff[lastObj] + s.DataLen[lastObj] + 2;
                 Buffer.BlockCopy(s.Section, s0, nb, wpos, end - s0);
                 // Every object in a copied run shifts by the same amount, for example 0x200 to
                 // 0x180 gives a delta of -0x80.

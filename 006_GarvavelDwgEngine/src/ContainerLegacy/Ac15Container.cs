@@ -152,16 +152,15 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
                     recSeek[4] = written; recSize[4] = bytes.Length;
                     break;
                 case Kind.Objects:
-                    var layout = _objs.EmitRegion(out var order, forceRebuild && ForceRebuildReorders);
+                    bytes = _objs.EmitRegion(out var order, forceRebuild && ForceRebuildReorders);
                     // Each record's new offset is the region's position plus
                     // its offset inside the region.
                     newOff = new SortedDictionary<ulong, long>();            foreach (var kv in order) newOff[kv.Key] = written + kv.Value;
-                    bytes = layout;
                     break;
                 case Kind.ObjMap:
                     if (newOff == null) throw new DwgUnsupportedException("AC1015: object map precedes the objects; layout not supported");
                     bytes = HandleMapCodec.Write(newOff,
-                        forceRebuild && !_objs.HasEdits && !_seedChanged ? ForceRebuildChunkLimit : 2032);
+                        forceRebuild && !_objs.HasEdits && !_seedChanged ? ForceRebuildChunkLimit : Container.HandleMapCodec.ChunkLimit);
                     newObjMapPos = written; newObjMapLen = bytes.Length; recSeek[2] = written; recSize[2] = bytes.Length;
                     break;
                 case Kind.SecondHeader:
@@ -227,9 +226,9 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
         // the object map.
         if (addr.ContainsKey(1) && addr.ContainsKey(2))
         {
-            long objEnd = addr[1] + size[1];
-            long objSize = addr[2];
-            if (objSize > objEnd) m[NObjects] = new KeyValuePair<long, long>(objEnd, objSize - objEnd);
+            long objStart = addr[1] + size[1];
+            long objEnd = addr[2];
+            if (objEnd > objStart) m[NObjects] = new KeyValuePair<long, long>(objStart, objEnd - objStart);
         }
         return m;
     }
@@ -359,9 +358,9 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
               || !Util.BitsEq(f._d, addrsA[k], g._d, addrsB[k], gap))
                 throw new DwgUnsupportedException(tag + ": second header differs from the source outside its address and HANDSEED fields");
 
-        long endByte =
-         (f._shDataEndBit + 7) / 8, gndByte = (g._shDataEndBit + 7) / 8;
-        long tailA = f._shStart + 16 + f._shSize - (endByte + 2), tailB = g._shStart + 16 + g._shSize - (gndByte + 2);        if (tailA != tailB || !Util.Eq(f._d, endByte + 2, g._d, gndByte + 2, tailA))
+        long fEndByte =
+         (f._shDataEndBit + 7) / 8, gEndByte = (g._shDataEndBit + 7) / 8;
+        long tailA = f._shStart + 16 + f._shSize - (fEndByte + 2), tailB = g._shStart + 16 + g._shSize - (gEndByte + 2);        if (tailA != tailB || !Util.Eq(f._d, fEndByte + 2, g._d, gEndByte + 2, tailA))
             throw new DwgUnsupportedException(tag + ": bytes after the second header CRC differ from the source");
     }
 
@@ -393,9 +392,9 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
     private byte[] BuildHeader()
     {
         long hs = _recSeek[0], body = Le.U32(_d, hs + 16);
-        long bb = (hs + 20) * 8, gndeb = (hs + 20 + body) * 8;
+        long dataStartBit = (hs + 20) * 8, dataEndBit = (hs + 20 + body) * 8;
         var w = new BitWriter();
-        w.Copy(_d, bb, hs * 8 + _hsStart);
+        w.Copy(_d, dataStartBit, hs * 8 + _hsStart);
         if (_seedChanged)
         {
             int w0 = (int)LegacySelfCheck.ReadBits(_d, hs * 8 + _hsStart, 4);
@@ -403,9 +402,9 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
         }
         else
             w.Copy(_d, hs * 8 + _hsStart, hs * 8 + _hsEnd);
-        w.Copy(_d, hs * 8 + _hsEnd, gndeb);
-        long resBits = w.BitLength, rigBits = gndeb - bb;
-        if ((resBits - rigBits) % 8 != 0) throw new DwgUnsupportedException("AC1015: header splice not byte-aligned");
+        w.Copy(_d, hs * 8 + _hsEnd, dataEndBit);
+        long resBits = w.BitLength, origBits = dataEndBit - dataStartBit;
+        if ((resBits - origBits) % 8 != 0) throw new DwgUnsupportedException("AC1015: header splice not byte-aligned");
         byte[] b = w.ToBytes(-1);
         // size-and-CRC-patched header section.
         byte[] seg = new byte[20 + b.Length + 2 + 16];
@@ -420,7 +419,7 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
     private void PatchAux(byte[] aux)
     {
         if (!_auxSeedOk) throw new DwgUnsupportedException("AC1015: AuxHeader HANDSEED copy could not be located");
-        Le.W32(aux, AuxHandSeedOffset, _seed < 0x7FFFFFFF ? (uint)(int)(uint)_seed : 0xFFFFFFFFu);
+        Le.W32(aux, AuxHandSeedOffset, _seed < 0x7FFFFFFF ? (uint)_seed : 0xFFFFFFFFu);
     }
 
     private static void PatchPreview(byte[] pv, long delta)
@@ -430,7 +429,7 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
         for (int i = 0; i < n; i++)
         {
             uint a = Le.U32(pv, p + 1);
-            if (a != 0) Le.W32(pv, p + 1, (uint)((long)a + delta));
+            if (a != 0) Le.W32(pv, p + 1, (uint)(a + delta));
             p += 9;
         }
     }
@@ -445,8 +444,8 @@ internal sealed class Ac15Container : IDwgContainer, IDisposable
         long cur = _shDataBit0;
         Action<long, long, uint> Patch = (a, b, v) => { w.Copy(_d, cur, a); w.Bl(v); cur = b; };
         if ((uint)pos != (uint)s.Start) Patch(_shLocS, _shLocE, (uint)pos);
-        long[] newAddr = { hS, cS, mS, (long)(r3S >= 0 ? r3S : _shRecAddr[3]) };
-        long[] newSize = { hL, cL, mL, (long)(r3S >= 0 ? r3L : _shRecSize[3]) };
+        long[] newAddr = { hS, cS, mS, (r3S >= 0 ? r3S : _shRecAddr[3]) };
+        long[] newSize = { hL, cL, mL, (r3S >= 0 ? r3L : _shRecSize[3]) };
         for (int k = 0; k < 4; k++)
         {
             if (!_recPresent[k]) continue;

@@ -305,7 +305,7 @@ internal sealed class Ac21Container : IDwgContainer
             newSec[NObjects] = newObj;
             // 2032 is the handle-map chunk limit used whenever there are edits or a new seed.
             newSec[NHandles] = HandleMapCodec.Write(hmap, forceRebuild && !dirtyObj && !_seedChanged
-                ? ForceRebuildChunkLimit : 2032);
+                ? ForceRebuildChunkLimit : Container.HandleMapCodec.ChunkLimit);
             rebuilt.Add(NObjects); rebuilt.Add(NHandles);
             if (_sec.TryGetValue(NFree, out var fs))
             {
@@ -927,7 +927,7 @@ internal sealed class Ac21Container : IDwgContainer
     {
         var a = (byte[])_sec[NAux].Clone();
         if (_seedChanged)
-            Le.W32(a, AuxHandSeedOffset, _seed < 0x7FFFFFFFUL ? (uint)(int)(uint)_seed : 0xFFFFFFFFU);
+            Le.W32(a, AuxHandSeedOffset, _seed < 0x7FFFFFFFUL ? (uint)_seed : 0xFFFFFFFFU);
         return a;
     }
 

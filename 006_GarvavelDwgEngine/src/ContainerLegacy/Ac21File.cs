@@ -185,12 +185,11 @@ internal sealed class Ac21File
         }
         if (Pages.Count != (long)Meta[iPagesAmount])
             throw new DwgUnsupportedException("AC1021: page count differs from the metadata");
-        long mapPages = (long)Meta[iPmOffset];
         if (Ac21Primitives.DataStart + offset + 1024 != D.Length)
             throw new DwgUnsupportedException("AC1021: pages do not end where header copy 2 starts");
 
         // Copy 2 holds the same map; compare the raw stored bytes of both copies.
-        if (!PageById.TryGetValue((long)Meta[iPmId], out var m1) || m1.Seek != mapPages)
+        if (!PageById.TryGetValue((long)Meta[iPmId], out var m1) || m1.Seek != (long)Meta[iPmOffset])
             throw new DwgUnsupportedException("AC1021: page map id/offset not in the page map");
         if (!PageById.TryGetValue((long)Meta[iMap2Id], out var m2) || m2.Seek != (long)Meta[iMap2Offset])
             throw new DwgUnsupportedException("AC1021: page map 2 id/offset not in the page map");

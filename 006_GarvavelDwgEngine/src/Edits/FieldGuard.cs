@@ -495,21 +495,21 @@ namespace Garvavel.DwgEngine.Edits
                     + rec.Handle.ToString("X"));
             }
             // Type 44 is MTEXT; the edit's kind must agree with the record's type.
-            if (edit.IsMText != (L.Type == 44))
+            if (edit.IsMText != (L.Type == ObjTypes.MText))
             {
                 throw new DwgUnsupportedException("edit kind " + (edit.IsMText ? "M" : "T")
                     + " does not match object type " + L.Type.ToString());
             }
             // Which group may carry vertical alignment depends on the type: 73 for type 1 (TEXT),
             // 74 for the other text-like types, and neither for MTEXT.
-            if (L.Type == 44)
+            if (L.Type == ObjTypes.MText)
             {
                 if (edit.Has73)
                 {
                     throw new DwgUnsupportedException("MTEXT edit carries group 73: not located");
                 }
             }
-            else if (L.Type == 1)
+            else if (L.Type == ObjTypes.Text)
             {
                 if (edit.Has74)
                 {
@@ -619,7 +619,7 @@ namespace Garvavel.DwgEngine.Edits
             state.nH = e.Has72 ? CheckShort(e.V72, "group 72") : oldH;
             // For TEXT (type 1) vertical alignment comes from group 73; ATTRIB and ATTDEF use
             // group 74.
-            int vertical = L.Type == 1 ? (e.Has73 ? e.V73 : oldV) : (e.Has74 ? e.V74 : oldV);
+            int vertical = L.Type == ObjTypes.Text ? (e.Has73 ? e.V73 : oldV) : (e.Has74 ? e.V74 : oldV);
             state.nV = CheckShort(vertical, "vertical alignment");
             bool insChanged = !Same(state.nx, L.InsX) || !Same(state.ny, L.InsY);
             bool elevChanged = !Same(state.nz, L.Elev);
@@ -823,7 +823,7 @@ namespace Garvavel.DwgEngine.Edits
                 {
                     // With no string stream present, one string is written per text type: 3 for
                     // type 3, 2 for type 2, otherwise 1, and all but the first are empty.
-                    int stringCount = L.Type == 3 ? 3 : L.Type == 2 ? 2 : 1;
+                    int stringCount = L.Type == ObjTypes.Attdef ? 3 : L.Type == ObjTypes.Attrib ? 2 : 1;
                     WriteTv(w, p.NewValue, rc);
                     for (int i = 1; i < stringCount; i++)
                     {

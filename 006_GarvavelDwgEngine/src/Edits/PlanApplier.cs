@@ -250,10 +250,8 @@ namespace Garvavel.DwgEngine.Edits
                     rejected.Add(handle.ToString("X") + ": handle not in the file");
                     continue;
                 }
-                // Type codes 1, 2, 3 and 44 are TEXT, ATTRIB, ATTDEF and MTEXT.
                 int type = Frame.Open(rec, rc).Type;
-                // TEXT, ATTRIB, ATTDEF, MTEXT
-                if (type != 1 && type != 2 && type != 3 && type != 44)
+                if (type != ObjTypes.Text && type != ObjTypes.Attrib && type != ObjTypes.Attdef && type != ObjTypes.MText)
                 {
                     rejected.Add(handle.ToString("X") + ": object type " + type + " is not TEXT/ATTRIB/ATTDEF/MTEXT");
                     continue;
@@ -351,7 +349,7 @@ namespace Garvavel.DwgEngine.Edits
                 // Handle 3, when it is a STYLE_CONTROL (type 52); else the first record that
                 // decodes as one.
                 if (c.Objects.TryGet(3UL, out ObjectRecord hc) &&
-                    Frame.Open(hc, rc).Type == 52)
+                    Frame.Open(hc, rc).Type == ObjTypes.StyleControl)
                     control = hc;
                 if (control == null)
                     foreach (ulong h in c.Objects.Handles)
@@ -361,7 +359,7 @@ namespace Garvavel.DwgEngine.Edits
                         int type;
                         try { type = Frame.Open(r, rc).Type; }
                         catch (Exception) { continue; }
-                        if (type == 52) { control = r; break; }
+                        if (type == ObjTypes.StyleControl) { control = r; break; }
                     }
                 if (control == null) throw new DwgUnsupportedException("no STYLE_CONTROL object found");
                 t.Control = control;
@@ -643,7 +641,7 @@ namespace Garvavel.DwgEngine.Edits
             {
                 // The graphics size is a BLL from R2010 and an RL before it, in bytes; it is
                 // converted to bits for the skip.
-                long gsz = C.R2010Plus ? (long)m.ReadBLL() : (uint)m.ReadRL();
+                long gsz = C.R2010Plus ? m.ReadBLL() : (uint)m.ReadRL();
                 SkipBits(m, gsz * 8);
             }
 
@@ -670,7 +668,7 @@ namespace Garvavel.DwgEngine.Edits
             // Below R2004 a flag bit follows; when it is clear, two handles follow.
             if (!C.R2004Plus && !m.ReadBit()) { h.ReadHandle(); h.ReadHandle(); }
 
-            bool nolinks = false;
+            bool hasColorHandle = false;
             int plot = 0; int lt = 0;
             if (C.R2004Plus)
             {
@@ -680,7 +678,7 @@ namespace Garvavel.DwgEngine.Edits
                 if (col != 0)
                 {
                     int cf = col & 0xFF00;
-                    if ((cf & 0x4000) != 0) nolinks = true;
+                    if ((cf & 0x4000) != 0) hasColorHandle = true;
                     else if ((cf & 0x8000) != 0) m.ReadBL();
                     if ((cf & 0x2000) != 0) m.ReadBL();
                 }
@@ -691,7 +689,7 @@ namespace Garvavel.DwgEngine.Edits
             }
             // The colour handle is read before the layer handle, matching the order of the handle
             // stream.
-            if (nolinks) h.ReadHandle();
+            if (hasColorHandle) h.ReadHandle();
             m.ReadBD();                                      // linetype scale
             h.ReadHandle();                                  // layer
             lt = m.Read2Bits();

@@ -115,11 +115,11 @@ namespace Garvavel.DwgEngine.Edits
             if (c.R2010Plus)
             {
                 main.WriteBits(0, 2);
-                main.WriteByte(53);
+                main.WriteByte(ObjTypes.Style);
             }
             else
             {
-                main.WriteBS(53);
+                main.WriteBS(ObjTypes.Style);
             }
             long hsizePos = -1;
             // The RL size is written as 0 here and patched in Finish once the handle stream's

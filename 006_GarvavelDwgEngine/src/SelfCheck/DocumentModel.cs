@@ -117,7 +117,7 @@ namespace Garvavel.DwgEngine.SelfCheck
             }
             // The owner's handle is hashed so that moving an object to another owner counts as a
             // change.
-            h = Mix(h, (ulong)(o.Owner == null ? 0L : (long)o.Owner.Handle));
+            h = Mix(h, o.Owner == null ? 0UL : o.Owner.Handle);
             Entity e = o as Entity;
             if (e != null)
             {

@@ -119,14 +119,14 @@ namespace Garvavel.DwgEngine.SelfCheck
                     // The start is counted back from the end of the record, so a HandleStreamBits
                     // larger than the record gives a negative start, which the range check below
                     // turns into an error.
-                    res.Start = (long)b.Len - rec.HandleStreamBits;
+                    res.Start = b.Len - rec.HandleStreamBits;
                 }
                 else
                 {
                     res.Error = "version " + version + " is not handled";
                     return res;
                 }
-                res.End = (long)b.Len;
+                res.End = b.Len;
                 if (res.Start < 0 || res.Start > res.End)
                     throw new IndException("handle stream start " + res.Start + " is outside the record ("
                                            + res.End + " bits)");
@@ -189,10 +189,10 @@ namespace Garvavel.DwgEngine.SelfCheck
                 if (fr.SameBits(xr)) continue;
                 // A style reference may keep its code or turn from a code other than 2 to 5 into
                 // code 5; any other change of code is reported even when the handles match.
-                bool kindSwapped = fr.Code == xr.Code ||
+                bool codeChangeAllowed = fr.Code == xr.Code ||
                                    ((fr.Code < 2 || fr.Code > 5) && xr.Code == 5);
                 bool styleRef = styleMayChange && fStyle != null && xStyle != null &&
-                                fr.Abs == fStyle.Value && xr.Abs == xStyle.Value && kindSwapped;
+                                fr.Abs == fStyle.Value && xr.Abs == xStyle.Value && codeChangeAllowed;
                 if (!styleRef)
                     return "handle reference " + i + " changed: " + fr + " -> " + xr;
                 // Only a single reference may differ; a second differing reference fails even if

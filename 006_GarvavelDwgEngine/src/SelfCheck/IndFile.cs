@@ -118,7 +118,7 @@ internal sealed class IndFile
         int sectionMapNumber = Le.I32(h0, 92);
         doc.PageMapAddr = pageMapAddr;
         var pageMap = doc.SystemPage(pageMapAddr, 0x41630e3b, "page map");
-        var pageNumber = new System.Collections.Generic.Dictionary<int, long>();
+        var pageAddr = new System.Collections.Generic.Dictionary<int, long>();
         var pageSize = new System.Collections.Generic.Dictionary<int, int>();
         // Pages sit back to back from 0x100, so each page's address is the sum of all earlier
         // sizes. Entries 1:0x7400 and 2:0x80 give addresses 0x100 and 0x7500.
@@ -134,24 +134,24 @@ internal sealed class IndFile
                 throw new IndException("page map gap entry or empty page");
             }
 
-            if (pageNumber.ContainsKey(no))
+            if (pageAddr.ContainsKey(no))
             {
                 throw new IndException($"duplicate page number {no}");
             }
 
-            pageNumber[no] = running;
+            pageAddr[no] = running;
             pageSize[no] = sz;
             running += sz;
         }
         doc.PageMapEntries = pageMap.Length / 8;
         // The page map must list its own page at the address it was read from. A mismatch is only
         // recorded, because the rest of the map can still be used.
-        if (!pageNumber.TryGetValue(pageMapNumber, out long pmAt) || pmAt != pageMapAddr)
+        if (!pageAddr.TryGetValue(pageMapNumber, out long pmAt) || pmAt != pageMapAddr)
         {
             doc.Fail("page map does not describe itself at its address");
         }
 
-        if (!pageNumber.TryGetValue(sectionMapNumber, out long smAt))
+        if (!pageAddr.TryGetValue(sectionMapNumber, out long smAt))
         {
             throw new IndException("section map page missing from the page map");
         }
@@ -212,7 +212,7 @@ internal sealed class IndFile
                 int no = Le.I32(smap, p);
                 long start = (long)Le.U64(smap, p + 8);
                 p += 16;
-                if (!pageNumber.TryGetValue(no, out long paddr))
+                if (!pageAddr.TryGetValue(no, out long paddr))
                 {
                     throw new IndException($"section {sec.Name} references missing page {no}");
                 }

@@ -40,8 +40,7 @@ internal static class RecordBits
         bool r2007 = string.CompareOrdinal(version, "AC1021") >= 0;
         bool r2010 = string.CompareOrdinal(version, "AC1024") >= 0;
         bool r2013 = string.CompareOrdinal(version, "AC1027") >= 0;
-        var d = rec.Data;
-        AnalyzeBody(L, rd, r2007, r2010, r2013, d);
+        AnalyzeBody(L, rd, r2007, r2010, r2013, rec.Data);
     }
 
     /// <summary>

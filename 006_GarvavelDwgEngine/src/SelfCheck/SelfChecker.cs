@@ -17,7 +17,7 @@ using System.Runtime;
 
 namespace Garvavel.DwgEngine.SelfCheck
 {
-    // PLAN v2 section 10: invariants (a)-(h).
+    // Self-check invariants (a)-(h).
     public static class SelfChecker
     {
         internal static TimeSpan? TestOutputReadLimit;
@@ -220,8 +220,7 @@ namespace Garvavel.DwgEngine.SelfCheck
             foreach (var n in X2.Notes.Take(5)) c.Fail("(g) " + n);
             if (F.CrcBad + F.ChunkBad > 0) c.Info("the ORIGINAL itself has " + (F.CrcBad + F.ChunkBad) + " record / handle-map CRC mismatches");
 
-            byte[] bf = bfRaw;
-            var enc = TextEncodingOf(bf);
+            var enc = TextEncodingOf(bfRaw);
             var rcx = new RecCtx(fo.Version, enc);
             var stylesF = Lookups.Styles(fo.Version, enc, F, styleControlF, out var unnF);
             var stylesX = Lookups.Styles(fo.Version, enc, X2, styleControlX, out var unnX);
@@ -257,7 +256,7 @@ namespace Garvavel.DwgEngine.SelfCheck
             if (fDoc != null && xDoc != null)
             {
                 if (fDoc.StyleControl != styleControlF) { c.R.VanillaReaderDiffs++; c.Fail("(h) STYLE_CONTROL: full read " + fDoc.StyleControl.ToString("X") + ", header " + styleControlF.ToString("X")); }
-                // INV-TABLE-FULLREAD: the full read of each file must equal what
+                // the full read of each file must equal what
                 // the record decodes read for the same bytes.
                 string dF = StyleDiff(fDoc.StyleByName, stylesF, unnF, seedF);
                 string dX = StyleDiff(xDoc.StyleByName, stylesX, unnX, seedX);
@@ -273,17 +272,14 @@ namespace Garvavel.DwgEngine.SelfCheck
             }
             // An addition is expected only when the plan asks for VIT_EN and the original does not
             // already have it. When the original has VIT_EN, an override to it adds nothing.
-            int fieldCaseAdds = !hasVitEn || stylesF.ContainsKey("VIT_EN") ? 0 : 1;
-
-            int added = fieldCaseAdds;
+            int added = !hasVitEn || stylesF.ContainsKey("VIT_EN") ? 0 : 1;
             SectionsCompare(c, fo, xo, added, seedF, seedX);
             HeaderCrc(c, xo);
 
-            ulong F6 = styleControlF;
             var editableRecs = new HashSet<ulong>(editable);
             // Adding a style rewrites the STYLE_CONTROL's entry list, so its record is allowed to
             // change.
-            if (added == 1) editableRecs.Add(F6);
+            if (added == 1) editableRecs.Add(styleControlF);
 
             var unexpected = new List<ulong>();
             int changedUntouched = 0, lost = 0;
@@ -320,7 +316,7 @@ namespace Garvavel.DwgEngine.SelfCheck
             c.R.LostHandles = lost;
             c.R.ChangedUntouchedRecords = changedUntouched;
 
-            ulong F10Hv = 0; stylesX.TryGetValue("VIT_EN", out F10Hv);
+            ulong vitEnX = 0; stylesX.TryGetValue("VIT_EN", out vitEnX);
             if (added == 0)
             {
                 foreach (var h in unexpected) c.R.UnexpectedAdded.Add(h);
@@ -329,11 +325,11 @@ namespace Garvavel.DwgEngine.SelfCheck
             {
                 // The single VIT_EN handle is the one permitted addition. Any other new handle is
                 // still reported as unexpected.
-                foreach (var h in unexpected) if (h != F10Hv) c.R.UnexpectedAdded.Add(h);
-                if (unexpected.Count != 1 || !unexpected.Contains(F10Hv)) c.Fail("(a) expected exactly the VIT_EN STYLE as an addition, got " + unexpected.Count + " added handles, VIT_EN=" + F10Hv.ToString("X"));
+                foreach (var h in unexpected) if (h != vitEnX) c.R.UnexpectedAdded.Add(h);
+                if (unexpected.Count != 1 || !unexpected.Contains(vitEnX)) c.Fail("(a) expected exactly the VIT_EN STYLE as an addition, got " + unexpected.Count + " added handles, VIT_EN=" + vitEnX.ToString("X"));
                 // A new object must take a handle at or above the original HANDSEED, so that it
                 // cannot collide with handles freed in the original.
-                if (F10Hv != 0 && unexpected.Contains(F10Hv) && F10Hv < seedF) c.Fail("(a) VIT_EN handle " + F10Hv.ToString("X") + " is below the original HANDSEED " + seedF.ToString("X"));
+                if (vitEnX != 0 && unexpected.Contains(vitEnX) && vitEnX < seedF) c.Fail("(a) VIT_EN handle " + vitEnX.ToString("X") + " is below the original HANDSEED " + seedF.ToString("X"));
             }
             foreach (var h in c.R.UnexpectedAdded.Take(5)) c.Fail("(a) unexpected added handle " + h.ToString("X"));
 
@@ -342,38 +338,38 @@ namespace Garvavel.DwgEngine.SelfCheck
             {
                 // If the output names no VIT_EN style, a single added handle is still compared
                 // against the control. This lets CompareControl report what the addition is.
-                ulong added2 = F10Hv != 0 ? F10Hv : (unexpected.Count == 1 ? unexpected[0] : 0);
-                int p0 = F.IndexOf(F6), p1 = X2.IndexOf(F6);
-                int pV = F10Hv != 0 ? X2.IndexOf(F10Hv) : -1;
-                if (p0 < 0 || p1 < 0 || added2 == 0) { c.R.EditMismatches++; c.Fail("(d) STYLE_CONTROL " + F6.ToString("X") + ": VIT_EN is not in the output's entry list, or the control is missing from an object map"); }
+                ulong added2 = vitEnX != 0 ? vitEnX : (unexpected.Count == 1 ? unexpected[0] : 0);
+                int p0 = F.IndexOf(styleControlF), p1 = X2.IndexOf(styleControlF);
+                int pV = vitEnX != 0 ? X2.IndexOf(vitEnX) : -1;
+                if (p0 < 0 || p1 < 0 || added2 == 0) { c.R.EditMismatches++; c.Fail("(d) STYLE_CONTROL " + styleControlF.ToString("X") + ": VIT_EN is not in the output's entry list, or the control is missing from an object map"); }
                 else
                 {
                     string bad = TableBits.CompareControl(fo.Version, F.Get(p0), X2.Get(p1), added2);
                     if (bad != null) { c.R.EditMismatches++; c.Fail("(d) " + bad); }
                     if (pV < 0) { c.R.EditMismatches++; c.Fail("(d) VIT_EN STYLE: the output's STYLE_CONTROL does not list a style named VIT_EN"); }
                 }
-                if (F10Hv != 0 && pV >= 0)
+                if (vitEnX != 0 && pV >= 0)
                 {
-                    var fd0 = Lookups.ControlEntries(fo.Version, enc, F, F6);
+                    var fEntries = Lookups.ControlEntries(fo.Version, enc, F, styleControlF);
                     char? wantPad = null;
-                    foreach (var e in fd0)
+                    foreach (var e in fEntries)
                     {
                         int ii = F.IndexOf(e);
                         if (ii < 0) continue;
-                        var lay = TableBits.Analyze(fo.Version, F.Get(ii), 53);
+                        var lay = TableBits.Analyze(fo.Version, F.Get(ii), TableBits.TypeStyle);
                         if (lay.Error != null) continue;
                         // The first analysable style sets the padding, and a style named Standard
                         // overrides it whichever position it holds.
                         if (wantPad == null || string.Equals(lay.Name, "Standard", StringComparison.OrdinalIgnoreCase))
-                            wantPad = TableBits.PadOf(fo.Version, F.Get(ii), 53);
+                            wantPad = TableBits.PadOf(fo.Version, F.Get(ii), TableBits.TypeStyle);
                     }
                     string bad2 = TableBits.CheckVitEn(fo.Version, X2.Get(pV), styleControlX, "VIT_EN", "arial.ttf", wantPad);
                     if (bad2 != null) { c.R.EditMismatches++; c.Fail("(d) " + bad2); }
-                    var ffd = Lookups.ControlEntries(fo.Version, enc, X2, styleControlX);
+                    var xEntries = Lookups.ControlEntries(fo.Version, enc, X2, styleControlX);
                     // The new entry list must be the original's list in the same order with VIT_EN
                     // appended last, for example 3 entries becoming 4 with the last being VIT_EN.
-                    if (ffd.Count != fd0.Count + 1 || !ffd.Take(fd0.Count).SequenceEqual(fd0) || ffd[ffd.Count - 1] != F10Hv)
-                    { c.R.EditMismatches++; c.Fail("(d) STYLE_CONTROL entry list by the vanilla reader: " + ffd.Count + " entries, expected the original's " + fd0.Count + " plus VIT_EN " + F10Hv.ToString("X")); }
+                    if (xEntries.Count != fEntries.Count + 1 || !xEntries.Take(fEntries.Count).SequenceEqual(fEntries) || xEntries[xEntries.Count - 1] != vitEnX)
+                    { c.R.EditMismatches++; c.Fail("(d) STYLE_CONTROL entry list by the vanilla reader: " + xEntries.Count + " entries, expected the original's " + fEntries.Count + " plus VIT_EN " + vitEnX.ToString("X")); }
                 }
             }
 
@@ -395,7 +391,7 @@ namespace Garvavel.DwgEngine.SelfCheck
                     if (c.R.VanillaReaderDiffs <= 5) c.Fail("(h) object " + h.ToString("X") + " lost in the vanilla read");
                 }
                 foreach (var h in docDiff.OnlyInX)
-                    if (!(added == 1 && h == F10Hv))
+                    if (!(added == 1 && h == vitEnX))
                     {
                         c.R.VanillaReaderDiffs++;
                         if (c.R.VanillaReaderDiffs <= 5) c.Fail("(h) unexpected object " + h.ToString("X") + " in the vanilla read of the output");
@@ -456,7 +452,7 @@ namespace Garvavel.DwgEngine.SelfCheck
             DwgHeaderHandlesCollection handles;
             // Byte 11 of the file prefix is passed to the header reader as the maintenance
             // version.
-            new DwgHeaderReader(ver, hr, hdrVars).Read((int)f.Raw[11], out handles);
+            new DwgHeaderReader(ver, hr, hdrVars).Read(f.Raw[11], out handles);
             seed = hdrVars.HandleSeed;
             styleControl = handles.STYLE_CONTROL_OBJECT ?? 0;
             var d = VanillaDoc.HeaderProps(hdrVars);
@@ -564,7 +560,7 @@ namespace Garvavel.DwgEngine.SelfCheck
                         c.R.ChangedUntouchedSections++; c.Fail("(c) AcDb:ObjFreeSpace changed beyond the object count (added=" + added + ")"); break;
                     case "AcDb:Preview":
                         // Only the embedded offsets may change, and only so that they
-                        // stay the same relative to the section start (PS-9).
+                        // stay the same relative to the section start.
                         if (PreviewOk(F, fs, a, X, xs, b)) break;
                         c.R.ChangedUntouchedSections++; c.Fail("(c) AcDb:Preview changed beyond its embedded offsets"); break;
                     default:
@@ -610,7 +606,7 @@ namespace Garvavel.DwgEngine.SelfCheck
                 // The output's address minus its first page address must equal the original's
                 // difference. A section moved by 4096 bytes must therefore have every entry moved
                 // by 4096.
-                if ((long)xOff - xBase != fOff - fBase) return false;
+                if (xOff - xBase != fOff - fBase) return false;
                 for (int j = 1; j <= 4; j++) delta.Add(o + j);
             }
             for (int i = 0; i < a.Length; i++) if (!delta.Contains(i) && a[i] != b[i]) return false;
