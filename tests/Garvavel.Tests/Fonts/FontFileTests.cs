@@ -10,12 +10,7 @@ namespace Garvavel.Tests.Fonts
 {
     public class FontFileTests
     {
-        private static string NewDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "garvavel-font-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
+        private static string NewDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garvavel-font-" + Guid.NewGuid().ToString("N"))).FullName;
 
         [Fact]
         public void Font_map_keeps_the_users_non_ascii_lines_across_writes()
