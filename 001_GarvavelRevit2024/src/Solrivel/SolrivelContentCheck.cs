@@ -150,9 +150,9 @@ internal sealed class SolrivelContentCheck
                 // again.
                 detached = true;
                 probe.ContinueWith(t => { var _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);   // no unobserved leaks
-                // On timeout the gate is released early so callers are not blocked. Slot makes the
-                // task's own later release a no-op.
-                if (!probe.Wait(left)) { slot.Release(); return "unchecked"; }  // Slot releases only once
+                // On timeout the task keeps the gate until its probe ends, so the next caller
+                // waits rather than starting a second probe.
+                if (!probe.Wait(left)) return "unchecked";
                 return probe.Result ?? "unchecked";
             }
             finally { if (!detached) slot.Release(); }
@@ -381,8 +381,8 @@ internal sealed class SolrivelContentCheck
         public Slot(SemaphoreSlim sem) { _sem = sem; }
         public void Release()
         {
-            // Only the first caller gets past this; the timeout path and the probe task may both
-            // call Release.
+            // Only the first caller gets past this; the caller, before the probe task starts, or
+            // the task calls Release.
             if (Interlocked.Exchange(ref _released, 1) != 0) return;     // double-release guard
             try { _sem.Release(); } catch (Exception) { }
         }

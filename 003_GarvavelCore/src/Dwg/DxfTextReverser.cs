@@ -356,6 +356,7 @@ namespace Garvavel.Core.Dwg
                 var fallbackHandleList = new List<string>();
                 var reversedByEntityType = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 var okValueLineIndexSet = new HashSet<int>();
+                var reversedLineIndexSet = new HashSet<int>();
                 var transliteratedHandles = new HashSet<string>(StringComparer.Ordinal);
                 var pinMetrics = new Dictionary<string, double>(StringComparer.Ordinal);
                 // English restyle candidates: TEXT/ATTRIB/ATTDEF and MTEXT value indices.
@@ -449,6 +450,7 @@ namespace Garvavel.Core.Dwg
                                 // their reading order. This path is counted only when the
                                 // anchor-preserving fix is on.
                                 lines[li] = ReverseKeepingNumbers(masked); changed = true;
+                                reversedLineIndexSet.Add(li);
                             }
                         } else if (recovered != null) { lines[li] = recovered; changed = true; }
                     } else {
@@ -457,7 +459,7 @@ namespace Garvavel.Core.Dwg
                         analysis = Hebrew.HebrewTextRemapper.Analyze(raw);
                         // analysis is set only in this branch, so English-restyle candidates come
                         // only from values that held no Hebrew.
-                        if (analysis.IsLikelyHebrew) { lines[li] = ReverseHebrewValue(raw); changed = true; }
+                        if (analysis.IsLikelyHebrew) { lines[li] = ReverseHebrewValue(raw); changed = true; reversedLineIndexSet.Add(li); }
                     }
                     if (changed) {
                         changedPerStr++;
@@ -519,6 +521,23 @@ namespace Garvavel.Core.Dwg
                                 GarvavelLog.Tok(path), guardReverted));
                         } catch { }
                     }
+                }
+
+                // A long MTEXT value is split into group 3 chunks and a last group 1, and each
+                // chunk was reversed on its own above. When every chunk of the value was reversed
+                // and kept, the chunks are joined last to first and cut back to their lengths, so
+                // the whole value reads reversed.
+                for (int jj = 0; jj < valueLineIdx.Count; jj++) {
+                    int end = jj;
+                    while (end + 1 < valueLineIdx.Count && lines[valueLineIdx[end] - 1].Trim() == "3"
+                        && valueLineIdx[end + 1] == valueLineIdx[end] + 2) end++;
+                    var chunks = valueLineIdx.GetRange(jj, end - jj + 1);
+                    if (chunks.Count > 1 && chunks.All(li => reversedLineIndexSet.Contains(li) && okValueLineIndexSet.Contains(li))) {
+                        string whole = string.Concat(Enumerable.Reverse(chunks).Select(li => lines[li]));
+                        int at = 0;
+                        foreach (int li in chunks) { int n = lines[li].Length; lines[li] = whole.Substring(at, n); at += n; }
+                    }
+                    jj = end;
                 }
 
                 // Font stems of non-TrueType styles whose values were fixed.

@@ -157,10 +157,9 @@ namespace Garvavel.Revit2024.Solrivel
 
                     if (!task.Wait(left))
                     {
-                        // If the caller gives up on timeout, the slot is released now so the next
-                        // caller is not blocked. Slot makes sure the worker's later release does
-                        // nothing.
-                        slot.Release();
+                        // If the caller gives up on timeout, the worker keeps the slot until the
+                        // engine call ends, so the next caller waits rather than starting a
+                        // second probe.
                         return "unchecked";
                     }
                     // A null from the probe, meaning declined or failed, is reported as
@@ -338,7 +337,7 @@ namespace Garvavel.Revit2024.Solrivel
 
             public Slot(SemaphoreSlim sem) { _sem = sem; }
 
-            // Once only: the worker and a timed-out caller may both release.
+            // Once only: either the caller, before the worker starts, or the worker releases.
             public void Release()
             {
                 if (Interlocked.Exchange(ref _released, 1) != 0) return;

@@ -18,10 +18,16 @@ namespace Garvavel.Tests.Hebrew
         private static string Entity(string type, string handle, params string[] pairs) =>
             "0\n" + type + "\n5\n" + handle + "\n8\n0\n" + string.Join("\n", pairs) + "\n";
 
+        // A paragraph long enough that its MTEXT splits into a 250-character group 3 chunk and a
+        // last group 1.
+        private static readonly string LongParagraph = string.Join(" ", Enumerable.Repeat("קומת קרקע תוכנית מבנה", 13));
+
         // A UTF-8 (AC1027) DXF whose Hebrew was typed in visual order: TEXT "שלום", MTEXT
-        // "תוכנית מבנה", a TEXT with no order evidence of its own ("הערות"), and key-typed Hebrew.
+        // "תוכנית מבנה", a TEXT with no order evidence of its own ("הערות"), key-typed Hebrew
+        // and a long MTEXT in chunks.
         private static string WriteDxf(string dir)
         {
+            string longVisual = Reverse(LongParagraph);
             string dxf =
                 "0\nSECTION\n2\nHEADER\n9\n$ACADVER\n1\nAC1027\n9\n$INSUNITS\n70\n4\n0\nENDSEC\n" +
                 "0\nSECTION\n2\nENTITIES\n" +
@@ -30,6 +36,7 @@ namespace Garvavel.Tests.Hebrew
                 Entity("TEXT", "A3", "10\n0.0\n20\n20.0\n30\n0.0\n40\n2.5", "1\n" + Reverse("הערות")) +
                 Entity("TEXT", "A4", "10\n0.0\n20\n30.0\n30\n0.0\n40\n2.5", "1\nakuo") +
                 Entity("TEXT", "A5", "10\n0.0\n20\n40.0\n30\n0.0\n40\n2.5", "1\nHello world") +
+                Entity("MTEXT", "A6", "10\n0.0\n20\n50.0\n30\n0.0\n40\n2.5", "3\n" + longVisual.Substring(0, 250), "1\n" + longVisual.Substring(250)) +
                 "0\nENDSEC\n0\nEOF\n";
             string path = Path.Combine(dir, "plan.dxf");
             File.WriteAllText(path, dxf, new UTF8Encoding(false));
@@ -49,14 +56,15 @@ namespace Garvavel.Tests.Hebrew
 
                 DxfReverseResult first = reverser.Reverse(path);
                 Assert.Null(first.Error);
-                Assert.Equal(5, first.EntitiesFound);
-                Assert.Equal(4, first.Reversed);
+                Assert.Equal(6, first.EntitiesFound);
+                Assert.Equal(6, first.Reversed);
                 string text = File.ReadAllText(path, Encoding.UTF8);
                 Assert.Contains("\n1\nשלום\n", text);
                 Assert.Contains("\n1\nתוכנית מבנה\n", text);
                 Assert.Contains("\n1\nהערות\n", text);   // follows the drawing's visual order
                 Assert.Contains("\n1\nouka\n", text);    // key-typed Hebrew put in visual order
                 Assert.Contains("\n1\nHello world\n", text);
+                Assert.Contains("\n3\n" + LongParagraph.Substring(0, 250) + "\n1\n" + LongParagraph.Substring(250) + "\n", text);
                 Assert.NotNull(first.BackupPath);
                 Assert.Equal(before, File.ReadAllBytes(first.BackupPath));
 
